@@ -1,211 +1,403 @@
 using System;
 using System.Collections.Generic;
-using RoR2;
+using System.IO;
+using System.Reflection;
+using System.Text;
 using UnityEngine;
 
 namespace SilverTheHedgehog.Rig
 {
-    // Loads the converted assets (see rig_tools/convert_model.py and
-    // convert_rig.py) from the assets bundle: the rig mesh and its skeleton,
-    // and the rest pose's local bone transforms. Mesh conversion relies on
-    // Blender's vertex weights making each vertex fully bone-skinned, so the
-    // model needs no skinning shader in its material.
-    public static class SilverModelData
+    // Reads silver_p06.bin, embedded in the mod: skeleton, skinned mesh groups, textures and
+    // animation clips.
+    internal static class SilverModelData
     {
-        public struct Node
+        /// <summary>
+        /// One skeleton node. parent is an index into nodes, or -1 for a root. pos, rot and scale
+        /// are local.
+        /// </summary>
+        internal sealed class Node
         {
-            /// <summary>
-            /// Index of the parent node, or -1 at a root.
-            /// </summary>
-            public int parent;
             public string name;
+            public int parent;
             public Vector3 pos;
             public Quaternion rot;
             public Vector3 scale;
         }
 
+        /// <summary>
+        /// texture indexes textures and is negative for none. Mode 2 turns on cutout. All
+        /// per-vertex arrays have the same length.
+        /// </summary>
+        internal sealed class Group
+        {
+            public string material;
+            public int texture;
+            public Color color;
+            public int mode;
+            public float cutoff;
+            public Vector3[] vertices;
+            public Vector3[] normals;
+            public Vector2[] uv;
+            public BoneWeight[] weights;
+            public int[] triangles;
+        }
+
+        internal sealed class Clip
+        {
+            public string name;
+            public float length;
+            public bool loop;
+            public int frames;
+            public Channel[] channels;
+        }
+
+        /// <summary>
+        /// data holds count keyframes of 4 floats for rotation and 3 otherwise.
+        /// </summary>
         public enum ChannelType { Rotation, Position, Scale }
 
-        public class Channel
+        internal struct Channel
         {
             public int node;
             public ChannelType type;
-            /// <summary>
-            /// Number of keys. data holds 4 floats per key for rotation and 3 otherwise.
-            /// </summary>
-            public int count;
-            public float[] data; // quaternion xyzw or vector3 xyz per frame
+            public int count; // keyframes
+            public float[] data;
         }
 
-        public class Clip
-        {
-            /// <summary>
-            /// Length is in seconds, and frames is the sample count Sample maps time onto.
-            /// </summary>
-            public float length;
-            public int frames;
-            public bool loop;
-            public bool ignoredLeftFoRight;
-            public bool ignoredRightFoLeft;
-            public readonly List<Channel> channels = new List<Channel>();
-        }
-
-        public static bool loaded;
-        public static bool loadFailed;
-
-        public static Mesh mesh;
-        public static Material material;
-        public static Node[] nodes = new Node[0];
+        public static Node[] nodes;
+        public static int[] boneNodes;
+        public static Matrix4x4[] bindposes;
+        public static Group[] groups;
+        public static Texture2D[] textures;
         public static readonly Dictionary<string, Clip> clips = new Dictionary<string, Clip>();
+        public static bool loaded;
+        /// <summary>
+        /// This is set before reading, so a load that throws is not attempted again.
+        /// </summary>
+        private static bool tried;
 
-        private static AssetBundle bundle;
-
-        public static void Load()
+        public static bool Load()
         {
-            // Either outcome is final, so a failed load is not retried.
-            if (loaded || loadFailed) return;
-            var info = Modules.Assets.GetSkillDef("Primary");
-            if (!info)
+            if (tried)
             {
-                loadFailed = true;
-                return;
+                return loaded;
             }
+            tried = true;
             try
             {
-                mesh = Modules.Assets.mainAssetBundle.LoadAsset<Mesh>("Assets/Silver/mesh/silver_mesh.asset");
-                var blob = Modules.Assets.mainAssetBundle.LoadAsset<TextAsset>("Assets/Silver/mesh/skeleton.bin");
-                if (mesh == null || blob == null)
+                // The data rides inside the dll.
+                const string resource = "SilverTheHedgehog.silver_p06.bin";
+                // The resource name is the assembly's default namespace plus the file name.
+                // Renaming either makes the stream null.
+                using (var src = typeof(SilverModelData).Assembly.GetManifestResourceStream(resource))
                 {
-                    Debug.LogError("Silver rig asset missing from bundle");
-                    loadFailed = true;
-                    return;
+                    if (src == null)
+                    {
+                        Log.Error("[Silver model] silver_p06.bin nao esta embutido no mod");
+                        return false;
+                    }
+                    using (var staged = new MemoryStream())
+                    {
+                        src.CopyTo(staged);
+                        staged.Position = 0;
+                        using (var r = new BinaryReader(staged))
+                        {
+                            // This has to run before BuildShared, which builds one mesh per group.
+                            Read(r);
+                            SplitLegParts();
+                            // This is set only after reading and splitting both finish. A throw
+                            // leaves it false.
+                            loaded = true;
+                            Log.Info("[Silver model] carregado: " + nodes.Length + " ossos, " + groups.Length + " malhas, " + clips.Count + " animacoes");
+                        }
+                    }
                 }
-                ParseSkeleton(blob.bytes);
-                StripMeshScaleFromRest();
-                // the sweep keeps the mesh's own shading, textures for body
-                // parts that reference them and all; the rotation/rim boost
-                // is what pushes it toward the game's own hedgehog rendering
-                // opacity is handled per-material at runtime (RigModel.OpaqueApp) -
-                // multiplying it in here too used to compound and double it
-                material = UnityEngine.Object.Instantiate(info.body.GetComponent<ModelLocator>().modelPrefab.GetComponentInChildren<CharacterModel>().baseRendererInfos[0].defaultMaterial);
-                loaded = true;
-                // everything sliced past the Bind path below leaking Task lambdas,
-                // each pinning one of these buffers - the mesh and skeleton only go
-                // once nothing re-reads them. the clips stay, the walk cycle and
-                // its footsteps read them for the whole run
-                blob = null;
-                Modules.Assets.mainAssetBundle = null;
-                bundle = null;
             }
             catch (Exception e)
             {
-                Debug.LogError($"Silver rig load failed: {e}");
-                loadFailed = true;
+                Log.Error("[Silver model] falha ao carregar: " + e);
+                loaded = false;
             }
+            return loaded;
         }
 
-        public static void LoadAnimations(AssetBundle assets)
+        private static string ReadString(BinaryReader r)
         {
-            if (assets == null) return;
-            // Kept so FreeMesh(true) can unload it.
-            bundle = assets;
-            foreach (var name in new[] { "idle", "idle_act", "walk", "run", "jump", "fall", "apex", "boost", "boost_ready", "hover", "hover_move", "select_s", "select_l", "idle_hold", "action", "primary", "primary_fire", "primary_release", "knife", "throw_s", "throw_l", "throw_e", "ball_s", "ball_l", "ball_e", "transform", "death_start", "death_air", "death_ground", "quills" }) bundle.LoadAssetAsync<TextAsset>(Name(name));
+            // The string is an Int32 byte count followed by UTF-8 bytes, not
+            // BinaryReader.ReadString's 7-bit length prefix.
+            int len = r.ReadInt32();
+            return Encoding.UTF8.GetString(r.ReadBytes(len));
         }
 
-        // After the new path binds the rig to its own bone transforms there
-        // is no reason to keep these buffers alive any longer. The graph
-        // still references the mesh and skeleton (for rebinding on wake),
-        // but the source arrays, bind matrices and conversion allocations
-        // are no longer needed.
-        public static void ReleaseAfterBind()
+        private static Vector3 V3(BinaryReader r)
         {
-            FreeMesh();
+            return new Vector3(r.ReadSingle(), r.ReadSingle(), r.ReadSingle());
         }
 
-        // onto FreeMesh. CharacterModel.Start caches its renderer infos into
-        // the prefab's SerializableEntityStateType on first use and every game
-        // after reads the cached material off the assets, so the mesh has to
-        // already be gone at that first access.
-        public static void FreeMesh(bool clips = false)
+        private static void Read(BinaryReader r)
         {
-            mesh = null;
-            // The clip table is emptied, so animators find no clip: SetBase keeps the current one
-            // and PlaySkill returns null. Unload(false) leaves objects already loaded in place.
-            if (clips)
+            // This is read with the reader's default UTF-8 encoding. The header is the four ASCII
+            // characters SLV1.
+            var magic = new string(r.ReadChars(4));
+            if (magic != "SLV1")
             {
-                SilverModelData.clips.Clear();
-                if (bundle != null) bundle.Unload(false);
-                bundle = null;
+                throw new Exception("formato inesperado: " + magic);
             }
-        }
-
-        // Assets with unity_static_batching had their mesh gain an axis flip
-        // on import, which standard shaders never notice. The shader needs
-        // the data as authored in Blender, so untile it again.
-        private static void StripMeshScaleFromRest()
-        {
-            for (int i = 0; i < nodes.Length; i++)
+            int nodeCount = r.ReadInt32();
+            nodes = new Node[nodeCount];
+            for (int i = 0; i < nodeCount; i++)
             {
-                // Only root nodes are touched. Each negative scale axis is made positive and the
-                // root gets a half-turn about another axis; (0,1,0,0) is 180 degrees about Y.
-                if (nodes[i].parent < 0)
+                var n = new Node();
+                n.name = ReadString(r);
+                n.parent = r.ReadInt32();
+                n.pos = V3(r);
+                n.rot = new Quaternion(r.ReadSingle(), r.ReadSingle(), r.ReadSingle(), r.ReadSingle());
+                n.scale = V3(r);
+                nodes[i] = n;
+            }
+            int boneCount = r.ReadInt32();
+            boneNodes = new int[boneCount];
+            bindposes = new Matrix4x4[boneCount];
+            for (int i = 0; i < boneCount; i++)
+            {
+                boneNodes[i] = r.ReadInt32();
+                var m = Matrix4x4.identity;
+                // Each bindpose is stored as 3 rows of 4 floats, 12 per bone. The bottom row is
+                // always (0, 0, 0, 1).
+                for (int row = 0; row < 3; row++)
                 {
-                    var s = nodes[i].scale;
-                    if (s.x < 0f) { s.x = -s.x; nodes[i].rot *= new Quaternion(0f, 1f, 0f, 0f); }
-                    if (s.y < 0f) { s.y = -s.y; nodes[i].rot *= new Quaternion(0f, 0f, 1f, 0f); }
-                    if (s.z < 0f) { s.z = -s.z; nodes[i].rot *= new Quaternion(1f, 0f, 0f, 0f); }
-                    nodes[i].scale = s;
+                    m.SetRow(row, new Vector4(r.ReadSingle(), r.ReadSingle(), r.ReadSingle(), r.ReadSingle()));
+                }
+                m.SetRow(3, new Vector4(0, 0, 0, 1));
+                bindposes[i] = m;
+            }
+            int groupCount = r.ReadInt32();
+            groups = new Group[groupCount];
+            for (int i = 0; i < groupCount; i++)
+            {
+                var g = new Group();
+                g.material = ReadString(r);
+                g.texture = r.ReadInt32();
+                g.color = new Color(r.ReadSingle(), r.ReadSingle(), r.ReadSingle(), r.ReadSingle());
+                g.mode = r.ReadInt32();
+                g.cutoff = r.ReadSingle();
+                // Each group is laid out as all positions, all normals, all UVs, then 4 bone
+                // indices per vertex, then 4 weights per vertex.
+                int vc = r.ReadInt32();
+                g.vertices = new Vector3[vc];
+                g.normals = new Vector3[vc];
+                g.uv = new Vector2[vc];
+                g.weights = new BoneWeight[vc];
+                for (int v = 0; v < vc; v++)
+                {
+                    g.vertices[v] = V3(r);
+                }
+                for (int v = 0; v < vc; v++)
+                {
+                    g.normals[v] = V3(r);
+                }
+                for (int v = 0; v < vc; v++)
+                {
+                    g.uv[v] = new Vector2(r.ReadSingle(), r.ReadSingle());
+                }
+                var bi = new int[vc * 4];
+                for (int v = 0; v < bi.Length; v++)
+                {
+                    bi[v] = r.ReadInt32();
+                }
+                for (int v = 0; v < vc; v++)
+                {
+                    // An object initializer runs in written order, so the weights are read from
+                    // weight0 to weight3.
+                    g.weights[v] = new BoneWeight
+                    {
+                        boneIndex0 = bi[v * 4], weight0 = r.ReadSingle(),
+                        boneIndex1 = bi[v * 4 + 1], weight1 = r.ReadSingle(),
+                        boneIndex2 = bi[v * 4 + 2], weight2 = r.ReadSingle(),
+                        boneIndex3 = bi[v * 4 + 3], weight3 = r.ReadSingle()
+                    };
+                }
+                int ic = r.ReadInt32();
+                g.triangles = new int[ic];
+                for (int v = 0; v < ic; v++)
+                {
+                    // Indices are stored as 16-bit, so a group can address at most 65536 vertices,
+                    // which fits Unity's default index format.
+                    g.triangles[v] = r.ReadUInt16();
+                }
+                groups[i] = g;
+            }
+            int texCount = r.ReadInt32();
+            textures = new Texture2D[texCount];
+            for (int i = 0; i < texCount; i++)
+            {
+                // This first int serves only as a label in the name and the log. The second int is
+                // the byte length of the encoded image.
+                int size = r.ReadInt32();
+                var bytes = r.ReadBytes(r.ReadInt32());
+                // The 2×2 size is replaced by LoadImage. A failed load is logged and the texture
+                // is still stored, which keeps the indices aligned.
+                var tex = new Texture2D(2, 2, TextureFormat.RGBA32, true);
+                if (!tex.LoadImage(bytes))
+                {
+                    Log.Error("[Silver model] textura " + size + " nao abriu");
+                }
+                tex.name = "texSilverP06_" + size;
+                tex.wrapMode = TextureWrapMode.Repeat;
+                tex.filterMode = FilterMode.Trilinear;
+                tex.anisoLevel = 4;
+                textures[i] = tex;
+            }
+            int clipCount = r.ReadInt32();
+            for (int c = 0; c < clipCount; c++)
+            {
+                var clip = new Clip();
+                clip.name = ReadString(r);
+                clip.length = r.ReadSingle();
+                clip.loop = r.ReadInt32() != 0;
+                clip.frames = r.ReadInt32();
+                int cc = r.ReadInt32();
+                clip.channels = new Channel[cc];
+                for (int i = 0; i < cc; i++)
+                {
+                    var ch = new Channel();
+                    ch.node = r.ReadInt32();
+                    char t = (char)r.ReadByte();
+                    // Any letter other than r or p counts as scale.
+                    ch.type = t == 'r' ? ChannelType.Rotation : t == 'p' ? ChannelType.Position : ChannelType.Scale;
+                    ch.count = r.ReadInt32();
+                    int width = ch.type == ChannelType.Rotation ? 4 : 3;
+                    ch.data = new float[ch.count * width];
+                    for (int k = 0; k < ch.data.Length; k++)
+                    {
+                        ch.data[k] = r.ReadSingle();
+                    }
+                    clip.channels[i] = ch;
+                }
+                // A later clip with the same name replaces the earlier one.
+                clips[clip.name] = clip;
+            }
+        }
+
+        // The bracelet and psi glow groups cover both the wrists and the ankles. Triangles bound
+        // wholly to leg bones move into a group of their own, named with "_anklet"; the wrist
+        // part stays in the original group.
+        private static void SplitLegParts()
+        {
+            var fixedGroups = new List<Group>();
+            foreach (var g in groups)
+            {
+                if (g.material != "ch_silver_bracelet" && g.material != "ch_silver_psiglow")
+                {
+                    fixedGroups.Add(g);
+                    continue;
+                }
+                var arm = new List<int>();
+                var leg = new List<int>();
+                // Leftover indices that do not make a full triangle are dropped.
+                for (int i = 0; i + 2 < g.triangles.Length; i += 3)
+                {
+                    // A triangle goes to the anklet only when leg nodes dominate all three
+                    // corners. Mixed triangles stay with the wrist.
+                    bool onLeg = IsLegNode(DominantNode(g.weights[g.triangles[i]])) && IsLegNode(DominantNode(g.weights[g.triangles[i + 1]])) && IsLegNode(DominantNode(g.weights[g.triangles[i + 2]]));
+                    var half = onLeg ? leg : arm;
+                    half.Add(g.triangles[i]);
+                    half.Add(g.triangles[i + 1]);
+                    half.Add(g.triangles[i + 2]);
+                }
+                // Groups with no leg triangles stay whole.
+                if (leg.Count == 0)
+                {
+                    fixedGroups.Add(g);
+                    continue;
+                }
+                g.triangles = arm.ToArray();
+                fixedGroups.Add(g);
+                // The anklet shares the vertex arrays by reference, and only the triangles differ.
+                // It sits right after its source, which shifts the indices of later groups.
+                fixedGroups.Add(new Group
+                {
+                    material = g.material + "_anklet",
+                    texture = g.texture,
+                    color = g.color,
+                    mode = g.mode,
+                    cutoff = g.cutoff,
+                    vertices = g.vertices,
+                    normals = g.normals,
+                    uv = g.uv,
+                    weights = g.weights,
+                    triangles = leg.ToArray()
+                });
+            }
+            groups = fixedGroups.ToArray();
+        }
+
+        /// <summary>
+        /// Ties go to the lower slot. This returns a node index, not a bone index, or -1 when the
+        /// bone index is out of range.
+        /// </summary>
+        public static int DominantNode(BoneWeight w)
+        {
+            int bone = w.boneIndex0;
+            float best = w.weight0;
+            if (w.weight1 > best)
+            {
+                bone = w.boneIndex1;
+                best = w.weight1;
+            }
+            if (w.weight2 > best)
+            {
+                bone = w.boneIndex2;
+                best = w.weight2;
+            }
+            if (w.weight3 > best)
+            {
+                bone = w.boneIndex3;
+            }
+            return bone >= 0 && bone < boneNodes.Length ? boneNodes[bone] : -1;
+        }
+
+        private static bool IsLegNode(int node)
+        {
+            if (node < 0 || node >= nodes.Length)
+            {
+                return false;
+            }
+            var name = nodes[node].name;
+            // This is a substring match: LeftUpLeg contains Leg, so triangles dominated by the
+            // thigh also count as leg.
+            return name.Contains("Anklet") || name.Contains("Leg") || name.Contains("Foot") || name.Contains("Toe") || name.Contains("Knee");
+        }
+
+        // The bone index for a node, or -1 when the node rides the rig without vertices bound.
+        public static int BoneIndexOf(int node)
+        {
+            // This is a linear scan that returns the first match.
+            for (int i = 0; i < boneNodes.Length; i++)
+            {
+                if (boneNodes[i] == node)
+                {
+                    return i;
                 }
             }
+            return -1;
         }
 
         public static int FindNode(string name)
         {
-            // Linear search: the first match wins, and -1 means absent.
+            // This returns -1 while nodes is null, so it can be called before loading.
+            if (nodes == null)
+            {
+                return -1;
+            }
             for (int i = 0; i < nodes.Length; i++)
-                if (nodes[i].name == name) return i;
+            {
+                if (nodes[i].name == name)
+                {
+                    return i;
+                }
+            }
             return -1;
         }
-
-        private static string Name(string key)
-        {
-            return "Assets/Silver/mesh/anim_" + key + ".bytes";
-        }
-
-        // bytes format:
-        //   "SILA" node_count clip_count, then a local position (3 floats) and
-        //   rotation (4 floats, xyzw) per node, then each clip as its name,
-        //   its track as frame count plus all frames, as floats.
-        private static void ParseSkeleton(byte[] bytes)
-        {
-            // Per node, as read here: parent int, length-prefixed UTF-8 name, position (3 floats),
-            // rotation (4, xyzw), scale (3). Nothing else is read.
-            int o = 0;
-            int nodeCount = ReadInt(bytes, ref o);
-            nodes = new Node[nodeCount];
-            for (int i = 0; i < nodeCount; i++)
-            {
-                var n = default(Node);
-                n.parent = ReadInt(bytes, ref o);
-                n.name = ReadString(bytes, ref o);
-                n.pos = ReadVec(bytes, ref o);
-                n.rot = ReadQuat(bytes, ref o);
-                n.scale = ReadVec(bytes, ref o);
-                nodes[i] = n;
-            }
-        }
-
-        /// <summary>
-        /// Each reader advances o by what it consumed. BitConverter reads in the machine's byte
-        /// order.
-        /// </summary>
-        private static int ReadInt(byte[] b, ref int o) { float r = BitConverter.ToInt32(b, o); o += 4; return (int)r; }
-        private static float ReadFloat(byte[] b, ref int o) { float r = BitConverter.ToSingle(b, o); o += 4; return r; }
-        /// <summary>
-        /// The length prefix counts bytes, not characters.
-        /// </summary>
-        private static string ReadString(byte[] b, ref int o) { int n = ReadInt(b, ref o); var s = System.Text.Encoding.UTF8.GetString(b, o, n); o += n; return s; }
-        private static Vector3 ReadVec(byte[] b, ref int o) { return new Vector3(ReadFloat(b, ref o), ReadFloat(b, ref o), ReadFloat(b, ref o)); }
-        private static Quaternion ReadQuat(byte[] b, ref int o) { return new Quaternion(ReadFloat(b, ref o), ReadFloat(b, ref o), ReadFloat(b, ref o), ReadFloat(b, ref o)); }
     }
 }

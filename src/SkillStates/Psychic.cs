@@ -701,7 +701,7 @@ namespace SilverTheHedgehog.SkillStates
                 if (NetworkServer.active)
                     PsychicHold.ServerToggleGrabMode(characterBody);
                 else
-                    new PsychicThrowMessage(characterBody.netId, PsychicThrowMessage.Action.ToggleMode,
+                    new PsychicThrowMessage(characterBody.netId, PsychicThrowMessage.Action.ToggleGrabMode,
                         characterBody.corePosition, characterBody.transform.forward).Send(NetworkDestination.Server);
                 // The toggle is instant, and the state returns to main on the same tick.
                 outer.SetNextStateToMain();

@@ -1,0 +1,160 @@
+// The host's part, as the game and BepInEx do it around the plug-in: load the plug-ins through the
+// chainloader, finish the game's loading, start a run, spawn Silver as the local player, place enemies,
+// chests and enemy projectiles, feed input and run fixed steps.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Text;
+using BepInEx.Bootstrap;
+using RoR2;
+using RoR2.Projectile;
+using UnityEngine;
+using UnityEngine.Networking;
+
+namespace SilverTheHedgehog.Example
+{
+    [Flags]
+    public enum Buttons { None = 0, Primary = 1, Secondary = 2, Utility = 4, Special = 8, Jump = 16, Sprint = 32 }
+
+    public static class Host
+    {
+        public static readonly string[] optionalMods = { "lookingglass", "riskofoptions", "scepter" };
+        public static LocalUser user;
+        public static Run run;
+        public static CharacterBody silver;
+        public static Vector3 aim = Vector3.forward;
+        public static Vector3 move;
+        static GameObject ground;
+
+        /// <summary>Loads HedgehogUtils and Silver, and each optional mod named, then finishes loading and starts a run. Runs once.</summary>
+        public static void Load(IEnumerable<string> mods)
+        {
+            if (RoR2Application.loadFinished) return;
+            ground = new GameObject("Ground") { layer = LayerIndex.world.intVal };
+            ground.transform.position = new Vector3(0f, -0.5f, 0f);
+            ground.AddComponent<BoxCollider>().size = new Vector3(2000f, 1f, 2000f);
+
+            var types = PluginTypes(typeof(R2API.LanguageAPI), typeof(HedgehogUtils.HedgehogUtilsPlugin), typeof(SilverTheHedgehogPlugin)).ToList();
+            var named = new HashSet<string>(mods.Select(m => m.ToLowerInvariant()));
+            if (named.Contains("lookingglass")) types.AddRange(PluginTypes(typeof(LookingGlass.LookingGlassPlugin)));
+            if (named.Contains("riskofoptions")) types.AddRange(PluginTypes(typeof(RiskOfOptions.ModSettingsManager)));
+            if (named.Contains("scepter")) types.AddRange(PluginTypes(typeof(AncientScepter.AncientScepterPlugin)));
+            Chainloader.LoadPlugins(types);
+
+            RoR2Application.FinishLoading();
+            user = LocalUserManager.AddUser(new UserProfile { name = "Player" });
+            run = new GameObject("Run").AddComponent<Run>();
+            Engine.RunFixedSteps(1);
+        }
+
+        static IEnumerable<Type> PluginTypes(params Type[] fromAssemblies)
+            => fromAssemblies.SelectMany(t => t.Assembly.GetTypes()).Where(t => Attribute.IsDefined(t, typeof(BepInEx.BepInPlugin)));
+
+        /// <summary>Spawns Silver from his body prefab as the local player, in the named skin (Default, Future, Venice or Metal).</summary>
+        public static CharacterBody SpawnSilver(string skin = "Default", Vector3 position = default)
+        {
+            var prefab = BodyCatalog.FindBodyPrefab(SilverTheHedgehogPlugin.MODNAME);
+            var master = new GameObject("SilverMaster");
+            master.AddComponent<Inventory>();
+            master.AddComponent<PlayerCharacterMasterController>();
+            var characterMaster = master.AddComponent<CharacterMaster>();
+            var body = UnityEngine.Object.Instantiate(prefab, position + Vector3.up * 0.9f, Quaternion.identity).GetComponent<CharacterBody>();
+            body.master = characterMaster;
+            characterMaster.bodyInstanceObject = body.gameObject;
+            var skins = body.modelLocator.modelTransform.GetComponent<ModelSkinController>();
+            int index = Array.FindIndex(skins.skins, s => s.nameToken.IndexOf(skin, StringComparison.OrdinalIgnoreCase) >= 0);
+            skins.ApplySkin(Math.Max(0, index));
+            NetworkServer.Spawn(body.gameObject);
+            silver = body;
+            aim = Vector3.forward;
+            move = Vector3.zero;
+            user.cachedBody = body;
+            return body;
+        }
+
+        public static CharacterBody SpawnEnemy(Vector3 position)
+        {
+            var prefab = LegacyResourcesAPI.Load<GameObject>("Prefabs/CharacterBodies/LemurianBody");
+            var body = UnityEngine.Object.Instantiate(prefab, position + Vector3.up * 1f, Quaternion.identity);
+            NetworkServer.Spawn(body);
+            return body.GetComponent<CharacterBody>();
+        }
+
+        public static GameObject SpawnChest(Vector3 position)
+        {
+            var chest = UnityEngine.Object.Instantiate(LegacyResourcesAPI.Load<GameObject>("Prefabs/NetworkedObjects/Chest1"), position + Vector3.up * 0.5f, Quaternion.identity);
+            NetworkServer.Spawn(chest);
+            return chest;
+        }
+
+        /// <summary>Fires an enemy fireball from the position at Silver.</summary>
+        public static GameObject SpawnProjectile(Vector3 position)
+        {
+            var prefab = LegacyResourcesAPI.Load<GameObject>("Prefabs/Projectiles/LemurianBigFireball");
+            var toward = silver ? silver.corePosition - position : Vector3.forward;
+            var projectile = UnityEngine.Object.Instantiate(prefab, position, Util.QuaternionSafeLookRotation(toward));
+            projectile.GetComponent<TeamFilter>().teamIndex = TeamIndex.Monster;
+            var damage = projectile.GetComponent<ProjectileDamage>();
+            damage.damage = 10f;
+            var simple = projectile.GetComponent<ProjectileSimple>();
+            simple.desiredForwardSpeed = 8f;
+            NetworkServer.Spawn(projectile);
+            return projectile;
+        }
+
+        /// <summary>Runs n fixed steps with the buttons held, the aim and the movement as set.</summary>
+        public static void Step(int n, Buttons held = Buttons.None)
+        {
+            for (int i = 0; i < n; i++)
+            {
+                if (silver && silver.inputBank)
+                {
+                    var bank = silver.inputBank;
+                    bank.aimDirection = aim;
+                    bank.moveVector = move;
+                    bank.skill1.PushState((held & Buttons.Primary) != 0);
+                    bank.skill2.PushState((held & Buttons.Secondary) != 0);
+                    bank.skill3.PushState((held & Buttons.Utility) != 0);
+                    bank.skill4.PushState((held & Buttons.Special) != 0);
+                    bank.jump.PushState((held & Buttons.Jump) != 0);
+                    bank.sprint.PushState((held & Buttons.Sprint) != 0);
+                }
+                Engine.RunFixedSteps(1);
+            }
+        }
+
+        /// <summary>Destroys every body, chest and projectile in the scene, for a fresh start.</summary>
+        public static void Clear()
+        {
+            foreach (var body in CharacterBody.readOnlyInstancesList.ToArray()) UnityEngine.Object.Destroy(body.gameObject);
+            foreach (var chest in InstanceTracker.GetInstancesList<ChestBehavior>().ToArray()) UnityEngine.Object.Destroy(chest.gameObject);
+            foreach (var projectile in InstanceTracker.GetInstancesList<ProjectileController>().ToArray()) UnityEngine.Object.Destroy(projectile.gameObject);
+            silver = null;
+            Engine.RunFixedSteps(2);
+        }
+
+        public static string Describe()
+        {
+            var text = new StringBuilder();
+            if (silver)
+            {
+                var bodyState = EntityStateMachine.FindByCustomName(silver.gameObject, "Body");
+                var weaponState = EntityStateMachine.FindByCustomName(silver.gameObject, "Weapon");
+                var boost = silver.GetComponent<HedgehogUtils.Boost.BoostLogic>();
+                var buffs = silver.activeBuffsList.Select(b => BuffCatalog.GetBuffDef(b).name + (silver.GetBuffCount(b) > 1 ? "x" + silver.GetBuffCount(b) : ""));
+                text.AppendLine($"Silver  Body={Name(bodyState)} Weapon={Name(weaponState)} boost={(boost ? boost.boostMeter : 0f):F1}/{(boost ? boost.maxBoostMeter : 0f):F0} "
+                    + $"held={Components.PsychicHoldController.CountHeld(silver)} health={silver.healthComponent.health:F1} armor={silver.armor:F0} speed={silver.moveSpeed:F2} "
+                    + $"pos={silver.transform.position} buffs=[{string.Join(",", buffs)}]");
+            }
+            else text.AppendLine("Silver  (gone)");
+            foreach (var body in CharacterBody.readOnlyInstancesList)
+                if (body != silver)
+                    text.AppendLine($"{body.name,-24} health={body.healthComponent.health:F1} pos={body.transform.position} state={Name(EntityStateMachine.FindByCustomName(body.gameObject, "Body"))}");
+            foreach (var projectile in InstanceTracker.GetInstancesList<ProjectileController>())
+                text.AppendLine($"{projectile.name,-24} projectile pos={projectile.transform.position}");
+            return text.ToString().TrimEnd();
+        }
+
+        static string Name(EntityStateMachine machine) => machine && machine.state != null ? machine.state.GetType().Name : "-";
+    }
+}

@@ -1,0 +1,190 @@
+// Stand-in for Unity's UNet (UnityEngine.Networking), not the real engine: this host is the server, every
+// spawned object gets a net id, and NetworkWriter / NetworkReader write and read real bytes.
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Text;
+
+namespace UnityEngine.Networking
+{
+    [Serializable]
+    public struct NetworkInstanceId : IEquatable<NetworkInstanceId>
+    {
+        public uint Value { get; }
+        public NetworkInstanceId(uint value) { Value = value; }
+        public bool IsEmpty() => Value == 0;
+        public static NetworkInstanceId Invalid => new NetworkInstanceId(uint.MaxValue);
+        public bool Equals(NetworkInstanceId other) => Value == other.Value;
+        public override bool Equals(object obj) => obj is NetworkInstanceId n && Equals(n);
+        public override int GetHashCode() => (int)Value;
+        public static bool operator ==(NetworkInstanceId a, NetworkInstanceId b) => a.Value == b.Value;
+        public static bool operator !=(NetworkInstanceId a, NetworkInstanceId b) => a.Value != b.Value;
+        public override string ToString() => Value.ToString();
+    }
+
+    public sealed class NetworkIdentity : MonoBehaviour
+    {
+        uint id;
+        public bool serverOnly, localPlayerAuthority;
+        public NetworkInstanceId netId
+        {
+            get
+            {
+                if (id == 0 && gameObject && !gameObject.isPrefab) { id = ++NetworkServer.lastId; NetworkServer.objects[id] = gameObject; }
+                return new NetworkInstanceId(id);
+            }
+        }
+        public bool isServer => NetworkServer.active;
+        public bool isClient => true;
+        public bool hasAuthority => true;
+        public bool isLocalPlayer => false;
+        public uint assetId => 0;
+    }
+
+    public static class NetworkServer
+    {
+        internal static uint lastId;
+        internal static readonly Dictionary<uint, GameObject> objects = new Dictionary<uint, GameObject>();
+        public static bool active = true;
+        public static bool dontListen = true;
+        public static void Spawn(GameObject obj)
+        {
+            if (!obj) return;
+            var identity = obj.GetComponent<NetworkIdentity>() ?? obj.AddComponent<NetworkIdentity>();
+            _ = identity.netId;
+        }
+        public static void Destroy(GameObject obj) => Object.Destroy(obj);
+        public static void UnSpawn(GameObject obj) { }
+        public static GameObject FindLocalObject(NetworkInstanceId id) => objects.TryGetValue(id.Value, out var go) && go ? go : null;
+    }
+
+    public static class NetworkClient { public static bool active = true; }
+    public static class ClientScene
+    {
+        public static GameObject FindLocalObject(NetworkInstanceId id) => NetworkServer.FindLocalObject(id);
+    }
+
+    public class NetworkBehaviour : MonoBehaviour
+    {
+        public uint syncVarDirtyBits { get; private set; }
+        public void SetDirtyBit(uint bits) => syncVarDirtyBits |= bits;
+        public void ClearAllDirtyBits() => syncVarDirtyBits = 0;
+        NetworkIdentity Identity => GetComponent<NetworkIdentity>() ?? gameObject.AddComponent<NetworkIdentity>();
+        public NetworkInstanceId netId => Identity.netId;
+        public NetworkIdentity netIdentity => Identity;
+        public bool isServer => NetworkServer.active;
+        public bool isClient => true;
+        public bool hasAuthority => true;
+        public bool isLocalPlayer => false;
+        public bool localPlayerAuthority => true;
+        public virtual bool OnSerialize(NetworkWriter writer, bool initialState) => false;
+        public virtual void OnDeserialize(NetworkReader reader, bool initialState) { }
+        public virtual void OnStartServer() { }
+        public virtual void OnStartClient() { }
+        public virtual void OnStartAuthority() { }
+        public virtual void PreStartClient() { }
+        public virtual int GetNetworkChannel() => 0;
+        public virtual float GetNetworkSendInterval() => 0.1f;
+    }
+
+    public class MessageBase
+    {
+        public virtual void Serialize(NetworkWriter writer) { }
+        public virtual void Deserialize(NetworkReader reader) { }
+    }
+
+    public class NetworkWriter
+    {
+        readonly MemoryStream stream = new MemoryStream();
+        readonly BinaryWriter writer;
+        public NetworkWriter() { writer = new BinaryWriter(stream, Encoding.UTF8); }
+        public short Position => (short)stream.Position;
+        public byte[] ToArray() { writer.Flush(); return stream.ToArray(); }
+        public byte[] AsArray() => ToArray();
+        public void Write(byte v) => writer.Write(v);
+        public void Write(sbyte v) => writer.Write(v);
+        public void Write(bool v) => writer.Write(v);
+        public void Write(short v) => writer.Write(v);
+        public void Write(ushort v) => writer.Write(v);
+        public void Write(int v) => writer.Write(v);
+        public void Write(uint v) => writer.Write(v);
+        public void Write(long v) => writer.Write(v);
+        public void Write(ulong v) => writer.Write(v);
+        public void Write(float v) => writer.Write(v);
+        public void Write(double v) => writer.Write(v);
+        public void Write(string v) => writer.Write(v ?? "");
+        public void Write(char v) => writer.Write(v);
+        public void Write(byte[] buffer, int count) => writer.Write(buffer, 0, count);
+        public void Write(Vector2 v) { Write(v.x); Write(v.y); }
+        public void Write(Vector3 v) { Write(v.x); Write(v.y); Write(v.z); }
+        public void Write(Quaternion q) { Write(q.x); Write(q.y); Write(q.z); Write(q.w); }
+        public void Write(Color c) { Write(c.r); Write(c.g); Write(c.b); Write(c.a); }
+        public void Write(NetworkInstanceId id) => WritePackedUInt32(id.Value);
+        public void Write(GameObject go)
+        {
+            var identity = go ? go.GetComponent<NetworkIdentity>() : null;
+            WritePackedUInt32(identity ? identity.netId.Value : 0u);
+        }
+        public void Write(MessageBase message) => message.Serialize(this);
+        public void WritePackedUInt32(uint v)
+        {
+            do { byte b = (byte)(v & 0x7F); v >>= 7; if (v != 0) b |= 0x80; writer.Write(b); } while (v != 0);
+        }
+        public void WritePackedUInt64(ulong v)
+        {
+            do { byte b = (byte)(v & 0x7F); v >>= 7; if (v != 0) b |= 0x80; writer.Write(b); } while (v != 0);
+        }
+        public void StartMessage(short type) { }
+        public void FinishMessage() { }
+    }
+
+    public class NetworkReader
+    {
+        readonly BinaryReader reader;
+        public NetworkReader(byte[] buffer) { reader = new BinaryReader(new MemoryStream(buffer), Encoding.UTF8); }
+        public NetworkReader(NetworkWriter writer) : this(writer.ToArray()) { }
+        public uint Position => (uint)reader.BaseStream.Position;
+        public int Length => (int)reader.BaseStream.Length;
+        public byte ReadByte() => reader.ReadByte();
+        public sbyte ReadSByte() => reader.ReadSByte();
+        public bool ReadBoolean() => reader.ReadBoolean();
+        public short ReadInt16() => reader.ReadInt16();
+        public ushort ReadUInt16() => reader.ReadUInt16();
+        public int ReadInt32() => reader.ReadInt32();
+        public uint ReadUInt32() => reader.ReadUInt32();
+        public long ReadInt64() => reader.ReadInt64();
+        public ulong ReadUInt64() => reader.ReadUInt64();
+        public float ReadSingle() => reader.ReadSingle();
+        public double ReadDouble() => reader.ReadDouble();
+        public string ReadString() => reader.ReadString();
+        public char ReadChar() => reader.ReadChar();
+        public byte[] ReadBytes(int count) => reader.ReadBytes(count);
+        public Vector2 ReadVector2() => new Vector2(ReadSingle(), ReadSingle());
+        public Vector3 ReadVector3() => new Vector3(ReadSingle(), ReadSingle(), ReadSingle());
+        public Quaternion ReadQuaternion() => new Quaternion(ReadSingle(), ReadSingle(), ReadSingle(), ReadSingle());
+        public Color ReadColor() => new Color(ReadSingle(), ReadSingle(), ReadSingle(), ReadSingle());
+        public NetworkInstanceId ReadNetworkId() => new NetworkInstanceId(ReadPackedUInt32());
+        public GameObject ReadGameObject() => NetworkServer.FindLocalObject(new NetworkInstanceId(ReadPackedUInt32()));
+        public T ReadMessage<T>() where T : MessageBase, new() { var m = new T(); m.Deserialize(this); return m; }
+        public uint ReadPackedUInt32()
+        {
+            uint v = 0; int shift = 0; byte b;
+            do { b = reader.ReadByte(); v |= (uint)(b & 0x7F) << shift; shift += 7; } while ((b & 0x80) != 0);
+            return v;
+        }
+        public ulong ReadPackedUInt64()
+        {
+            ulong v = 0; int shift = 0; byte b;
+            do { b = reader.ReadByte(); v |= (ulong)(b & 0x7F) << shift; shift += 7; } while ((b & 0x80) != 0);
+            return v;
+        }
+    }
+
+    [AttributeUsage(AttributeTargets.Field)] public sealed class SyncVar : Attribute { public string hook; }
+    [AttributeUsage(AttributeTargets.Method)] public sealed class Server : Attribute { }
+    [AttributeUsage(AttributeTargets.Method)] public sealed class ServerCallback : Attribute { }
+    [AttributeUsage(AttributeTargets.Method)] public sealed class Client : Attribute { }
+    [AttributeUsage(AttributeTargets.Method)] public sealed class ClientRpc : Attribute { }
+    [AttributeUsage(AttributeTargets.Method)] public sealed class Command : Attribute { }
+    [AttributeUsage(AttributeTargets.Class)] public sealed class NetworkSettings : Attribute { public int channel; public float sendInterval; }
+}

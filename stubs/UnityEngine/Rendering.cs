@@ -1,0 +1,568 @@
+// Stand-in for Unity's rendering types (not the real engine): meshes, materials, textures, renderers,
+// particles, lights, trails and cameras hold their values; nothing is drawn. Texture2D keeps its pixels,
+// and ImageConversion.LoadImage decodes PNG through StbImageSharp.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using UnityEngine.Rendering;
+
+namespace UnityEngine.Rendering
+{
+    public enum ShadowCastingMode { Off, On, TwoSided, ShadowsOnly }
+    public enum CullMode { Off, Front, Back }
+    public enum BlendMode { Zero, One, DstColor, SrcColor, OneMinusDstColor, SrcAlpha, OneMinusSrcColor, DstAlpha, OneMinusDstAlpha, SrcAlphaSaturate, OneMinusSrcAlpha }
+    public enum CompareFunction { Disabled, Never, Less, Equal, LessEqual, Greater, NotEqual, GreaterEqual, Always }
+}
+
+namespace UnityEngine
+{
+    public enum TextureFormat { Alpha8 = 1, RGB24 = 3, RGBA32 = 4, ARGB32 = 5, DXT1 = 10, DXT5 = 12 }
+    public enum TextureWrapMode { Repeat, Clamp, Mirror, MirrorOnce }
+    public enum FilterMode { Point, Bilinear, Trilinear }
+    public enum LightType { Spot, Directional, Point, Area }
+    public enum LightShadows { None, Hard, Soft }
+    public enum LineTextureMode { Stretch, Tile, DistributePerSegment, RepeatPerSegment }
+    public enum LineAlignment { View, TransformZ, Local = 1 }
+    public enum SpriteMeshType { FullRect, Tight }
+
+    public class Shader : Object
+    {
+        internal readonly HashSet<string> properties;
+        public Shader(string name, params string[] properties) { this.name = name; this.properties = new HashSet<string>(properties); }
+        static readonly Dictionary<string, Shader> known = new Dictionary<string, Shader>();
+        /// <summary>Finds a shader registered under its name (the game stand-in registers the game's), or a plain one.</summary>
+        public static Shader Find(string name)
+        {
+            if (!known.TryGetValue(name, out var shader)) known[name] = shader = new Shader(name, "_MainTex", "_Color");
+            return shader;
+        }
+        public static void Register(Shader shader) => known[shader.name] = shader;
+        public static int PropertyToID(string name) => name.GetHashCode();
+    }
+
+    public class Material : Object
+    {
+        Shader shaderValue;
+        internal Dictionary<string, object> values = new Dictionary<string, object>();
+        internal HashSet<string> keywords = new HashSet<string>();
+        public int renderQueue = 2000;
+        public Material(Shader shader) { shaderValue = shader; name = shader ? shader.name : ""; }
+        public Material(Material source)
+        {
+            shaderValue = source.shaderValue;
+            values = new Dictionary<string, object>(source.values);
+            keywords = new HashSet<string>(source.keywords);
+            renderQueue = source.renderQueue;
+            name = source.name;
+        }
+        internal override Object CloneAsset() => new Material(this);
+        public Shader shader { get => shaderValue; set => shaderValue = value; }
+        public bool HasProperty(string property) => shaderValue && shaderValue.properties.Contains(property);
+        public Color color { get => GetColor("_Color"); set => SetColor("_Color", value); }
+        public Texture mainTexture { get => GetTexture("_MainTex"); set => SetTexture("_MainTex", value); }
+        public void SetColor(string property, Color value) => values[property] = value;
+        public Color GetColor(string property) => values.TryGetValue(property, out var v) && v is Color c ? c : Color.clear;
+        public void SetFloat(string property, float value) => values[property] = value;
+        public float GetFloat(string property) => values.TryGetValue(property, out var v) ? Convert.ToSingle(v) : 0f;
+        public void SetInt(string property, int value) => values[property] = (float)value;
+        public int GetInt(string property) => (int)GetFloat(property);
+        public void SetTexture(string property, Texture value) => values[property] = value;
+        public Texture GetTexture(string property) => values.TryGetValue(property, out var v) ? v as Texture : null;
+        public void SetVector(string property, Vector4 value) => values[property] = value;
+        public Vector4 GetVector(string property) => values.TryGetValue(property, out var v) && v is Vector4 x ? x : default;
+        public void SetTextureScale(string property, Vector2 scale) => values[property + "_ST"] = scale;
+        public void SetTextureOffset(string property, Vector2 offset) => values[property + "_Offset"] = offset;
+        public void EnableKeyword(string keyword) => keywords.Add(keyword);
+        public void DisableKeyword(string keyword) => keywords.Remove(keyword);
+        public bool IsKeywordEnabled(string keyword) => keywords.Contains(keyword);
+        public string[] shaderKeywords { get => keywords.ToArray(); set => keywords = new HashSet<string>(value ?? new string[0]); }
+        public void CopyPropertiesFromMaterial(Material other) { values = new Dictionary<string, object>(other.values); keywords = new HashSet<string>(other.keywords); }
+    }
+
+    public class Texture : Object
+    {
+        public virtual int width { get; set; }
+        public virtual int height { get; set; }
+        public TextureWrapMode wrapMode { get; set; }
+        public TextureWrapMode wrapModeU { get => wrapMode; set => wrapMode = value; }
+        public TextureWrapMode wrapModeV { get => wrapMode; set => wrapMode = value; }
+        public FilterMode filterMode { get; set; } = FilterMode.Bilinear;
+        public int anisoLevel { get; set; } = 1;
+        public float mipMapBias { get; set; }
+    }
+
+    public class Texture2D : Texture
+    {
+        internal Color32[] pixels;
+        public TextureFormat format { get; private set; }
+        public int mipmapCount { get; private set; } = 1;
+        public Texture2D(int width, int height) : this(width, height, TextureFormat.RGBA32, true) { }
+        public Texture2D(int width, int height, TextureFormat format, bool mipChain)
+        {
+            this.width = width; this.height = height; this.format = format;
+            pixels = new Color32[width * height];
+        }
+        public Texture2D(int width, int height, TextureFormat format, bool mipChain, bool linear) : this(width, height, format, mipChain) { }
+        internal override Object CloneAsset()
+        {
+            var copy = new Texture2D(width, height, format, false) { name = name, wrapMode = wrapMode, filterMode = filterMode };
+            copy.pixels = (Color32[])pixels.Clone();
+            return copy;
+        }
+        static Texture2D white;
+        public static Texture2D whiteTexture
+        {
+            get
+            {
+                if (!white) { white = new Texture2D(4, 4) { name = "UnityWhite" }; for (int i = 0; i < white.pixels.Length; i++) white.pixels[i] = new Color32(255, 255, 255, 255); }
+                return white;
+            }
+        }
+        static Texture2D black;
+        public static Texture2D blackTexture
+        {
+            get
+            {
+                if (!black) { black = new Texture2D(4, 4) { name = "UnityBlack" }; for (int i = 0; i < black.pixels.Length; i++) black.pixels[i] = new Color32(0, 0, 0, 255); }
+                return black;
+            }
+        }
+        public void SetPixel(int x, int y, Color color)
+        {
+            if (x < 0 || y < 0 || x >= width || y >= height) return;
+            pixels[y * width + x] = color;
+        }
+        public Color GetPixel(int x, int y) => pixels[Mathf.Clamp(y, 0, height - 1) * width + Mathf.Clamp(x, 0, width - 1)];
+        public Color GetPixelBilinear(float u, float v) => GetPixel(Mathf.FloorToInt(Mathf.Repeat(u, 1f) * width), Mathf.FloorToInt(Mathf.Repeat(v, 1f) * height));
+        public void SetPixels(Color[] colors) { for (int i = 0; i < pixels.Length && i < colors.Length; i++) pixels[i] = colors[i]; }
+        public void SetPixels32(Color32[] colors) { for (int i = 0; i < pixels.Length && i < colors.Length; i++) pixels[i] = colors[i]; }
+        public Color[] GetPixels() => pixels.Select(p => (Color)p).ToArray();
+        public Color32[] GetPixels32() => (Color32[])pixels.Clone();
+        public void Apply() { }
+        public void Apply(bool updateMipmaps) { }
+        public void Apply(bool updateMipmaps, bool makeNoLongerReadable) { }
+        public bool Reinitialize(int width, int height) { this.width = width; this.height = height; pixels = new Color32[width * height]; return true; }
+        public void Resize(int width, int height) => Reinitialize(width, height);
+    }
+
+    public static class ImageConversion
+    {
+        /// <summary>Decodes a PNG or JPG into the texture and resizes it to the image.</summary>
+        public static bool LoadImage(this Texture2D texture, byte[] data) => LoadImage(texture, data, false);
+        public static bool LoadImage(this Texture2D texture, byte[] data, bool markNonReadable)
+        {
+            try
+            {
+                var image = StbImageSharp.ImageResult.FromMemory(data, StbImageSharp.ColorComponents.RedGreenBlueAlpha);
+                texture.Reinitialize(image.Width, image.Height);
+                // Unity's rows run bottom to top; the decoder's run top to bottom.
+                for (int y = 0; y < image.Height; y++)
+                    for (int x = 0; x < image.Width; x++)
+                    {
+                        int i = ((image.Height - 1 - y) * image.Width + x) * 4;
+                        texture.pixels[y * image.Width + x] = new Color32(image.Data[i], image.Data[i + 1], image.Data[i + 2], image.Data[i + 3]);
+                    }
+                return true;
+            }
+            catch (Exception) { return false; }
+        }
+        public static byte[] EncodeToPNG(this Texture2D texture) => new byte[0];
+    }
+
+    public class RenderTexture : Texture { }
+    public class Cubemap : Texture { }
+
+    public class Sprite : Object
+    {
+        public Texture2D texture { get; private set; }
+        public Rect rect { get; private set; }
+        public Vector2 pivot { get; private set; }
+        public float pixelsPerUnit { get; private set; }
+        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot) => Create(texture, rect, pivot, 100f);
+        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit)
+            => new Sprite { texture = texture, rect = rect, pivot = pivot, pixelsPerUnit = pixelsPerUnit, name = texture ? texture.name : "" };
+        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit, uint extrude, SpriteMeshType meshType) => Create(texture, rect, pivot, pixelsPerUnit);
+    }
+
+    public class TextAsset : Object
+    {
+        public byte[] bytes = new byte[0];
+        public string text => System.Text.Encoding.UTF8.GetString(bytes);
+    }
+
+    public sealed class Mesh : Object
+    {
+        Vector3[] verts = new Vector3[0];
+        int[] tris = new int[0];
+        public Vector3[] normals = new Vector3[0];
+        public Vector4[] tangents = new Vector4[0];
+        public Vector2[] uv = new Vector2[0], uv2 = new Vector2[0];
+        public Color[] colors = new Color[0];
+        public Color32[] colors32 = new Color32[0];
+        public BoneWeight[] boneWeights = new BoneWeight[0];
+        public Matrix4x4[] bindposes = new Matrix4x4[0];
+        public Bounds bounds;
+        public int subMeshCount = 1;
+        public Vector3[] vertices { get => (Vector3[])verts.Clone(); set => verts = (Vector3[])(value ?? new Vector3[0]).Clone(); }
+        public int[] triangles { get => (int[])tris.Clone(); set => tris = (int[])(value ?? new int[0]).Clone(); }
+        public int vertexCount => verts.Length;
+        public bool isReadable => true;
+        public void SetVertices(List<Vector3> v) => verts = v.ToArray();
+        public void SetNormals(List<Vector3> n) => normals = n.ToArray();
+        public void SetUVs(int channel, List<Vector2> uvs) { if (channel == 0) uv = uvs.ToArray(); else uv2 = uvs.ToArray(); }
+        public void SetColors(List<Color> c) => colors = c.ToArray();
+        public void SetTriangles(List<int> t, int submesh) => tris = t.ToArray();
+        public void SetTriangles(int[] t, int submesh) => tris = (int[])t.Clone();
+        public int[] GetTriangles(int submesh) => triangles;
+        public void RecalculateBounds()
+        {
+            if (verts.Length == 0) { bounds = default; return; }
+            var b = new Bounds(verts[0], Vector3.zero);
+            foreach (var v in verts) b.Encapsulate(v);
+            bounds = b;
+        }
+        public void RecalculateNormals() { if (normals.Length != verts.Length) normals = new Vector3[verts.Length]; }
+        public void RecalculateTangents() { }
+        public void MarkDynamic() { }
+        public void UploadMeshData(bool markNoLongerReadable) { }
+        public void Clear() { verts = new Vector3[0]; tris = new int[0]; normals = new Vector3[0]; uv = new Vector2[0]; boneWeights = new BoneWeight[0]; }
+    }
+
+    public class Renderer : Component
+    {
+        public bool enabled = true, forceRenderingOff, receiveShadows = true;
+        public ShadowCastingMode shadowCastingMode = ShadowCastingMode.On;
+        public int sortingOrder;
+        public string sortingLayerName = "Default";
+        [SerializeField] internal Material[] materials_ = new Material[0];
+        public Bounds bounds => new Bounds(transform.position, Vector3.one * Collider.MaxScale(transform));
+        public bool isVisible => enabled && gameObject.activeInHierarchy;
+        public Material sharedMaterial
+        {
+            get => materials_.Length > 0 ? materials_[0] : null;
+            set { if (materials_.Length == 0) materials_ = new Material[1]; materials_[0] = value; }
+        }
+        public Material[] sharedMaterials { get => (Material[])materials_.Clone(); set => materials_ = (Material[])(value ?? new Material[0]).Clone(); }
+        /// <summary>Like Unity: reading it gives this renderer its own instance of the material.</summary>
+        public Material material
+        {
+            get
+            {
+                var m = sharedMaterial;
+                if (m && !m.name.EndsWith(" (Instance)")) { m = new Material(m) { name = m.name + " (Instance)" }; sharedMaterial = m; }
+                return m;
+            }
+            set => sharedMaterial = value;
+        }
+        public Material[] materials { get => sharedMaterials; set => sharedMaterials = value; }
+    }
+    public class MeshRenderer : Renderer { }
+    public class SpriteRenderer : Renderer
+    {
+        public Sprite sprite;
+        public Color color = Color.white;
+        public bool flipX, flipY;
+    }
+    public class SkinnedMeshRenderer : Renderer
+    {
+        public Mesh sharedMesh;
+        public Transform[] bones = new Transform[0];
+        public Transform rootBone;
+        public bool updateWhenOffscreen;
+        public Bounds localBounds;
+        public void BakeMesh(Mesh mesh) { }
+    }
+    public class MeshFilter : Component
+    {
+        public Mesh sharedMesh;
+        public Mesh mesh { get => sharedMesh; set => sharedMesh = value; }
+    }
+    public class LineRenderer : Renderer
+    {
+        public float startWidth = 1f, endWidth = 1f, widthMultiplier = 1f;
+        public Color startColor = Color.white, endColor = Color.white;
+        public Gradient colorGradient = new Gradient();
+        public AnimationCurve widthCurve = AnimationCurve.Linear(0, 1, 1, 1);
+        public bool useWorldSpace = true, loop;
+        public int positionCount;
+        public LineTextureMode textureMode;
+        public LineAlignment alignment;
+        public int numCapVertices, numCornerVertices;
+        Vector3[] points = new Vector3[0];
+        public void SetPosition(int index, Vector3 position)
+        {
+            if (points.Length < positionCount) Array.Resize(ref points, positionCount);
+            if (index < points.Length) points[index] = position;
+        }
+        public void SetPositions(Vector3[] positions) { points = (Vector3[])positions.Clone(); positionCount = points.Length; }
+        public Vector3 GetPosition(int index) => index < points.Length ? points[index] : Vector3.zero;
+    }
+    public class TrailRenderer : Renderer
+    {
+        public float time = 5f, minVertexDistance = 0.1f, widthMultiplier = 1f, startWidth = 1f, endWidth = 1f;
+        public AnimationCurve widthCurve = AnimationCurve.Linear(0, 1, 1, 1);
+        public Gradient colorGradient = new Gradient();
+        public Color startColor = Color.white, endColor = Color.white;
+        public bool autodestruct, emitting = true;
+        public LineTextureMode textureMode;
+        public LineAlignment alignment;
+        public int numCapVertices, numCornerVertices;
+        public void Clear() { }
+    }
+
+    public class Light : Behaviour
+    {
+        public LightType type = LightType.Point;
+        public Color color = Color.white;
+        public float range = 10f, intensity = 1f, spotAngle = 30f, shadowStrength = 1f;
+        public LightShadows shadows;
+        public int cullingMask = -1;
+        public LightRenderMode renderMode;
+    }
+    public enum LightRenderMode { Auto, ForcePixel, ForceVertex }
+
+    public class Camera : Behaviour
+    {
+        public static Camera main => allCameras.FirstOrDefault(c => c.isActiveAndEnabled);
+        public static Camera[] allCameras => FindObjectsOfType<Camera>();
+        public float fieldOfView = 60f, nearClipPlane = 0.3f, farClipPlane = 1000f;
+        public int cullingMask = -1;
+        public Vector3 WorldToScreenPoint(Vector3 p) => p;
+        public Vector3 WorldToViewportPoint(Vector3 p) => p;
+    }
+
+    public class Animator : Behaviour
+    {
+        public bool fireEvents = true, applyRootMotion;
+        public float speed = 1f;
+        public RuntimeAnimatorController runtimeAnimatorController;
+        public Avatar avatar;
+        readonly Dictionary<string, float> parameters = new Dictionary<string, float>();
+        public void SetFloat(string name, float value) => parameters[name] = value;
+        public float GetFloat(string name) => parameters.TryGetValue(name, out var v) ? v : 0f;
+        public void SetBool(string name, bool value) => parameters[name] = value ? 1f : 0f;
+        public bool GetBool(string name) => GetFloat(name) != 0f;
+        public void SetInteger(string name, int value) => parameters[name] = value;
+        public void SetTrigger(string name) => parameters[name] = 1f;
+        public void Play(string state, int layer = -1, float normalizedTime = 0f) { }
+        public void CrossFadeInFixedTime(string state, float duration, int layer = -1) { }
+        public int GetLayerIndex(string name) => -1;
+        public void SetLayerWeight(int layer, float weight) { }
+        public void Update(float deltaTime) { }
+    }
+    public class RuntimeAnimatorController : Object { }
+    public class Avatar : Object { }
+
+    public enum ParticleSystemStopBehavior { StopEmittingAndClear, StopEmitting }
+    public enum ParticleSystemScalingMode { Hierarchy, Local, Shape }
+    public enum ParticleSystemSimulationSpace { Local, World, Custom }
+    public enum ParticleSystemGradientMode { Color, Gradient, TwoColors, TwoGradients, RandomColor }
+    public enum ParticleSystemCurveMode { Constant, Curve, TwoCurves, TwoConstants }
+    public enum ParticleSystemRenderMode { Billboard, Stretch, HorizontalBillboard, VerticalBillboard, Mesh, None }
+    public enum ParticleSystemRenderSpace { View, World, Local, Facing, Velocity }
+    public enum ParticleSystemShapeType { Sphere = 0, Hemisphere = 2, Cone = 4, Box = 5, Circle = 10, Edge = 12 }
+
+    public class ParticleSystemRenderer : Renderer
+    {
+        public ParticleSystemRenderMode renderMode;
+        public ParticleSystemRenderSpace alignment;
+        public float maxParticleSize = 0.5f, minParticleSize, lengthScale = 2f, velocityScale, cameraVelocityScale, sortingFudge;
+        public Mesh mesh;
+        public Material trailMaterial;
+    }
+
+    public class ParticleSystem : Component
+    {
+        [Serializable]
+        public struct MinMaxCurve
+        {
+            public ParticleSystemCurveMode mode;
+            public float constant, constantMin, constantMax, curveMultiplier;
+            public AnimationCurve curve, curveMin, curveMax;
+            public MinMaxCurve(float constant) : this() { this.constant = constantMax = constant; mode = ParticleSystemCurveMode.Constant; curveMultiplier = 1f; }
+            public MinMaxCurve(float min, float max) : this() { constantMin = min; constantMax = max; constant = max; mode = ParticleSystemCurveMode.TwoConstants; curveMultiplier = 1f; }
+            public MinMaxCurve(float multiplier, AnimationCurve curve) : this() { curveMultiplier = multiplier; this.curve = curve; mode = ParticleSystemCurveMode.Curve; }
+            public MinMaxCurve(float multiplier, AnimationCurve min, AnimationCurve max) : this() { curveMultiplier = multiplier; curveMin = min; curveMax = max; mode = ParticleSystemCurveMode.TwoCurves; }
+            public static implicit operator MinMaxCurve(float constant) => new MinMaxCurve(constant);
+            public float Evaluate(float t) => mode == ParticleSystemCurveMode.Curve && curve != null ? curve.Evaluate(t) * curveMultiplier : constant;
+        }
+
+        [Serializable]
+        public struct MinMaxGradient
+        {
+            public ParticleSystemGradientMode mode;
+            public Color color, colorMin, colorMax;
+            public Gradient gradient, gradientMin, gradientMax;
+            public MinMaxGradient(Color color) : this() { this.color = colorMax = color; mode = ParticleSystemGradientMode.Color; }
+            public MinMaxGradient(Color min, Color max) : this() { colorMin = min; colorMax = max; color = max; mode = ParticleSystemGradientMode.TwoColors; }
+            public MinMaxGradient(Gradient gradient) : this() { this.gradient = gradientMax = gradient; mode = ParticleSystemGradientMode.Gradient; }
+            public MinMaxGradient(Gradient min, Gradient max) : this() { gradientMin = min; gradientMax = max; gradient = max; mode = ParticleSystemGradientMode.TwoGradients; }
+            public static implicit operator MinMaxGradient(Color color) => new MinMaxGradient(color);
+            public static implicit operator MinMaxGradient(Gradient gradient) => new MinMaxGradient(gradient);
+        }
+
+        [Serializable]
+        public struct Burst
+        {
+            public float time, repeatInterval, probability;
+            public MinMaxCurve count;
+            public int cycleCount;
+            public Burst(float time, short count) : this() { this.time = time; this.count = count; cycleCount = 1; probability = 1f; }
+            public Burst(float time, float count) : this() { this.time = time; this.count = count; cycleCount = 1; probability = 1f; }
+            public Burst(float time, short min, short max) : this() { this.time = time; count = new MinMaxCurve(min, max); cycleCount = 1; probability = 1f; }
+            public short minCount { get => (short)count.constantMin; set => count.constantMin = value; }
+            public short maxCount { get => (short)count.constantMax; set => count.constantMax = value; }
+        }
+
+        /// <summary>The values every module of one particle system writes through to.</summary>
+        [Serializable]
+        public class Data
+        {
+            public bool loop = true, playOnAwake = true, prewarm;
+            public float duration = 5f, gravityModifier, simulationSpeed = 1f, startDelay, rateOverTimeMultiplier = 10f;
+            public MinMaxCurve startLifetime = 5f, startSpeed = 5f, startSize = 1f, startSizeX = 1f, startSizeY = 1f, startSizeZ = 1f, startRotation = 0f, gravity = 0f;
+            public bool startSize3D;
+            public MinMaxGradient startColor = Color.white;
+            public int maxParticles = 1000;
+            public ParticleSystemScalingMode scalingMode = ParticleSystemScalingMode.Local;
+            public ParticleSystemSimulationSpace simulationSpace;
+            public bool emissionEnabled = true;
+            public MinMaxCurve rateOverTime = 10f, rateOverDistance = 0f;
+            public Burst[] bursts = new Burst[0];
+            public bool shapeEnabled = true;
+            public ParticleSystemShapeType shapeType = ParticleSystemShapeType.Cone;
+            public float radius = 1f, angle = 25f, radiusThickness = 1f, arc = 360f;
+            public Vector3 shapeScale = Vector3.one, shapePosition, shapeRotation;
+            public bool sizeEnabled, colorEnabled, rotationEnabled, velocityEnabled, noiseEnabled, trailsEnabled, limitEnabled;
+            public MinMaxCurve size = 1f, rotationZ = 0f, velocityX = 0f, velocityY = 0f, velocityZ = 0f, strength = 1f, limit = 1f;
+            public MinMaxGradient overLifetimeColor = Color.white;
+            public float frequency = 0.5f, dampen = 1f, trailRatio = 1f;
+        }
+
+        [SerializeField] internal Data data = new Data();
+        internal bool playing;
+        public bool isPlaying => playing;
+        public bool isStopped => !playing;
+        public bool isEmitting => playing;
+        public int particleCount => 0;
+        public float time => 0f;
+        public void Play() => playing = true;
+        public void Play(bool withChildren) { playing = true; if (withChildren) foreach (var ps in GetComponentsInChildren<ParticleSystem>(true)) ps.playing = true; }
+        public void Stop() => playing = false;
+        public void Stop(bool withChildren) => Stop(withChildren, ParticleSystemStopBehavior.StopEmitting);
+        public void Stop(bool withChildren, ParticleSystemStopBehavior behavior) { playing = false; if (withChildren) foreach (var ps in GetComponentsInChildren<ParticleSystem>(true)) ps.playing = false; }
+        public void Clear(bool withChildren = true) { }
+        public void Pause() => playing = false;
+        public void Emit(int count) { }
+        public void Simulate(float t) { }
+
+        public MainModule main => new MainModule(this);
+        public EmissionModule emission => new EmissionModule(this);
+        public ShapeModule shape => new ShapeModule(this);
+        public SizeOverLifetimeModule sizeOverLifetime => new SizeOverLifetimeModule(this);
+        public ColorOverLifetimeModule colorOverLifetime => new ColorOverLifetimeModule(this);
+        public RotationOverLifetimeModule rotationOverLifetime => new RotationOverLifetimeModule(this);
+        public VelocityOverLifetimeModule velocityOverLifetime => new VelocityOverLifetimeModule(this);
+        public NoiseModule noise => new NoiseModule(this);
+
+        public struct MainModule
+        {
+            readonly Data d;
+            internal MainModule(ParticleSystem p) { d = p.data; }
+            public bool loop { get => d.loop; set => d.loop = value; }
+            public bool playOnAwake { get => d.playOnAwake; set => d.playOnAwake = value; }
+            public bool prewarm { get => d.prewarm; set => d.prewarm = value; }
+            public float duration { get => d.duration; set => d.duration = value; }
+            public MinMaxCurve startDelay { get => d.startDelay; set => d.startDelay = value.constant; }
+            public MinMaxCurve startLifetime { get => d.startLifetime; set => d.startLifetime = value; }
+            public float startLifetimeMultiplier { get => d.startLifetime.constant; set => d.startLifetime.constant = value; }
+            public MinMaxCurve startSpeed { get => d.startSpeed; set => d.startSpeed = value; }
+            public float startSpeedMultiplier { get => d.startSpeed.constant; set => d.startSpeed.constant = value; }
+            public MinMaxCurve startSize { get => d.startSize; set => d.startSize = value; }
+            public float startSizeMultiplier { get => d.startSize.constant; set => d.startSize.constant = value; }
+            public bool startSize3D { get => d.startSize3D; set => d.startSize3D = value; }
+            public MinMaxCurve startSizeX { get => d.startSizeX; set => d.startSizeX = value; }
+            public MinMaxCurve startSizeY { get => d.startSizeY; set => d.startSizeY = value; }
+            public MinMaxCurve startSizeZ { get => d.startSizeZ; set => d.startSizeZ = value; }
+            public MinMaxCurve startRotation { get => d.startRotation; set => d.startRotation = value; }
+            public MinMaxGradient startColor { get => d.startColor; set => d.startColor = value; }
+            public MinMaxCurve gravityModifier { get => d.gravity; set => d.gravity = value; }
+            public float gravityModifierMultiplier { get => d.gravity.constant; set => d.gravity.constant = value; }
+            public float simulationSpeed { get => d.simulationSpeed; set => d.simulationSpeed = value; }
+            public int maxParticles { get => d.maxParticles; set => d.maxParticles = value; }
+            public ParticleSystemScalingMode scalingMode { get => d.scalingMode; set => d.scalingMode = value; }
+            public ParticleSystemSimulationSpace simulationSpace { get => d.simulationSpace; set => d.simulationSpace = value; }
+        }
+        public struct EmissionModule
+        {
+            readonly Data d;
+            internal EmissionModule(ParticleSystem p) { d = p.data; }
+            public bool enabled { get => d.emissionEnabled; set => d.emissionEnabled = value; }
+            public MinMaxCurve rateOverTime { get => d.rateOverTime; set => d.rateOverTime = value; }
+            public float rateOverTimeMultiplier { get => d.rateOverTime.constant; set => d.rateOverTime.constant = value; }
+            public MinMaxCurve rateOverDistance { get => d.rateOverDistance; set => d.rateOverDistance = value; }
+            public float rateOverDistanceMultiplier { get => d.rateOverDistance.constant; set => d.rateOverDistance.constant = value; }
+            public int burstCount { get => d.bursts.Length; set => Array.Resize(ref d.bursts, value); }
+            public void SetBursts(Burst[] bursts) => d.bursts = (Burst[])bursts.Clone();
+            public void SetBursts(Burst[] bursts, int size) { d.bursts = new Burst[size]; Array.Copy(bursts, d.bursts, size); }
+            public int GetBursts(Burst[] bursts) { Array.Copy(d.bursts, bursts, Math.Min(bursts.Length, d.bursts.Length)); return d.bursts.Length; }
+            public Burst GetBurst(int index) => d.bursts[index];
+            public void SetBurst(int index, Burst burst) { if (index >= d.bursts.Length) Array.Resize(ref d.bursts, index + 1); d.bursts[index] = burst; }
+        }
+        public struct ShapeModule
+        {
+            readonly Data d;
+            internal ShapeModule(ParticleSystem p) { d = p.data; }
+            public bool enabled { get => d.shapeEnabled; set => d.shapeEnabled = value; }
+            public ParticleSystemShapeType shapeType { get => d.shapeType; set => d.shapeType = value; }
+            public float radius { get => d.radius; set => d.radius = value; }
+            public float angle { get => d.angle; set => d.angle = value; }
+            public float arc { get => d.arc; set => d.arc = value; }
+            public float radiusThickness { get => d.radiusThickness; set => d.radiusThickness = value; }
+            public Vector3 scale { get => d.shapeScale; set => d.shapeScale = value; }
+            public Vector3 position { get => d.shapePosition; set => d.shapePosition = value; }
+            public Vector3 rotation { get => d.shapeRotation; set => d.shapeRotation = value; }
+        }
+        public struct SizeOverLifetimeModule
+        {
+            readonly Data d;
+            internal SizeOverLifetimeModule(ParticleSystem p) { d = p.data; }
+            public bool enabled { get => d.sizeEnabled; set => d.sizeEnabled = value; }
+            public MinMaxCurve size { get => d.size; set => d.size = value; }
+            public float sizeMultiplier { get => d.size.curveMultiplier; set => d.size.curveMultiplier = value; }
+        }
+        public struct ColorOverLifetimeModule
+        {
+            readonly Data d;
+            internal ColorOverLifetimeModule(ParticleSystem p) { d = p.data; }
+            public bool enabled { get => d.colorEnabled; set => d.colorEnabled = value; }
+            public MinMaxGradient color { get => d.overLifetimeColor; set => d.overLifetimeColor = value; }
+        }
+        public struct RotationOverLifetimeModule
+        {
+            readonly Data d;
+            internal RotationOverLifetimeModule(ParticleSystem p) { d = p.data; }
+            public bool enabled { get => d.rotationEnabled; set => d.rotationEnabled = value; }
+            public MinMaxCurve z { get => d.rotationZ; set => d.rotationZ = value; }
+            public float zMultiplier { get => d.rotationZ.constant; set => d.rotationZ.constant = value; }
+        }
+        public struct VelocityOverLifetimeModule
+        {
+            readonly Data d;
+            internal VelocityOverLifetimeModule(ParticleSystem p) { d = p.data; }
+            public bool enabled { get => d.velocityEnabled; set => d.velocityEnabled = value; }
+            public MinMaxCurve x { get => d.velocityX; set => d.velocityX = value; }
+            public MinMaxCurve y { get => d.velocityY; set => d.velocityY = value; }
+            public MinMaxCurve z { get => d.velocityZ; set => d.velocityZ = value; }
+            public ParticleSystemSimulationSpace space { get; set; }
+        }
+        public struct NoiseModule
+        {
+            readonly Data d;
+            internal NoiseModule(ParticleSystem p) { d = p.data; }
+            public bool enabled { get => d.noiseEnabled; set => d.noiseEnabled = value; }
+            public MinMaxCurve strength { get => d.strength; set => d.strength = value; }
+            public float frequency { get => d.frequency; set => d.frequency = value; }
+        }
+    }
+}
