@@ -25,6 +25,13 @@ namespace SilverTheHedgehog.Components
             return healthComponent && healthComponent.alive && healthComponent.combinedHealthFraction >= powerBoostHealthFraction;
         }
 
+        // The meter does not refill on its own while grab mode is on or while hovering.
+        protected override void FixedUpdate()
+        {
+            if (body && (body.HasBuff(Modules.Buffs.psychicGrabModeBuff) || body.HasBuff(Modules.Buffs.psychicHoverBuff))) return;
+            base.FixedUpdate();
+        }
+
         public void UpdatePowerBoosting()
         {
             powerBoosting = ShouldPowerBoost(body);

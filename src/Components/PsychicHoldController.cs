@@ -561,6 +561,7 @@ namespace SilverTheHedgehog.Components
                 // The launch needs a live attacker; without one the body only has its death buff
                 // handled.
                 LaunchManager.Launch(target, attacker, aim.normalized, damage, crit);
+                if (SuperSilver.IsSuper(attacker)) SuperLaunchHoming.Attach(attacker);
             }
             target.RemoveBuff(HedgehogUtils.Buffs.suppressDeathBuff);
             if (!target.HasBuff(HedgehogUtils.Buffs.launchedBuff) && target.healthComponent && !target.healthComponent.alive)

@@ -950,8 +950,6 @@ namespace SilverTheHedgehog.Modules {
             light.color = SilverColors.psychic;
             light.range = 3f;
             light.intensity = 2f;
-            // Removes the glow 3 s after it is created.
-            hand.AddComponent<DestroyOnTimer>().duration = 3f;
             return hand;
         }
         static GameObject CreateChargeEffect(string name, Material material, Material ringMaterial, bool max) {

@@ -469,9 +469,9 @@ namespace HedgehogUtils.Launch
             HedgehogUtilsPlugin.content.networkedObjectPrefabs.Add(new[] { prefab });
         }
 
-        /// <summary>False for a missing or boss body, or one already seated or launched.</summary>
+        /// <summary>False for a missing or boss body, or one already launched.</summary>
         public static bool TargetCanBeLaunched(CharacterBody target)
-            => target && !target.isChampion && !target.currentVehicle && !target.HasBuff(Buffs.launchedBuff) && (target.characterMotor || target.rigidbody);
+            => target && !target.isChampion && !target.HasBuff(Buffs.launchedBuff) && (target.characterMotor || target.rigidbody);
 
         /// <summary>Seats the target in a new launch flying along the direction from where it is; launchedBuff is on it at once.</summary>
         public static GameObject Launch(CharacterBody target, CharacterBody attacker, Vector3 direction, float damage, bool crit, float speed = launchSpeed)

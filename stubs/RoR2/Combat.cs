@@ -158,7 +158,7 @@ namespace RoR2
                 var health = hurtBox.healthComponent;
                 bool self = attacker && health.gameObject == attacker;
                 if (self && attackerFiltering == AttackerFiltering.NeverHitSelf) continue;
-                if (!self && !FriendlyFireManager.ShouldSplashHitProceed(health, teamIndex)) continue;
+                if (!(self && attackerFiltering == AttackerFiltering.AlwaysHitSelf) && !FriendlyFireManager.ShouldSplashHitProceed(health, teamIndex)) continue;
                 var point = collider.ClosestPoint(position);
                 float distanceSqr = (point - position).sqrMagnitude;
                 hits.Add(new HitPoint { hurtBox = hurtBox, hitPosition = point, distanceSqr = distanceSqr });

@@ -81,9 +81,10 @@ namespace RoR2
             passengerBodyObject = null;
             var body = passengerInfo.body;
             passengerInfo = default;
-            if (body)
+            // A body already moved on to another seat keeps that seat and its state.
+            if (body && body.currentVehicle == this)
             {
-                if (body.currentVehicle == this) body.currentVehicle = null;
+                body.currentVehicle = null;
                 var machine = EntityStateMachine.FindByCustomName(bodyObject, "Body");
                 if (machine && passengerState.stateType != null && machine.state != null && machine.state.GetType() == passengerState.stateType) machine.SetNextStateToMain();
                 var motor = body.characterMotor;

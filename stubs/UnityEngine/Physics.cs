@@ -175,8 +175,11 @@ namespace UnityEngine
         {
             hit = default;
             direction = direction.normalized;
+            // A ray does not meet a collider it starts inside; a sphere overlapping at its start
+            // reports a hit at distance 0 with the point left at zero, as Unity's casts do.
             if (c.Distance(origin, out _) <= radius)
             {
+                if (radius <= 0f) return false;
                 hit = new RaycastHit { point = Vector3.zero, normal = -direction, distance = 0f, collider = c };
                 return true;
             }
