@@ -123,12 +123,13 @@ namespace SilverTheHedgehog.Example
             }
         }
 
-        /// <summary>Destroys every body, chest and projectile in the scene, for a fresh start.</summary>
+        /// <summary>Destroys every body, chest, projectile and seat in the scene, for a fresh start.</summary>
         public static void Clear()
         {
             foreach (var body in CharacterBody.readOnlyInstancesList.ToArray()) UnityEngine.Object.Destroy(body.gameObject);
             foreach (var chest in InstanceTracker.GetInstancesList<ChestBehavior>().ToArray()) UnityEngine.Object.Destroy(chest.gameObject);
             foreach (var projectile in InstanceTracker.GetInstancesList<ProjectileController>().ToArray()) UnityEngine.Object.Destroy(projectile.gameObject);
+            foreach (var seat in UnityEngine.Object.FindObjectsOfType<VehicleSeat>()) UnityEngine.Object.Destroy(seat.gameObject);
             silver = null;
             Engine.RunFixedSteps(2);
         }

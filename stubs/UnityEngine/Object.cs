@@ -94,7 +94,7 @@ namespace UnityEngine
             var found = new List<T>();
             foreach (var go in Engine.liveObjects.ToArray())
             {
-                if (!go || !go.activeInHierarchy) continue;
+                if (!go || !go.isLiveAndActive) continue;
                 if (typeof(T) == typeof(GameObject)) { found.Add(go as T); continue; }
                 foreach (var c in go.components) if (c is T t && c && (!(c is Behaviour b) || b.enabled)) found.Add(t);
             }
