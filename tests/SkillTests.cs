@@ -93,6 +93,29 @@ namespace SilverTheHedgehog.Tests
         }
     }
 
+    public class KnifeTests : Game
+    {
+        [Fact]
+        public void ChargedKnifeLevelsWidenToASlashThatHitsEverythingInFront()
+        {
+            var silver = Silver();
+            var family = silver.skillLocator.primary.skillFamily;
+            family.selectedVariantIndex = 1;
+            try
+            {
+                var enemies = new[] { -5f, -2f, 2f, 5f }.Select(x => Enemy(new Vector3(x, 0f, 6f))).ToList();
+                Host.Step(1, Buttons.Primary);
+                Host.Step(30);
+                Assert.True(enemies.Count(e => Health(e) < 100f) < enemies.Count);
+                foreach (var e in enemies) e.healthComponent.health = 1000f;
+                Host.Step(Mathf.CeilToInt(StaticValues.knifeChargeTime.Sum() / Time.fixedDeltaTime) + 10, Buttons.Primary | Buttons.Secondary);
+                Host.Step(30);
+                Assert.All(enemies, e => Assert.Equal(1000f - StaticValues.knifeDamage[StaticValues.knifeDamage.Length - 1] * silver.damage, Health(e), 2));
+            }
+            finally { family.selectedVariantIndex = -1; }
+        }
+    }
+
     public class SlapTests : Game
     {
         [Fact]

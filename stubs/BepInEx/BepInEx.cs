@@ -46,7 +46,6 @@ namespace BepInEx
     public static class Paths
     {
         public static string ConfigPath => "config";
-        public static string PluginPath => "plugins";
     }
 
     public abstract class BaseUnityPlugin : MonoBehaviour
@@ -186,7 +185,6 @@ namespace BepInEx.Configuration
     {
         readonly Dictionary<ConfigDefinition, ConfigEntryBase> entries = new Dictionary<ConfigDefinition, ConfigEntryBase>();
         public string ConfigFilePath { get; }
-        public bool SaveOnConfigSet { get; set; } = true;
         public event EventHandler<SettingChangedEventArgs> SettingChanged;
         public ConfigFile(string path, bool saveOnInit) { ConfigFilePath = path; }
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, string description) => Bind(new ConfigDefinition(section, key), defaultValue, new ConfigDescription(description));
@@ -200,8 +198,6 @@ namespace BepInEx.Configuration
         }
         public bool ContainsKey(ConfigDefinition key) => entries.ContainsKey(key);
         public ConfigEntryBase this[ConfigDefinition key] => entries[key];
-        public void Save() { }
-        public void Reload() { }
         internal void OnSettingChanged(ConfigEntryBase entry) => SettingChanged?.Invoke(this, new SettingChangedEventArgs(entry));
     }
 }

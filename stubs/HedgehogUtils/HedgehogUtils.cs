@@ -148,6 +148,7 @@ namespace HedgehogUtils
     }
 }
 
+// The plug-in imports these namespaces; it uses nothing from them.
 namespace HedgehogUtils.Modules { internal static class ModuleInfo { } }
 namespace HedgehogUtils.Modules.ComponentUtils { internal static class ComponentInfo { } }
 

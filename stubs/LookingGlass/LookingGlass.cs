@@ -1,5 +1,5 @@
 // Working replacement for the LookingGlass mod (not the real mod): its plugin and the language API that puts
-// a token's text into a language, where the buff and item descriptions it shows are looked up.
+// a token's text into a language, where the buff descriptions it shows are looked up.
 using BepInEx;
 using RoR2;
 
@@ -19,10 +19,6 @@ namespace LookingGlass.LookingGlassLanguage
 
 namespace LookingGlass.ItemStatsNameSpace
 {
-    /// <summary>The buff text LookingGlass shows: the tokens NAME_ and DESCRIPTION_ plus the buff's name.</summary>
-    public static class BuffText
-    {
-        public static string Name(BuffDef buff) => Language.GetString("NAME_" + buff.name);
-        public static string Description(BuffDef buff) => Language.GetString("DESCRIPTION_" + buff.name);
-    }
+    // The plug-in imports this namespace; it uses nothing from it.
+    internal static class ItemStats { }
 }

@@ -42,7 +42,6 @@ namespace R2API
             if (registerNetwork && !clone.GetComponent<NetworkIdentity>()) clone.AddComponent<NetworkIdentity>();
             return clone;
         }
-        public static bool IsPrefabHashed(GameObject prefab) => prefab.GetComponent<NetworkIdentity>();
     }
 
     public static class SoundAPI
@@ -76,7 +75,6 @@ namespace R2API
         }
         static ulong Bit(ModdedDamageType type) => 1ul << (int)type;
         public static void AddModdedDamageType(ref DamageTypeCombo combo, ModdedDamageType type) => combo.moddedMask |= Bit(type);
-        public static bool RemoveModdedDamageType(ref DamageTypeCombo combo, ModdedDamageType type) { bool had = HasModdedDamageType(ref combo, type); combo.moddedMask &= ~Bit(type); return had; }
         public static bool HasModdedDamageType(ref DamageTypeCombo combo, ModdedDamageType type) => (combo.moddedMask & Bit(type)) != 0;
         public static void AddModdedDamageType(this DamageInfo info, ModdedDamageType type) => AddModdedDamageType(ref info.damageType, type);
         public static bool HasModdedDamageType(this DamageInfo info, ModdedDamageType type) => HasModdedDamageType(ref info.damageType, type);

@@ -15,16 +15,13 @@ namespace RoR2
     public enum BodyIndex { None = -1 }
     public enum BuffIndex { None = -1 }
     public enum ItemIndex { None = -1 }
-    [Flags] public enum BodyFlags : uint { None = 0, IgnoreFallDamage = 1, Mechanical = 2, Masterless = 4, ImmuneToExecutes = 8, SprintAnyDirection = 16 }
 
     public struct TeamMask
     {
         public byte a;
         public static TeamMask none => default;
         public static TeamMask all => new TeamMask { a = 0x1F };
-        public static TeamMask allButNeutral { get { var m = all; m.RemoveTeam(TeamIndex.Neutral); return m; } }
         public bool HasTeam(TeamIndex team) => team >= 0 && (a & (1 << (int)team)) != 0;
-        public void AddTeam(TeamIndex team) { if (team >= 0) a |= (byte)(1 << (int)team); }
         public void RemoveTeam(TeamIndex team) { if (team >= 0) a &= (byte)~(1 << (int)team); }
         public static TeamMask GetEnemyTeams(TeamIndex team) { var m = all; m.RemoveTeam(team); m.RemoveTeam(TeamIndex.Neutral); return m; }
         public static TeamMask GetUnprotectedTeams(TeamIndex team) { var m = all; m.RemoveTeam(team); return m; }
@@ -41,7 +38,6 @@ namespace RoR2
     {
         [SerializeField] TeamIndex team = TeamIndex.None;
         public TeamIndex teamIndex { get => team; set => team = value; }
-        public TeamIndex defaultTeam = TeamIndex.None;
     }
 
     public static class FriendlyFireManager
@@ -60,10 +56,9 @@ namespace RoR2
     {
         public BuffIndex buffIndex = BuffIndex.None;
         public Color buffColor = Color.white;
-        public bool canStack, isDebuff, isHidden, isCooldown, isDOT;
+        public bool canStack, isDebuff, isHidden;
         public EliteDef eliteDef;
         public Sprite iconSprite;
-        public NetworkSoundEventDef startSfx;
         public bool isElite => eliteDef;
     }
     public class EliteDef : ScriptableObject { public BuffDef eliteEquipmentDef; }
@@ -77,12 +72,11 @@ namespace RoR2
 
         public string baseNameToken = "", subtitleNameToken = "";
         public BodyIndex bodyIndex = BodyIndex.None;
-        public BodyFlags bodyFlags;
         public Color bodyColor = Color.white;
         public Texture portraitIcon;
         public GameObject preferredPodPrefab, defaultCrosshairPrefab;
         public Transform aimOriginTransform, coreTransform;
-        public bool isChampion, autoCalculateLevelStats = true, hideCrosshair;
+        public bool isChampion;
         public float baseMaxHealth = 100f, levelMaxHealth = 30f, baseRegen = 1f, levelRegen = 0.2f, baseMaxShield, levelMaxShield;
         public float baseMoveSpeed = 7f, levelMoveSpeed, baseAcceleration = 80f, baseJumpPower = 15f, levelJumpPower;
         public float baseDamage = 12f, levelDamage = 2.4f, baseAttackSpeed = 1f, levelAttackSpeed, baseCrit = 1f, levelCrit;
@@ -107,22 +101,17 @@ namespace RoR2
         public CharacterDirection characterDirection => GetComponent<CharacterDirection>();
         public Rigidbody rigidbody => GetComponent<Rigidbody>();
         public ModelLocator modelLocator => GetComponent<ModelLocator>();
-        public EquipmentSlot equipmentSlot => GetComponent<EquipmentSlot>();
         public Inventory inventory => master ? master.inventory : null;
         public HurtBoxGroup hurtBoxGroup => modelLocator && modelLocator.modelTransform ? modelLocator.modelTransform.GetComponent<HurtBoxGroup>() : null;
         public bool isPlayerControlled => master && master.playerCharacterMasterController;
         public bool hasEffectiveAuthority => true;
         public bool hasAuthority => true;
-        public bool isBoss => false;
         public bool isElite => false;
-        public bool outOfDanger => true;
         public Vector3 corePosition => coreTransform ? coreTransform.position : transform.position;
         public Vector3 footPosition { get { var c = GetComponent<CapsuleCollider>(); return transform.position + Vector3.down * (c ? c.height * 0.5f : 0f); } }
         public Vector3 aimOrigin => aimOriginTransform ? aimOriginTransform.position : corePosition;
         public float radius { get { var c = GetComponent<CapsuleCollider>(); return c ? c.radius : 1f; } }
         public float bestFitRadius { get { var c = GetComponent<CapsuleCollider>(); return c ? Mathf.Max(c.radius, c.height * 0.5f) : 1f; } }
-        public string GetDisplayName() => Language.GetString(baseNameToken);
-        public string GetUserName() => GetDisplayName();
 
         void Awake() { if (buffs.Length < BuffCatalog.buffCount) Array.Resize(ref buffs, BuffCatalog.buffCount); }
         void OnEnable() => instances.Add(this);
@@ -170,9 +159,7 @@ namespace RoR2
             statsDirty = true;
         }
         public void SetBuffCount(BuffIndex index, int count) { if (index == BuffIndex.None) return; buffs[Index(index)] = Mathf.Max(0, count); statsDirty = true; }
-        public void AddTimedBuff(BuffDef def, float duration) { AddBuff(def); timedBuffs.Add((def, Time.fixedTime + duration)); }
         [NonSerialized] readonly List<(BuffDef def, float end)> timedBuffs = new List<(BuffDef, float)>();
-        public void ClearTimedBuffs(BuffDef def) { foreach (var t in timedBuffs.Where(t => t.def == def).ToArray()) { timedBuffs.Remove(t); RemoveBuff(def); } }
         void Update()
         {
             foreach (var t in timedBuffs.Where(t => Time.fixedTime >= t.end).ToArray()) { timedBuffs.Remove(t); RemoveBuff(t.def); }
@@ -209,10 +196,8 @@ namespace RoR2
         public void AddSpreadBloom(float value) => spreadBloomAngle = Mathf.Min(1f, spreadBloomAngle + value);
         public void SetAimTimer(float duration) => aimTimer = Mathf.Max(aimTimer, duration);
         public void OnSkillActivated(GenericSkill skill) { }
-        public void SetBodyStateToPreferredInitialState() { }
     }
 
-    public class EquipmentSlot : MonoBehaviour { }
 
     public class CharacterMaster : MonoBehaviour
     {
@@ -220,8 +205,6 @@ namespace RoR2
         public PlayerCharacterMasterController playerCharacterMasterController => GetComponent<PlayerCharacterMasterController>();
         public TeamIndex teamIndex = TeamIndex.Player;
         [NonSerialized] public GameObject bodyInstanceObject;
-        public CharacterBody GetBody() => bodyInstanceObject ? bodyInstanceObject.GetComponent<CharacterBody>() : null;
-        public GameObject GetBodyObject() => bodyInstanceObject;
     }
     public class PlayerCharacterMasterController : MonoBehaviour { }
 
@@ -313,20 +296,15 @@ namespace RoR2
     {
         public HealthComponent healthComponent;
         public HurtBoxGroup hurtBoxGroup;
-        public bool isBullseye, isSniperTarget;
-        public short indexInGroup;
-        public enum DamageModifier { Normal, SniperTarget, Weak, Barrier }
-        public DamageModifier damageModifier;
+        public bool isBullseye;
         public Collider collider => GetComponent<Collider>();
         public TeamIndex teamIndex => healthComponent && healthComponent.body ? healthComponent.body.teamComponent.teamIndex : TeamIndex.None;
-        public Vector3 randomVolumePoint => transform.position;
     }
 
     public class HurtBoxGroup : MonoBehaviour
     {
         public HurtBox[] hurtBoxes = new HurtBox[0];
         public HurtBox mainHurtBox;
-        public int bullseyeCount = 1;
         [SerializeField] int deactivatorCounter;
         public int hurtBoxesDeactivatorCounter
         {
@@ -358,11 +336,6 @@ namespace RoR2
         public Vector3 previousPosition { get; private set; }
         public bool hasEffectiveAuthority => true;
 
-        public void ApplyForce(Vector3 force, bool alwaysApply = false, bool disableAirControlUntilCollision = false)
-        {
-            velocity += force / mass;
-            if (disableAirControlUntilCollision) this.disableAirControlUntilCollision = true;
-        }
 
         void FixedUpdate()
         {
@@ -424,7 +397,6 @@ namespace RoR2
             public bool down;
             bool wasDown;
             public bool justPressed => down && !wasDown;
-            public bool justReleased => !down && wasDown;
             public void PushState(bool newState) { wasDown = down; down = newState; }
         }
         public ButtonState skill1, skill2, skill3, skill4, jump, sprint, interact, activateEquipment, ping;
@@ -436,14 +408,12 @@ namespace RoR2
             get { var b = GetComponent<CharacterBody>(); return b ? b.aimOrigin : transform.position; }
         }
         public Ray GetAimRay() => new Ray(aimOrigin, aimDirection);
-        public bool CheckAnyButtonDown() => skill1.down || skill2.down || skill3.down || skill4.down || jump.down || sprint.down;
     }
 
     public class ModelLocator : MonoBehaviour
     {
         public Transform modelTransform, modelBaseTransform;
-        public bool normalizeToFloor, autoUpdateModelTransform = true, dontDetatchFromParent, dontReleaseModelOnDeath, noCorpse, preserveModel;
-        public GameObject modelPrefab;
+        public bool normalizeToFloor;
     }
 
     public class CharacterModel : MonoBehaviour
@@ -454,21 +424,11 @@ namespace RoR2
             public Renderer renderer;
             public Material defaultMaterial;
             public UnityEngine.Rendering.ShadowCastingMode defaultShadowCastingMode;
-            public bool ignoreOverlays, hideOnDeath;
-        }
-        [Serializable]
-        public struct LightInfo
-        {
-            public Light light;
-            public Color defaultColor;
+            public bool ignoreOverlays;
         }
         public CharacterBody body;
         public RendererInfo[] baseRendererInfos = new RendererInfo[0];
-        public LightInfo[] baseLightInfos = new LightInfo[0];
-        public bool autoPopulateLightInfos = true;
-        public SkinnedMeshRenderer mainSkinnedMeshRenderer;
         public ItemDisplayRuleSet itemDisplayRuleSet;
-        public int invisibilityCount;
         [NonSerialized] public readonly List<TemporaryOverlayInstance> temporaryOverlays = new List<TemporaryOverlayInstance>();
         void Awake() { if (!body) body = GetComponentInParent<CharacterBody>(); }
         /// <summary>Puts each renderer info's default material on its renderer, as the game does when a skin changes.</summary>
@@ -502,13 +462,11 @@ namespace RoR2
         public int FindChildIndex(string name) => Array.FindIndex(transformPairs, p => p.name == name);
         public Transform FindChild(string name) { int i = FindChildIndex(name); return i >= 0 ? transformPairs[i].transform : null; }
         public Transform FindChild(int index) => index >= 0 && index < transformPairs.Length ? transformPairs[index].transform : null;
-        public GameObject FindChildGameObject(string name) { var t = FindChild(name); return t ? t.gameObject : null; }
     }
 
     public class FootstepHandler : MonoBehaviour
     {
         public string baseFootstepString = "";
-        public GameObject footstepDustPrefab;
         [NonSerialized] public int footstepCount;
         /// <summary>Plays a footstep at the named child; hooks run around it. The stand-in counts it and plays nothing.</summary>
         public void Footstep(string childName, GameObject footstepEffect) => On.RoR2.FootstepHandler.Run(this, childName, footstepEffect, (self, c, e) =>
@@ -521,9 +479,7 @@ namespace RoR2
     public class CameraTargetParams : MonoBehaviour
     {
         public Transform cameraPivotTransform;
-        public CharacterCameraParams cameraParams;
     }
-    public class CharacterCameraParams : ScriptableObject { }
 
     public class CharacterDeathBehavior : MonoBehaviour
     {
@@ -564,7 +520,6 @@ namespace RoR2
         public ItemIndex itemIndex = ItemIndex.None;
         public string nameToken = "", pickupToken = "", descriptionToken = "", loreToken = "";
         public Sprite pickupIconSprite;
-        public GameObject pickupModelPrefab;
         public ItemTier tier = ItemTier.NoTier;
         public ItemTag[] tags = new ItemTag[0];
     }
@@ -577,10 +532,7 @@ namespace KinematicCharacterController
     public class KinematicCharacterMotor : MonoBehaviour
     {
         [NonSerialized] internal bool capsuleCollisions = true, movementSolving = true, groundSolving = true;
-        public Vector3 TransientPosition => transform.position;
-        public CapsuleCollider Capsule => GetComponent<CapsuleCollider>();
         public void SetPosition(Vector3 position, bool bypassInterpolation = true) => transform.position = position;
-        public void SetRotation(Quaternion rotation, bool bypassInterpolation = true) => transform.rotation = rotation;
         public void SetCapsuleCollisionsActivation(bool active)
         {
             capsuleCollisions = active;
@@ -589,6 +541,5 @@ namespace KinematicCharacterController
         }
         public void SetMovementCollisionsSolvingActivation(bool active) => movementSolving = active;
         public void SetGroundSolvingActivation(bool active) => groundSolving = active;
-        public void ForceUnground(float time = 0.1f) { var m = GetComponent<RoR2.CharacterMotor>(); if (m) m.isGrounded = false; }
     }
 }

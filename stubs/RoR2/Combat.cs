@@ -31,8 +31,6 @@ namespace RoR2
         public static DamageTypeCombo operator |(DamageTypeCombo a, DamageType b) { a.damageType |= b; return a; }
         public static DamageTypeCombo GenericPrimary => new DamageTypeCombo(DamageType.Generic, DamageTypeExtended.Generic, DamageSource.Primary);
         public static DamageTypeCombo GenericSecondary => new DamageTypeCombo(DamageType.Generic, DamageTypeExtended.Generic, DamageSource.Secondary);
-        public static DamageTypeCombo GenericUtility => new DamageTypeCombo(DamageType.Generic, DamageTypeExtended.Generic, DamageSource.Utility);
-        public static DamageTypeCombo GenericSpecial => new DamageTypeCombo(DamageType.Generic, DamageTypeExtended.Generic, DamageSource.Special);
     }
 
     public struct ProcChainMask { public uint mask; }
@@ -65,7 +63,6 @@ namespace RoR2
         public TeamIndex attackerTeamIndex, victimTeamIndex;
         public float damageDealt, combinedHealthBeforeDamage;
         public DotController.DotIndex dotType;
-        public bool isFallDamage => false;
         public DamageReport(DamageInfo damageInfo, HealthComponent victim, float damageDealt, float combinedHealthBeforeDamage)
         {
             this.damageInfo = damageInfo;
@@ -104,32 +101,17 @@ namespace RoR2
     {
         public int intVal;
         public LayerMask mask => 1 << intVal;
-        public LayerMask collisionMask => ~0;
         static LayerIndex L(int i, string name) => new LayerIndex { intVal = i };
-        public static readonly LayerIndex defaultLayer = L(0, "Default");
-        public static readonly LayerIndex transparentFX = L(1, "TransparentFX");
-        public static readonly LayerIndex ignoreRaycast = L(2, "Ignore Raycast");
-        public static readonly LayerIndex ui = L(5, "UI");
-        public static readonly LayerIndex fakeActor = L(8, "FakeActor");
-        public static readonly LayerIndex noCollision = L(9, "NoCollision");
-        public static readonly LayerIndex pickups = L(10, "Pickups");
         public static readonly LayerIndex world = L(11, "World");
-        public static readonly LayerIndex collideWithCharacterHullOnly = L(12, "CollideWithCharacterHullOnly");
-        public static readonly LayerIndex debris = L(13, "Debris");
         public static readonly LayerIndex projectile = L(14, "Projectile");
-        public static readonly LayerIndex manipulators = L(15, "Manipulators");
-        public static readonly LayerIndex ragdoll = L(16, "Ragdoll");
         public static readonly LayerIndex playerBody = L(17, "PlayerBody");
         public static readonly LayerIndex enemyBody = L(18, "EnemyBody");
         public static readonly LayerIndex entityPrecise = L(22, "EntityPrecise");
-        public static readonly LayerIndex projectileWorldOnly = L(24, "ProjectileWorldOnly");
-        public static readonly LayerIndex CommonMasks_bullet = world;
     }
 
     public class BlastAttack
     {
         public enum FalloffModel { None, Linear, SweetSpot }
-        public enum LoSType { None, NearestHit }
         public struct Result { public int hitCount; public HitPoint[] hitPoints; }
         public struct HitPoint { public HurtBox hurtBox; public Vector3 hitPosition; public float distanceSqr; }
         public GameObject attacker, inflictor;
@@ -142,7 +124,6 @@ namespace RoR2
         public DamageColorIndex damageColorIndex;
         public AttackerFiltering attackerFiltering;
         public ProcChainMask procChainMask;
-        public LoSType losType;
         public EffectIndex impactEffect = EffectIndex.Invalid;
 
         /// <summary>Hits each enemy health component with a hurtbox in the radius once, with falloff, on the server.</summary>
@@ -193,7 +174,6 @@ namespace RoR2
         public SortMode sortMode = SortMode.Distance;
         public float minDistanceFilter, maxDistanceFilter = float.PositiveInfinity, minAngleFilter, maxAngleFilter = 180f;
         public QueryTriggerInteraction queryTriggerInteraction;
-        public GameObject viewer;
         List<(HurtBox box, float distance, float dot)> candidates = new List<(HurtBox, float, float)>();
 
         /// <summary>Collects the main hurtboxes of live bodies on the filtered teams within the distance and angle limits.</summary>
@@ -225,7 +205,6 @@ namespace RoR2
             }
         }
         public void FilterOutGameObject(GameObject go) => candidates.RemoveAll(c => c.box.healthComponent && c.box.healthComponent.gameObject == go);
-        public void FilterCandidatesByHealthFraction(float min, float max) { }
         public IEnumerable<HurtBox> GetResults() => candidates.Select(c => c.box).ToArray();
     }
 
@@ -242,8 +221,6 @@ namespace RoR2
             return this;
         }
         public SphereSearch FilterCandidatesByHurtBoxTeam(TeamMask teamMask) { candidates.RemoveAll(h => !teamMask.HasTeam(h.teamIndex)); return this; }
-        public SphereSearch FilterCandidatesByDistinctHurtBoxEntities() { candidates = candidates.GroupBy(h => h.healthComponent).Select(g => g.First()).ToList(); return this; }
-        public SphereSearch OrderCandidatesByDistance() { candidates = candidates.OrderBy(h => (h.transform.position - origin).sqrMagnitude).ToList(); return this; }
         public HurtBox[] GetHurtBoxes() => candidates.ToArray();
         public void GetHurtBoxes(List<HurtBox> dest) => dest.AddRange(candidates);
     }
@@ -256,9 +233,6 @@ namespace RoR2
         public Color32 color = Color.white;
         public GameObject rootObject;
         public short modelChildIndex = -1;
-        public uint genericUInt;
-        public void SetNetworkedObjectReference(GameObject obj) => rootObject = obj;
-        public void SetHurtBoxReference(HurtBox box) => rootObject = box ? box.gameObject : null;
         public EffectData Clone() => (EffectData)MemberwiseClone();
     }
 
@@ -270,7 +244,6 @@ namespace RoR2
         public VFXAttributes prefabVfxAttributes;
         public string spawnSoundEventName = "";
         public EffectIndex index = EffectIndex.Invalid;
-        public Func<EffectData, bool> cullMethod;
     }
 
     public class EffectComponent : MonoBehaviour
@@ -303,9 +276,7 @@ namespace RoR2
         public enum VFXIntensity { Low, Medium, High }
         public VFXPriority vfxPriority;
         public VFXIntensity vfxIntensity;
-        public bool DoNotPool, DoNotCullPool;
-        public Light[] optionalLights = new Light[0];
-        public ParticleSystem[] secondaryParticleSystem = new ParticleSystem[0];
+        public bool DoNotPool;
     }
 
     public static class EffectManager
@@ -323,15 +294,6 @@ namespace RoR2
             spawnedCount++;
         }
         public static void SpawnEffect(EffectIndex index, EffectData effectData, bool transmit) { var def = EffectCatalog.GetEffectDef(index); if (def != null) SpawnEffect(def.prefab, effectData, transmit); }
-        public static void SimpleMuzzleFlash(GameObject effectPrefab, GameObject obj, string muzzleName, bool transmit)
-        {
-            if (!obj) return;
-            var model = obj.GetComponent<ModelLocator>();
-            var locator = model && model.modelTransform ? model.modelTransform.GetComponent<ChildLocator>() : null;
-            var muzzle = locator ? locator.FindChild(muzzleName) : null;
-            var t = muzzle ? muzzle : obj.transform;
-            SpawnEffect(effectPrefab, new EffectData { origin = t.position, rotation = t.rotation, rootObject = obj }, transmit);
-        }
         public static void SimpleEffect(GameObject effectPrefab, Vector3 position, Quaternion rotation, bool transmit) => SpawnEffect(effectPrefab, new EffectData { origin = position, rotation = rotation }, transmit);
         public static void SimpleImpactEffect(GameObject effectPrefab, Vector3 hitPos, Vector3 normal, bool transmit) => SimpleEffect(effectPrefab, hitPos, Util.QuaternionSafeLookRotation(normal), transmit);
     }
@@ -352,8 +314,6 @@ namespace RoR2
     public class Tracer : MonoBehaviour
     {
         public float speed = 1f, length = 1f;
-        public Transform startTransform, headTransform, tailTransform;
-        public GameObject beamObject;
     }
 
     public class Highlight : MonoBehaviour
@@ -385,7 +345,6 @@ namespace RoR2
             if (visualizerInstance) visualizerInstance.SetActive(show);
             if (show) visualizerInstance.transform.position = target.position;
         }
-        public void SetVisualizerInstance(GameObject instance) => visualizerInstance = instance;
     }
 
     public class TemporaryOverlayInstance
@@ -443,15 +402,11 @@ namespace RoR2
             return ++lastSoundId;
         }
         public static uint PlaySound(string soundString, GameObject gameObject, string rtpcName, float rtpcValue) => PlaySound(soundString, gameObject);
-        public static uint PlayAttackSpeedSound(string soundString, GameObject gameObject, float attackSpeedStat) => PlaySound(soundString, gameObject);
         public static Quaternion QuaternionSafeLookRotation(Vector3 forward) => forward.sqrMagnitude > 1e-10f ? Quaternion.LookRotation(forward) : Quaternion.identity;
         public static Quaternion QuaternionSafeLookRotation(Vector3 forward, Vector3 upwards) => forward.sqrMagnitude > 1e-10f ? Quaternion.LookRotation(forward, upwards) : Quaternion.identity;
         public static GameObject FindNetworkObject(NetworkInstanceId id) => ClientScene.FindLocalObject(id);
         public static bool CheckRoll(float percentChance, CharacterMaster master = null) => percentChance > 0f && UnityEngine.Random.Range(0f, 100f) < percentChance;
-        public static bool HasEffectiveAuthority(GameObject obj) => obj;
         public static float Remap(float value, float inMin, float inMax, float outMin, float outMax) => outMin + (value - inMin) / (inMax - inMin) * (outMax - outMin);
-        public static Vector3 ApplySpread(Vector3 aimDirection, float minSpread, float maxSpread, float spreadYawScale, float spreadPitchScale, float bonusYaw = 0f, float bonusPitch = 0f) => aimDirection;
-        public static string GetBestBodyName(GameObject bodyObject) { var b = bodyObject ? bodyObject.GetComponent<CharacterBody>() : null; return b ? b.GetDisplayName() : "???"; }
     }
 }
 
@@ -462,10 +417,8 @@ namespace RoR2
         public class EffectParams
         {
             public UnityEngine.Material overlayMaterial;
-            public UnityEngine.GameObject fireEffectPrefab;
             public string startSound = "", stopSound = "";
         }
         public static EffectParams normalEffect = new EffectParams { overlayMaterial = new UnityEngine.Material(UnityEngine.Shader.Find("Hopoo Games/FX/Cloud Intersection Remap")) { name = "matOnFire" } };
-        public static EffectParams helfireEffect = new EffectParams();
     }
 }

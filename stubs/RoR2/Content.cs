@@ -71,7 +71,6 @@ namespace RoR2.ContentManagement
         public delegate void CollectContentPackProvidersDelegate(AddContentPackProviderDelegate addContentPackProvider);
         public static event CollectContentPackProvidersDelegate collectContentPackProviders;
         public static readonly List<ContentPack> allLoadedContentPacks = new List<ContentPack>();
-        public static ContentPack[] contentPacks => allLoadedContentPacks.ToArray();
 
         static void RunToEnd(IEnumerator routine)
         {
@@ -134,13 +133,10 @@ namespace RoR2
     public static class BodyCatalog
     {
         internal static GameObject[] bodyPrefabs = new GameObject[0];
-        public static int bodyCount => bodyPrefabs.Length;
-        public static IEnumerable<GameObject> allBodyPrefabs => bodyPrefabs;
         public static BodyIndex FindBodyIndex(string bodyName) { int i = Array.FindIndex(bodyPrefabs, b => b.name == bodyName); return (BodyIndex)i; }
         public static BodyIndex FindBodyIndex(GameObject bodyObject) => bodyObject && bodyObject.GetComponent<CharacterBody>() ? bodyObject.GetComponent<CharacterBody>().bodyIndex : BodyIndex.None;
         public static GameObject GetBodyPrefab(BodyIndex index) => index >= 0 && (int)index < bodyPrefabs.Length ? bodyPrefabs[(int)index] : null;
         public static GameObject FindBodyPrefab(string bodyName) => GetBodyPrefab(FindBodyIndex(bodyName));
-        public static CharacterBody GetBodyPrefabBodyComponent(BodyIndex index) { var p = GetBodyPrefab(index); return p ? p.GetComponent<CharacterBody>() : null; }
     }
 
     public static class BuffCatalog
@@ -148,7 +144,6 @@ namespace RoR2
         internal static BuffDef[] buffDefs = new BuffDef[0];
         public static int buffCount => buffDefs.Length;
         public static BuffDef GetBuffDef(BuffIndex index) => index >= 0 && (int)index < buffDefs.Length ? buffDefs[(int)index] : null;
-        public static BuffIndex FindBuffIndex(string name) { int i = Array.FindIndex(buffDefs, b => b.name == name); return (BuffIndex)i; }
         public static IEnumerable<BuffIndex> eliteBuffIndices => buffDefs.Where(b => b.isElite).Select(b => b.buffIndex).ToArray();
         public static IEnumerable<BuffDef> allBuffDefs => buffDefs;
     }
@@ -159,7 +154,6 @@ namespace RoR2
         public static int itemCount => itemDefs.Length;
         public static IEnumerable<ItemDef> allItemDefs => itemDefs;
         public static ItemIndex FindItemIndex(string name) { int i = Array.FindIndex(itemDefs, d => d.name == name); return (ItemIndex)i; }
-        public static ItemDef GetItemDef(ItemIndex index) => index >= 0 && (int)index < itemDefs.Length ? itemDefs[(int)index] : null;
     }
 
     public static class SkillCatalog
@@ -167,24 +161,17 @@ namespace RoR2
         internal static SkillDef[] skillDefs = new SkillDef[0];
         internal static SkillFamily[] skillFamilies = new SkillFamily[0];
         public static IEnumerable<SkillDef> allSkillDefs => skillDefs;
-        public static IEnumerable<SkillFamily> allSkillFamilies => skillFamilies;
-        public static SkillDef GetSkillDef(int index) => index >= 0 && index < skillDefs.Length ? skillDefs[index] : null;
-        public static int FindSkillIndexByName(string name) => Array.FindIndex(skillDefs, s => s.skillName == name);
     }
 
     public static class SurvivorCatalog
     {
         internal static SurvivorDef[] survivorDefs = new SurvivorDef[0];
         public static IEnumerable<SurvivorDef> allSurvivorDefs => survivorDefs;
-        public static int survivorCount => survivorDefs.Length;
-        public static SurvivorDef FindSurvivorDefFromBody(GameObject body) => survivorDefs.FirstOrDefault(s => s.bodyPrefab == body);
     }
 
     public static class UnlockableCatalog
     {
         internal static UnlockableDef[] unlockableDefs = new UnlockableDef[0];
-        public static int unlockableCount => unlockableDefs.Length;
-        public static UnlockableDef GetUnlockableDef(string name) => unlockableDefs.FirstOrDefault(u => u.cachedName == name);
     }
 
     public static class ProjectileCatalog
@@ -192,22 +179,18 @@ namespace RoR2
         internal static GameObject[] projectilePrefabs = new GameObject[0];
         public static int projectilePrefabCount => projectilePrefabs.Length;
         public static GameObject GetProjectilePrefab(int index) => index >= 0 && index < projectilePrefabs.Length ? projectilePrefabs[index] : null;
-        public static int GetProjectileIndex(GameObject prefab) => Array.IndexOf(projectilePrefabs, prefab);
     }
 
     public static class EffectCatalog
     {
         internal static EffectDef[] effectDefs = new EffectDef[0];
-        public static int effectCount => effectDefs.Length;
         public static EffectDef GetEffectDef(EffectIndex index) => index >= 0 && (int)index < effectDefs.Length ? effectDefs[(int)index] : null;
         public static EffectDef FindEffectDef(GameObject prefab) => effectDefs.FirstOrDefault(d => d.prefab == prefab);
-        public static EffectIndex FindEffectIndexFromPrefab(GameObject prefab) => FindEffectDef(prefab)?.index ?? EffectIndex.Invalid;
     }
 
     public static class NetworkSoundEventCatalog
     {
         internal static NetworkSoundEventDef[] networkSoundEventDefs = new NetworkSoundEventDef[0];
-        public static NetworkSoundEventDef FindNetworkSoundEventDef(string eventName) => networkSoundEventDefs.FirstOrDefault(d => d.eventName == eventName);
     }
 
     public static class SkinCatalog
@@ -241,7 +224,6 @@ namespace RoR2
         public Sprite achievementIcon;
         public bool hidden;
         public int index = -1;
-        public Func<string> getHowToUnlockString, getUnlockedString;
     }
 
     public class SurvivorDef : ScriptableObject
@@ -252,15 +234,12 @@ namespace RoR2
         public Color primaryColor = Color.white;
         public float desiredSortPosition;
         public bool hidden;
-        public int survivorIndex = -1;
     }
 
     public class SkinDef : ScriptableObject
     {
         [Serializable] public struct GameObjectActivation { public GameObject gameObject; public bool shouldActivate; }
         [Serializable] public struct MeshReplacement { public Renderer renderer; public Mesh mesh; }
-        [Serializable] public struct ProjectileGhostReplacement { public GameObject projectilePrefab, projectileGhostReplacementPrefab; }
-        [Serializable] public struct MinionSkinReplacement { public GameObject minionBodyPrefab; public SkinDef minionSkin; }
         public SkinDef[] baseSkins = new SkinDef[0];
         public Sprite icon;
         public string nameToken = "";
@@ -269,8 +248,6 @@ namespace RoR2
         public CharacterModel.RendererInfo[] rendererInfos = new CharacterModel.RendererInfo[0];
         public GameObjectActivation[] gameObjectActivations = new GameObjectActivation[0];
         public MeshReplacement[] meshReplacements = new MeshReplacement[0];
-        public ProjectileGhostReplacement[] projectileGhostReplacements = new ProjectileGhostReplacement[0];
-        public MinionSkinReplacement[] minionSkinReplacements = new MinionSkinReplacement[0];
 
         static string PathFrom(Transform root, Transform t)
         {
@@ -340,14 +317,10 @@ namespace RoR2
         public Language(string name) { this.name = name; }
         public static Language english => languagesByName["en"];
         public static Language currentLanguage => english;
-        public static string currentLanguageName => "en";
         public static string GetString(string token) => currentLanguage.GetLocalizedStringByToken(token);
         public static string GetString(string token, string language) => languagesByName.TryGetValue(language, out var l) ? l.GetLocalizedStringByToken(token) : token;
-        public static string GetStringFormatted(string token, params object[] args) => string.Format(GetString(token), args);
         public string GetLocalizedStringByToken(string token) => token != null && strings.TryGetValue(token, out var value) ? value : token;
         public void SetStringByToken(string token, string value) => strings[token] = value;
-        public bool TokenIsRegistered(string token) => token != null && strings.ContainsKey(token);
-        public static bool IsTokenInvalid(string token) => !english.TokenIsRegistered(token);
     }
 
     public class UserProfile
@@ -370,11 +343,8 @@ namespace RoR2
         public static event Action<UserProfile, string> onAchievementGranted;
         public bool HasUnlockable(string unlockableName) => unlockables.Contains(unlockableName);
         public bool HasUnlockable(UnlockableDef def) => !def || HasUnlockable(def.cachedName);
-        public void GrantUnlockable(UnlockableDef def) { if (def) unlockables.Add(def.cachedName); }
-        public void RevokeAchievement(string achievementName) => achievementsList.Remove(achievementName);
         /// <summary>Runs when the profile logs in; hooks run around it.</summary>
         public void OnLogin() => On.RoR2.UserProfile.Run(this, self => self.loggedIn = true);
-        public void OnLogout() => loggedIn = false;
     }
 
     public class LocalUser
@@ -392,14 +362,12 @@ namespace RoR2
                 foreach (var a in achievements.ToArray()) a.RefreshBodyRequirement();
             }
         }
-        public GameObject cachedBodyObject => body ? body.gameObject : null;
     }
 
     public static class LocalUserManager
     {
         static readonly List<LocalUser> users = new List<LocalUser>();
         public static IReadOnlyList<LocalUser> readOnlyLocalUsersList => users;
-        public static LocalUser GetFirstLocalUser() => users.FirstOrDefault();
         /// <summary>Logs the profile in and installs its achievement trackers.</summary>
         public static LocalUser AddUser(UserProfile profile)
         {
@@ -462,7 +430,6 @@ namespace RoR2
         public static event Action<Run> onRunStartGlobal, onRunDestroyGlobal;
         public static event Action<Run, RunReport> onClientGameOverGlobal;
         public DifficultyIndex selectedDifficulty = DifficultyIndex.Normal;
-        public int stageClearCount;
         public float fixedTime => Time.fixedTime;
         void OnEnable() => instance = this;
         void Start() => onRunStartGlobal?.Invoke(this);
@@ -475,7 +442,6 @@ namespace RoR2
     {
         public static Action onLoad;
         public static bool loadFinished { get; private set; }
-        public static bool isInSinglePlayer => true;
         /// <summary>Stand-in only: what the game does once its plug-ins are loaded: content packs into the catalogs, then onLoad.</summary>
         public static void FinishLoading()
         {
@@ -528,7 +494,6 @@ namespace RoR2.Achievements
         public AchievementDef achievementDef;
         protected BodyIndex requiredBodyIndex = BodyIndex.None;
         bool bodyMet, installed;
-        protected bool meetsBodyRequirement => bodyMet;
         internal void Install(AchievementDef def, LocalUser user)
         {
             achievementDef = def; localUser = user; userProfile = user.userProfile;
@@ -563,6 +528,7 @@ namespace RoR2.Achievements
     }
 }
 
-namespace RoR2.CharacterAI { public class BaseAI : UnityEngine.MonoBehaviour { } }
+namespace RoR2.CharacterAI { internal class BaseAI { } }
 namespace RoR2.UI { public class HGTextMeshProUGUI : TMPro.TextMeshProUGUI { } public class HUD : UnityEngine.MonoBehaviour { } }
-namespace HG { public static class ArrayUtils { public static void ArrayAppend<T>(ref T[] array, in T value) { Array.Resize(ref array, array.Length + 1); array[array.Length - 1] = value; } } }
+// The plug-in imports these namespaces; it uses nothing else from them.
+namespace HG { internal static class ArrayUtils { } }

@@ -229,8 +229,6 @@ public static class AkSoundEngine
         foreach (char c in name.ToLowerInvariant()) { hash *= 16777619; hash ^= (byte)c; }
         return hash;
     }
-    public static uint PostEvent(string name, UnityEngine.GameObject gameObject) => RoR2.Util.PlaySound(name, gameObject);
     public static void StopPlayingID(uint playingId) { }
     public static void StopPlayingID(uint playingId, int transitionDuration, int curve) { }
-    public static int SetRTPCValue(string name, float value) => 1;
 }

@@ -22,7 +22,7 @@ namespace RoR2.Projectile
         public GameObject projectilePrefab, owner, target;
         public Vector3 position;
         public Quaternion rotation;
-        public float damage, force, speedOverride, fuseOverride;
+        public float damage, force, speedOverride;
         public bool crit;
         public DamageColorIndex damageColorIndex;
         public DamageTypeCombo? damageTypeOverride;
@@ -157,7 +157,6 @@ namespace RoR2.Projectile
         public float desiredForwardSpeed = 20f, lifetime = 5f, oscillateMagnitude = 20f, oscillateSpeed, deltaHeight;
         public bool updateAfterFiring, enableVelocityOverLifetime, oscillate;
         public AnimationCurve velocityOverLifetime;
-        public GameObject lifetimeExpiredEffect;
         [NonSerialized] float stopwatch;
         void Start() => SetVelocity();
         void SetVelocity()
@@ -173,7 +172,6 @@ namespace RoR2.Projectile
             if (updateAfterFiring || enableVelocityOverLifetime || !GetComponent<Rigidbody>()) SetVelocity();
             if (stopwatch > lifetime) Destroy(gameObject);
         }
-        public void SetLifetime(float value) => lifetime = value;
     }
 
     public class ProjectileExplosion : MonoBehaviour
@@ -225,7 +223,6 @@ namespace RoR2.Projectile
         public bool destroyOnEnemy = true, destroyOnWorld = true, timerAfterImpact, explodeOnLifeTimeExpiration = true;
         public float lifetime = 10f, lifetimeAfterImpact, lifetimeRandomOffset;
         public GameObject impactEffect;
-        public string lifetimeExpiredSoundString = "";
         [NonSerialized] float stopwatch, stopwatchAfterImpact;
         [NonSerialized] bool hasImpact;
         public void OnProjectileImpact(ProjectileImpactInfo impactInfo)
@@ -244,27 +241,6 @@ namespace RoR2.Projectile
         }
     }
 
-    public class ProjectileSingleTargetImpact : MonoBehaviour, IProjectileImpactBehavior
-    {
-        public bool destroyOnWorld = true, destroyWhenNotAlive = true;
-        public GameObject impactEffect;
-        public void OnProjectileImpact(ProjectileImpactInfo impactInfo)
-        {
-            var hurtBox = impactInfo.collider ? impactInfo.collider.GetComponent<HurtBox>() : null;
-            if (hurtBox && hurtBox.healthComponent)
-            {
-                var controller = GetComponent<ProjectileController>();
-                var damage = GetComponent<ProjectileDamage>();
-                hurtBox.healthComponent.TakeDamage(new DamageInfo
-                {
-                    attacker = controller ? controller.owner : null, inflictor = gameObject, damage = damage ? damage.damage : 0f, crit = damage && damage.crit,
-                    position = impactInfo.estimatedPointOfImpact, procCoefficient = controller ? controller.procCoefficient : 1f, damageType = damage ? damage.damageType : default
-                });
-                Destroy(gameObject);
-            }
-            else if (destroyOnWorld) Destroy(gameObject);
-        }
-    }
 
     public class ProjectileStickOnImpact : MonoBehaviour, IProjectileImpactBehavior
     {

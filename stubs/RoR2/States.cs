@@ -43,7 +43,6 @@ namespace EntityStates
         public SkillLocator skillLocator => outer ? outer.GetComponent<SkillLocator>() : null;
         public TeamComponent teamComponent => outer ? outer.GetComponent<TeamComponent>() : null;
         public CameraTargetParams cameraTargetParams => outer ? outer.GetComponent<CameraTargetParams>() : null;
-        public SfxLocator sfxLocator => outer ? outer.GetComponent<SfxLocator>() : null;
         public bool isAuthority => true;
         public bool isLocalPlayer => characterBody && characterBody.isPlayerControlled;
 
@@ -58,10 +57,6 @@ namespace EntityStates
 
         public T GetComponent<T>() where T : Component => outer ? outer.GetComponent<T>() : null;
         public Transform GetModelTransform() => modelLocator ? modelLocator.modelTransform : null;
-        public Transform GetModelBaseTransform() => modelLocator ? modelLocator.modelBaseTransform : null;
-        public ChildLocator GetModelChildLocator() { var m = GetModelTransform(); return m ? m.GetComponent<ChildLocator>() : null; }
-        public Animator GetModelAnimator() { var m = GetModelTransform(); return m ? m.GetComponent<Animator>() : null; }
-        public Transform FindModelChild(string name) { var l = GetModelChildLocator(); return l ? l.FindChild(name) : null; }
         public static void Destroy(UnityEngine.Object obj) => UnityEngine.Object.Destroy(obj);
         public void PlayAnimation(string layer, string state, string param = null, float duration = 0f) { }
         public void PlayCrossfade(string layer, string state, string param, float duration, float crossfade) { }
@@ -83,14 +78,11 @@ namespace EntityStates
         public bool RollCrit() => characterBody && characterBody.RollCrit();
         public void StartAimMode(float duration = 2f, bool snap = false) { if (characterBody) characterBody.SetAimTimer(duration); }
         public void StartAimMode(Ray aimRay, float duration = 2f, bool snap = false) => StartAimMode(duration, snap);
-        public void AddRecoil(float verticalMin, float verticalMax, float horizontalMin, float horizontalMax) { }
-        public void SmallHop(CharacterMotor motor, float velocity) { if (motor) { motor.velocity.y = velocity; motor.isGrounded = false; } }
     }
 
     public class BaseSkillState : BaseState
     {
         public GenericSkill activatorSkillSlot { get; set; }
-        public bool IsKeyDownAuthority() => activatorSkillSlot && inputBank && activatorSkillSlot.IsKeyDown(inputBank);
     }
 
     public class Idle : EntityState { }
@@ -101,11 +93,6 @@ namespace EntityStates
     {
         public bool hasCharacterMotor => characterMotor;
         public bool hasCharacterDirection => characterDirection;
-        public bool hasCharacterBody => characterBody;
-        public bool hasInputBank => inputBank;
-        public bool hasRailMotor => false;
-        public bool hasModelAnimator => GetModelAnimator();
-        public bool useRootMotion;
     }
 
     /// <summary>The main state of a character: moves by the input bank, jumps, sprints, and fires held skills.</summary>
@@ -167,7 +154,6 @@ namespace EntityStates
     public class GenericCharacterDeath : BaseState
     {
         public virtual bool shouldAutoDestroy => true;
-        public float bodyPreservationDuration = 1f;
         public override void OnEnter()
         {
             base.OnEnter();
@@ -195,7 +181,6 @@ namespace EntityStates
 
 namespace RoR2
 {
-    public class SfxLocator : MonoBehaviour { public string deathSound = "", landingSound = "", fallDamageSound = ""; }
 
     public static class EntityStateCatalog
     {
@@ -212,7 +197,6 @@ namespace RoR2
         [NonSerialized] public EntityStates.EntityState state;
         [NonSerialized] public EntityStates.EntityState nextState;
         [NonSerialized] public bool destroying;
-        public CharacterBody commonComponents => GetComponent<CharacterBody>();
 
         public static EntityStateMachine FindByCustomName(GameObject obj, string customName)
         {
@@ -250,7 +234,6 @@ namespace RoR2
             state = newState;
             newState.OnEnter();
         }
-        public bool IsInMainState() => state != null && state.GetType() == mainStateType.stateType;
         void FixedUpdate()
         {
             if (nextState != null) SetState(nextState);
@@ -269,31 +252,22 @@ namespace RoR2
         }
     }
 
-    public class NetworkStateMachine : NetworkBehaviour
-    {
-        public EntityStateMachine[] stateMachines = new EntityStateMachine[0];
-    }
 
     public class SkillLocator : MonoBehaviour
     {
         public GenericSkill primary, secondary, utility, special;
-        public GenericSkill[] allSkills => GetComponents<GenericSkill>();
-        public GenericSkill FindSkill(string skillName) => allSkills.FirstOrDefault(s => s.skillName == skillName);
-        public void ResetSkills() { foreach (var s in allSkills) s.Reset(); }
     }
 
     public class GenericSkill : MonoBehaviour
     {
         public string skillName = "";
         public SkillFamily _skillFamily;
-        public bool hideInCharacterSelect;
         [NonSerialized] SkillDef overrideDef;
         [NonSerialized] public float rechargeStopwatch;
         [NonSerialized] int stockValue = -1;
         [NonSerialized] public float cooldownScale = 1f, flatCooldownReduction;
         [NonSerialized] public int bonusStockFromBody;
         public SkillFamily skillFamily => _skillFamily;
-        public SkillDef baseSkill => _skillFamily ? _skillFamily.defaultSkillDef : null;
         /// <summary>The skill the body has: an override, or the variant picked for the loadout (the first unless set).</summary>
         public SkillDef skillDef => overrideDef ? overrideDef : _skillFamily ? _skillFamily.SelectedSkillDef : null;
         public CharacterBody characterBody => GetComponent<CharacterBody>();
@@ -311,19 +285,7 @@ namespace RoR2
         public int stock { get { if (stockValue < 0) stockValue = maxStock; return stockValue; } set => stockValue = Mathf.Clamp(value, 0, Mathf.Max(maxStock, value)); }
         public float baseRechargeInterval => skillDef ? skillDef.baseRechargeInterval : 0f;
         public float finalRechargeInterval => Mathf.Max(0.5f, baseRechargeInterval * cooldownScale - flatCooldownReduction);
-        public float cooldownRemaining => stock >= maxStock ? 0f : finalRechargeInterval - rechargeStopwatch;
         public bool IsReady() => skillDef && stock >= skillDef.requiredStock;
-        public bool CanExecute() => IsReady() && stateMachine && (!skillDef.beginSkillCooldownOnSkillEnd || true);
-        public bool IsKeyDown(InputBankTest bank)
-        {
-            var l = characterBody ? characterBody.skillLocator : null;
-            if (!l) return false;
-            if (l.primary == this) return bank.skill1.down;
-            if (l.secondary == this) return bank.skill2.down;
-            if (l.utility == this) return bank.skill3.down;
-            if (l.special == this) return bank.skill4.down;
-            return false;
-        }
         /// <summary>Fires the skill when it has the stock and its machine accepts the interrupt; hooks run around it.</summary>
         public bool ExecuteIfReady() => On.RoR2.GenericSkill.Run(this, self => self.BaseExecuteIfReady());
         bool BaseExecuteIfReady()
@@ -341,18 +303,12 @@ namespace RoR2
             characterBody?.OnSkillActivated(this);
             return true;
         }
-        public void DeductStock(int count) => stock = Mathf.Max(0, stock - count);
-        public void AddOneStock() => stock = Mathf.Min(maxStock, stock + 1);
-        public void Reset() { stockValue = maxStock; rechargeStopwatch = 0f; }
         public void RunRecharge(float dt)
         {
             if (stock >= maxStock || baseRechargeInterval <= 0f) { rechargeStopwatch = 0f; if (stock < maxStock && skillDef && skillDef.baseRechargeInterval <= 0f) stockValue = maxStock; return; }
             rechargeStopwatch += dt;
             if (rechargeStopwatch >= finalRechargeInterval) { rechargeStopwatch = 0f; stockValue = Mathf.Min(maxStock, stock + (skillDef ? skillDef.rechargeStock : 1)); }
         }
-        public void SetSkillOverride(object source, SkillDef skillDef, GenericSkill.SkillOverridePriority priority) { overrideDef = skillDef; stockValue = -1; }
-        public void UnsetSkillOverride(object source, SkillDef skillDef, GenericSkill.SkillOverridePriority priority) { if (overrideDef == skillDef) { overrideDef = null; stockValue = -1; } }
-        public enum SkillOverridePriority { Default, Loadout, Upgrade, Replacement, Contextual, Network }
         void FixedUpdate() => RunRecharge(Time.fixedDeltaTime);
     }
 }
@@ -370,7 +326,7 @@ namespace RoR2.Skills
         public float baseRechargeInterval = 1f;
         public int baseMaxStock = 1, rechargeStock = 1, requiredStock = 1, stockToConsume = 1;
         public bool isCombatSkill = true, cancelSprintingOnActivation = true, canceledFromSprinting, forceSprintDuringState, fullRestockOnAssign = true;
-        public bool beginSkillCooldownOnSkillEnd, resetCooldownTimerOnUse, mustKeyPress, dontAllowPastMaxStocks, attackSpeedBuffsRestockSpeed;
+        public bool beginSkillCooldownOnSkillEnd, resetCooldownTimerOnUse, mustKeyPress;
         public int skillIndex = -1;
     }
 
@@ -381,8 +337,6 @@ namespace RoR2.Skills
         {
             public SkillDef skillDef;
             public UnlockableDef unlockableDef;
-            public string unlockableName;
-            public ViewablesCatalog.Node viewableNode;
         }
         public Variant[] variants = new Variant[0];
         public uint defaultVariantIndex;
@@ -390,18 +344,5 @@ namespace RoR2.Skills
         public int selectedVariantIndex = -1;
         public SkillDef defaultSkillDef => variants.Length > defaultVariantIndex ? variants[defaultVariantIndex].skillDef : null;
         public SkillDef SelectedSkillDef => selectedVariantIndex >= 0 && selectedVariantIndex < variants.Length ? variants[selectedVariantIndex].skillDef : defaultSkillDef;
-        public int catalogIndex = -1;
-    }
-}
-
-namespace RoR2
-{
-    public static class ViewablesCatalog
-    {
-        public class Node
-        {
-            public string name;
-            public Node(string name, bool isFolder, Node parent = null) { this.name = name; }
-        }
     }
 }

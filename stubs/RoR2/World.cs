@@ -16,7 +16,6 @@ namespace RoR2
         public delegate void CallbackDelegate(TArg argument, ref TResult? resultOverride);
         readonly List<CallbackDelegate> callbacks = new List<CallbackDelegate>();
         public void AddCallback(CallbackDelegate callback) => callbacks.Add(callback);
-        public void RemoveCallback(CallbackDelegate callback) => callbacks.Remove(callback);
         public void Clear() => callbacks.Clear();
         public TResult? Evaluate(TArg argument)
         {
@@ -40,7 +39,6 @@ namespace RoR2
         public SerializableEntityStateType passengerState;
         public Transform seatPosition, exitPosition;
         public float exitVelocityFraction = 1f;
-        public bool ejectOnCollision, hidePassenger, disablePassengerMotor, isEquipmentActivationAllowed;
         [NonSerialized] public GameObject passengerBodyObject;
         [NonSerialized] public PassengerInfo passengerInfo;
         [NonSerialized] public readonly CallbackCheck<Interactability, CharacterBody> enterVehicleAllowedCheck = new CallbackCheck<Interactability, CharacterBody>();
@@ -118,11 +116,8 @@ namespace RoR2
 
     public class ChestBehavior : MonoBehaviour
     {
-        [NonSerialized] public bool isChestOpened;
-        public Transform dropTransform;
         void OnEnable() => InstanceTracker.Add(this);
         void OnDisable() => InstanceTracker.Remove(this);
-        public void Open() => isChestOpened = true;
     }
 
     public class PurchaseInteraction : MonoBehaviour

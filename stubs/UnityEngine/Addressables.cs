@@ -4,13 +4,10 @@ using UnityEngine.ResourceManagement.AsyncOperations;
 
 namespace UnityEngine.ResourceManagement.AsyncOperations
 {
-    public enum AsyncOperationStatus { None, Succeeded, Failed }
     public struct AsyncOperationHandle<T>
     {
         internal T result;
         public T Result => result;
-        public bool IsDone => true;
-        public AsyncOperationStatus Status => result != null ? AsyncOperationStatus.Succeeded : AsyncOperationStatus.Failed;
         public T WaitForCompletion() => result;
     }
 }
@@ -30,7 +27,6 @@ namespace UnityEngine.AddressableAssets
         public string AssetGUID;
         public AssetReference() { }
         public AssetReference(string guid) { AssetGUID = guid; }
-        public bool RuntimeKeyIsValid() => !string.IsNullOrEmpty(AssetGUID);
     }
     public class AssetReferenceGameObject : AssetReference
     {

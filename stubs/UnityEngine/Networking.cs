@@ -12,7 +12,6 @@ namespace UnityEngine.Networking
     {
         public uint Value { get; }
         public NetworkInstanceId(uint value) { Value = value; }
-        public bool IsEmpty() => Value == 0;
         public static NetworkInstanceId Invalid => new NetworkInstanceId(uint.MaxValue);
         public bool Equals(NetworkInstanceId other) => Value == other.Value;
         public override bool Equals(object obj) => obj is NetworkInstanceId n && Equals(n);
@@ -38,7 +37,6 @@ namespace UnityEngine.Networking
         public bool isClient => true;
         public bool hasAuthority => true;
         public bool isLocalPlayer => false;
-        public uint assetId => 0;
     }
 
     public static class NetworkServer
@@ -46,7 +44,6 @@ namespace UnityEngine.Networking
         internal static uint lastId;
         internal static readonly Dictionary<uint, GameObject> objects = new Dictionary<uint, GameObject>();
         public static bool active = true;
-        public static bool dontListen = true;
         public static void Spawn(GameObject obj)
         {
             if (!obj) return;
@@ -54,11 +51,9 @@ namespace UnityEngine.Networking
             _ = identity.netId;
         }
         public static void Destroy(GameObject obj) => Object.Destroy(obj);
-        public static void UnSpawn(GameObject obj) { }
         public static GameObject FindLocalObject(NetworkInstanceId id) => objects.TryGetValue(id.Value, out var go) && go ? go : null;
     }
 
-    public static class NetworkClient { public static bool active = true; }
     public static class ClientScene
     {
         public static GameObject FindLocalObject(NetworkInstanceId id) => NetworkServer.FindLocalObject(id);
@@ -68,10 +63,8 @@ namespace UnityEngine.Networking
     {
         public uint syncVarDirtyBits { get; private set; }
         public void SetDirtyBit(uint bits) => syncVarDirtyBits |= bits;
-        public void ClearAllDirtyBits() => syncVarDirtyBits = 0;
         NetworkIdentity Identity => GetComponent<NetworkIdentity>() ?? gameObject.AddComponent<NetworkIdentity>();
         public NetworkInstanceId netId => Identity.netId;
-        public NetworkIdentity netIdentity => Identity;
         public bool isServer => NetworkServer.active;
         public bool isClient => true;
         public bool hasAuthority => true;
@@ -79,12 +72,6 @@ namespace UnityEngine.Networking
         public bool localPlayerAuthority => true;
         public virtual bool OnSerialize(NetworkWriter writer, bool initialState) => false;
         public virtual void OnDeserialize(NetworkReader reader, bool initialState) { }
-        public virtual void OnStartServer() { }
-        public virtual void OnStartClient() { }
-        public virtual void OnStartAuthority() { }
-        public virtual void PreStartClient() { }
-        public virtual int GetNetworkChannel() => 0;
-        public virtual float GetNetworkSendInterval() => 0.1f;
     }
 
     public class MessageBase
@@ -100,7 +87,6 @@ namespace UnityEngine.Networking
         public NetworkWriter() { writer = new BinaryWriter(stream, Encoding.UTF8); }
         public short Position => (short)stream.Position;
         public byte[] ToArray() { writer.Flush(); return stream.ToArray(); }
-        public byte[] AsArray() => ToArray();
         public void Write(byte v) => writer.Write(v);
         public void Write(sbyte v) => writer.Write(v);
         public void Write(bool v) => writer.Write(v);
@@ -130,12 +116,6 @@ namespace UnityEngine.Networking
         {
             do { byte b = (byte)(v & 0x7F); v >>= 7; if (v != 0) b |= 0x80; writer.Write(b); } while (v != 0);
         }
-        public void WritePackedUInt64(ulong v)
-        {
-            do { byte b = (byte)(v & 0x7F); v >>= 7; if (v != 0) b |= 0x80; writer.Write(b); } while (v != 0);
-        }
-        public void StartMessage(short type) { }
-        public void FinishMessage() { }
     }
 
     public class NetworkReader
@@ -159,10 +139,7 @@ namespace UnityEngine.Networking
         public string ReadString() => reader.ReadString();
         public char ReadChar() => reader.ReadChar();
         public byte[] ReadBytes(int count) => reader.ReadBytes(count);
-        public Vector2 ReadVector2() => new Vector2(ReadSingle(), ReadSingle());
         public Vector3 ReadVector3() => new Vector3(ReadSingle(), ReadSingle(), ReadSingle());
-        public Quaternion ReadQuaternion() => new Quaternion(ReadSingle(), ReadSingle(), ReadSingle(), ReadSingle());
-        public Color ReadColor() => new Color(ReadSingle(), ReadSingle(), ReadSingle(), ReadSingle());
         public NetworkInstanceId ReadNetworkId() => new NetworkInstanceId(ReadPackedUInt32());
         public GameObject ReadGameObject() => NetworkServer.FindLocalObject(new NetworkInstanceId(ReadPackedUInt32()));
         public T ReadMessage<T>() where T : MessageBase, new() { var m = new T(); m.Deserialize(this); return m; }
@@ -172,19 +149,6 @@ namespace UnityEngine.Networking
             do { b = reader.ReadByte(); v |= (uint)(b & 0x7F) << shift; shift += 7; } while ((b & 0x80) != 0);
             return v;
         }
-        public ulong ReadPackedUInt64()
-        {
-            ulong v = 0; int shift = 0; byte b;
-            do { b = reader.ReadByte(); v |= (ulong)(b & 0x7F) << shift; shift += 7; } while ((b & 0x80) != 0);
-            return v;
-        }
     }
 
-    [AttributeUsage(AttributeTargets.Field)] public sealed class SyncVar : Attribute { public string hook; }
-    [AttributeUsage(AttributeTargets.Method)] public sealed class Server : Attribute { }
-    [AttributeUsage(AttributeTargets.Method)] public sealed class ServerCallback : Attribute { }
-    [AttributeUsage(AttributeTargets.Method)] public sealed class Client : Attribute { }
-    [AttributeUsage(AttributeTargets.Method)] public sealed class ClientRpc : Attribute { }
-    [AttributeUsage(AttributeTargets.Method)] public sealed class Command : Attribute { }
-    [AttributeUsage(AttributeTargets.Class)] public sealed class NetworkSettings : Attribute { public int channel; public float sendInterval; }
 }

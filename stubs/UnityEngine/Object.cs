@@ -8,7 +8,6 @@ using System.Reflection;
 
 namespace UnityEngine
 {
-    [Flags] public enum HideFlags { None = 0, HideAndDontSave = 61, DontSave = 52 }
 
     public class Object
     {
@@ -18,7 +17,6 @@ namespace UnityEngine
         string objectName = "";
 
         public virtual string name { get => objectName; set => objectName = value; }
-        public HideFlags hideFlags { get; set; }
         public int GetInstanceID() => instanceId;
         public override string ToString() => name;
 
@@ -41,7 +39,6 @@ namespace UnityEngine
         }
         public static void DestroyImmediate(Object obj) => Engine.DestroyNow(obj);
         public static void DestroyImmediate(Object obj, bool allowAssets) => Engine.DestroyNow(obj);
-        public static void DontDestroyOnLoad(Object obj) { }
 
         public static T Instantiate<T>(T original) where T : Object => (T)Clone(original, null, true);
         public static GameObject Instantiate(GameObject original, Transform parent) => Instantiate(original, parent, false);
@@ -229,7 +226,6 @@ namespace UnityEngine
         }
 
         public static GameObject Find(string name) => Engine.liveObjects.FirstOrDefault(g => g && g.name == name && g.isLiveAndActive);
-        public void SendMessage(string methodName) { foreach (var c in components.ToArray()) if (c is MonoBehaviour m) Engine.Call(m, methodName); }
     }
 
     public class Component : Object
@@ -248,7 +244,6 @@ namespace UnityEngine
         public T[] GetComponentsInChildren<T>(bool includeInactive) => gameObject.GetComponentsInChildren<T>(includeInactive);
         public T GetComponentInParent<T>() => gameObject.GetComponentInParent<T>();
         public T[] GetComponentsInParent<T>(bool includeInactive = false) => gameObject.GetComponentsInParent<T>(includeInactive);
-        public bool CompareTag(string tag) => gameObject.tag == tag;
     }
 
     public class Behaviour : Component
@@ -276,10 +271,8 @@ namespace UnityEngine
         public Coroutine StartCoroutine(IEnumerator routine) => Engine.StartCoroutine(this, routine);
         public void StopCoroutine(Coroutine routine) { if (routine != null) routine.stopped = true; }
         public void StopCoroutine(IEnumerator routine) { foreach (var c in Engine.coroutines) if (c.routine == routine) c.stopped = true; }
-        public void StopAllCoroutines() { foreach (var c in Engine.coroutines) if (c.owner == this) c.stopped = true; }
         public void Invoke(string methodName, float time) => StartCoroutine(Delayed(methodName, time));
         IEnumerator Delayed(string methodName, float time) { yield return new WaitForSeconds(time); Engine.Call(this, methodName); }
-        public static void print(object message) => Debug.Log(message);
     }
 
     public class YieldInstruction { }
@@ -300,10 +293,6 @@ namespace UnityEngine
 
     [AttributeUsage(AttributeTargets.Field)] public sealed class SerializeField : Attribute { }
     [AttributeUsage(AttributeTargets.Field)] public sealed class HideInInspector : Attribute { }
-    [AttributeUsage(AttributeTargets.Field)] public sealed class TooltipAttribute : Attribute { public TooltipAttribute(string t) { } }
-    [AttributeUsage(AttributeTargets.Field)] public sealed class HeaderAttribute : Attribute { public HeaderAttribute(string t) { } }
-    [AttributeUsage(AttributeTargets.Field)] public sealed class RangeAttribute : Attribute { public RangeAttribute(float a, float b) { } }
-    [AttributeUsage(AttributeTargets.Class)] public sealed class DisallowMultipleComponent : Attribute { }
     [AttributeUsage(AttributeTargets.Class)] public sealed class DefaultExecutionOrder : Attribute
     {
         public int order;
@@ -324,8 +313,6 @@ namespace UnityEngine
         public static void LogWarning(object message) => Console.WriteLine("[Warning] " + message);
         public static void LogError(object message) => Console.Error.WriteLine("[Error] " + message);
         public static void LogException(Exception e) => Console.Error.WriteLine("[Exception] " + e);
-        public static void DrawLine(Vector3 a, Vector3 b, Color c, float t = 0f) { }
-        public static void DrawRay(Vector3 a, Vector3 b, Color c, float t = 0f) { }
     }
 
     public static class Time
@@ -335,8 +322,6 @@ namespace UnityEngine
         public static float deltaTime { get; internal set; } = 0.02f;
         public static float fixedDeltaTime { get; set; } = 0.02f;
         public static float unscaledDeltaTime => deltaTime;
-        public static float unscaledTime => time;
-        public static float timeScale { get; set; } = 1f;
         public static int frameCount { get; internal set; }
     }
 

@@ -9,8 +9,6 @@ namespace UnityEngine
     public enum QueryTriggerInteraction { UseGlobal, Ignore, Collide }
     public enum CollisionDetectionMode { Discrete, Continuous, ContinuousDynamic, ContinuousSpeculative }
     public enum RigidbodyInterpolation { None, Interpolate, Extrapolate }
-    public enum ForceMode { Force, Acceleration = 5, Impulse = 1, VelocityChange = 2 }
-    [Flags] public enum RigidbodyConstraints { None = 0, FreezeRotation = 112, FreezeAll = 126 }
 
     public struct RaycastHit
     {
@@ -99,11 +97,6 @@ namespace UnityEngine
         }
     }
 
-    public class MeshCollider : Collider
-    {
-        public Mesh sharedMesh;
-        public bool convex;
-    }
 
     public class Rigidbody : Component
     {
@@ -114,33 +107,14 @@ namespace UnityEngine
         public bool isKinematic, useGravity = true, freezeRotation, detectCollisions = true;
         public RigidbodyInterpolation interpolation;
         public CollisionDetectionMode collisionDetectionMode;
-        public RigidbodyConstraints constraints;
         public Vector3 position { get => transform.position; set => transform.position = value; }
         public Quaternion rotation { get => transform.rotation; set => transform.rotation = value; }
-        public Vector3 worldCenterOfMass => transform.position;
-        public void MovePosition(Vector3 p) => transform.position = p;
-        public void MoveRotation(Quaternion r) => transform.rotation = r;
-        public void AddForce(Vector3 force, ForceMode mode = ForceMode.Force)
-        {
-            if (isKinematic) return;
-            switch (mode)
-            {
-                case ForceMode.Force: velocity += force / mass * Time.fixedDeltaTime; break;
-                case ForceMode.Acceleration: velocity += force * Time.fixedDeltaTime; break;
-                case ForceMode.Impulse: velocity += force / mass; break;
-                default: velocity += force; break;
-            }
-        }
-        public void AddTorque(Vector3 torque, ForceMode mode = ForceMode.Force) { }
-        public void Sleep() { }
-        public void WakeUp() { }
     }
 
     public static class Physics
     {
         public const int DefaultRaycastLayers = ~(1 << 2);
         public const int AllLayers = -1;
-        public const int IgnoreRaycastLayer = 4;
         public static Vector3 gravity = new Vector3(0f, -9.81f, 0f);
 
         static Physics() { Engine.onPhysicsStep += Simulate; }
@@ -246,8 +220,6 @@ namespace UnityEngine
             => Candidates(layerMask, qti).Where(c => c.Distance(position, out _) <= radius).ToArray();
         public static int OverlapSphereNonAlloc(Vector3 position, float radius, Collider[] results, int layerMask = AllLayers, QueryTriggerInteraction qti = QueryTriggerInteraction.UseGlobal)
             => Fill(OverlapSphere(position, radius, layerMask, qti), results);
-        public static bool CheckSphere(Vector3 position, float radius, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction qti = QueryTriggerInteraction.UseGlobal)
-            => OverlapSphere(position, radius, layerMask, qti).Length > 0;
         public static Collider[] OverlapBox(Vector3 center, Vector3 halfExtents, Quaternion orientation, int layerMask = AllLayers, QueryTriggerInteraction qti = QueryTriggerInteraction.UseGlobal)
         {
             var inverse = Quaternion.Inverse(orientation);
@@ -267,7 +239,5 @@ namespace UnityEngine
             Array.Copy(found, results, n);
             return n;
         }
-        public static void IgnoreCollision(Collider a, Collider b, bool ignore = true) { }
-        public static void IgnoreLayerCollision(int a, int b, bool ignore = true) { }
     }
 }

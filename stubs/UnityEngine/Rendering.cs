@@ -10,8 +10,6 @@ namespace UnityEngine.Rendering
 {
     public enum ShadowCastingMode { Off, On, TwoSided, ShadowsOnly }
     public enum CullMode { Off, Front, Back }
-    public enum BlendMode { Zero, One, DstColor, SrcColor, OneMinusDstColor, SrcAlpha, OneMinusSrcColor, DstAlpha, OneMinusDstAlpha, SrcAlphaSaturate, OneMinusSrcAlpha }
-    public enum CompareFunction { Disabled, Never, Less, Equal, LessEqual, Greater, NotEqual, GreaterEqual, Always }
 }
 
 namespace UnityEngine
@@ -20,7 +18,6 @@ namespace UnityEngine
     public enum TextureWrapMode { Repeat, Clamp, Mirror, MirrorOnce }
     public enum FilterMode { Point, Bilinear, Trilinear }
     public enum LightType { Spot, Directional, Point, Area }
-    public enum LightShadows { None, Hard, Soft }
     public enum LineTextureMode { Stretch, Tile, DistributePerSegment, RepeatPerSegment }
     public enum LineAlignment { View, TransformZ, Local = 1 }
     public enum SpriteMeshType { FullRect, Tight }
@@ -37,7 +34,6 @@ namespace UnityEngine
             return shader;
         }
         public static void Register(Shader shader) => known[shader.name] = shader;
-        public static int PropertyToID(string name) => name.GetHashCode();
     }
 
     public class Material : Object
@@ -65,18 +61,9 @@ namespace UnityEngine
         public void SetFloat(string property, float value) => values[property] = value;
         public float GetFloat(string property) => values.TryGetValue(property, out var v) ? Convert.ToSingle(v) : 0f;
         public void SetInt(string property, int value) => values[property] = (float)value;
-        public int GetInt(string property) => (int)GetFloat(property);
         public void SetTexture(string property, Texture value) => values[property] = value;
         public Texture GetTexture(string property) => values.TryGetValue(property, out var v) ? v as Texture : null;
-        public void SetVector(string property, Vector4 value) => values[property] = value;
-        public Vector4 GetVector(string property) => values.TryGetValue(property, out var v) && v is Vector4 x ? x : default;
-        public void SetTextureScale(string property, Vector2 scale) => values[property + "_ST"] = scale;
-        public void SetTextureOffset(string property, Vector2 offset) => values[property + "_Offset"] = offset;
         public void EnableKeyword(string keyword) => keywords.Add(keyword);
-        public void DisableKeyword(string keyword) => keywords.Remove(keyword);
-        public bool IsKeywordEnabled(string keyword) => keywords.Contains(keyword);
-        public string[] shaderKeywords { get => keywords.ToArray(); set => keywords = new HashSet<string>(value ?? new string[0]); }
-        public void CopyPropertiesFromMaterial(Material other) { values = new Dictionary<string, object>(other.values); keywords = new HashSet<string>(other.keywords); }
     }
 
     public class Texture : Object
@@ -84,18 +71,14 @@ namespace UnityEngine
         public virtual int width { get; set; }
         public virtual int height { get; set; }
         public TextureWrapMode wrapMode { get; set; }
-        public TextureWrapMode wrapModeU { get => wrapMode; set => wrapMode = value; }
-        public TextureWrapMode wrapModeV { get => wrapMode; set => wrapMode = value; }
         public FilterMode filterMode { get; set; } = FilterMode.Bilinear;
         public int anisoLevel { get; set; } = 1;
-        public float mipMapBias { get; set; }
     }
 
     public class Texture2D : Texture
     {
         internal Color32[] pixels;
         public TextureFormat format { get; private set; }
-        public int mipmapCount { get; private set; } = 1;
         public Texture2D(int width, int height) : this(width, height, TextureFormat.RGBA32, true) { }
         public Texture2D(int width, int height, TextureFormat format, bool mipChain)
         {
@@ -119,24 +102,13 @@ namespace UnityEngine
             }
         }
         static Texture2D black;
-        public static Texture2D blackTexture
-        {
-            get
-            {
-                if (!black) { black = new Texture2D(4, 4) { name = "UnityBlack" }; for (int i = 0; i < black.pixels.Length; i++) black.pixels[i] = new Color32(0, 0, 0, 255); }
-                return black;
-            }
-        }
         public void SetPixel(int x, int y, Color color)
         {
             if (x < 0 || y < 0 || x >= width || y >= height) return;
             pixels[y * width + x] = color;
         }
-        public Color GetPixel(int x, int y) => pixels[Mathf.Clamp(y, 0, height - 1) * width + Mathf.Clamp(x, 0, width - 1)];
-        public Color GetPixelBilinear(float u, float v) => GetPixel(Mathf.FloorToInt(Mathf.Repeat(u, 1f) * width), Mathf.FloorToInt(Mathf.Repeat(v, 1f) * height));
         public void SetPixels(Color[] colors) { for (int i = 0; i < pixels.Length && i < colors.Length; i++) pixels[i] = colors[i]; }
         public void SetPixels32(Color32[] colors) { for (int i = 0; i < pixels.Length && i < colors.Length; i++) pixels[i] = colors[i]; }
-        public Color[] GetPixels() => pixels.Select(p => (Color)p).ToArray();
         public Color32[] GetPixels32() => (Color32[])pixels.Clone();
         public void Apply() { }
         public void Apply(bool updateMipmaps) { }
@@ -166,11 +138,8 @@ namespace UnityEngine
             }
             catch (Exception) { return false; }
         }
-        public static byte[] EncodeToPNG(this Texture2D texture) => new byte[0];
     }
 
-    public class RenderTexture : Texture { }
-    public class Cubemap : Texture { }
 
     public class Sprite : Object
     {
@@ -184,36 +153,24 @@ namespace UnityEngine
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit, uint extrude, SpriteMeshType meshType) => Create(texture, rect, pivot, pixelsPerUnit);
     }
 
-    public class TextAsset : Object
-    {
-        public byte[] bytes = new byte[0];
-        public string text => System.Text.Encoding.UTF8.GetString(bytes);
-    }
 
     public sealed class Mesh : Object
     {
         Vector3[] verts = new Vector3[0];
         int[] tris = new int[0];
         public Vector3[] normals = new Vector3[0];
-        public Vector4[] tangents = new Vector4[0];
         public Vector2[] uv = new Vector2[0], uv2 = new Vector2[0];
         public Color[] colors = new Color[0];
-        public Color32[] colors32 = new Color32[0];
         public BoneWeight[] boneWeights = new BoneWeight[0];
         public Matrix4x4[] bindposes = new Matrix4x4[0];
         public Bounds bounds;
-        public int subMeshCount = 1;
         public Vector3[] vertices { get => (Vector3[])verts.Clone(); set => verts = (Vector3[])(value ?? new Vector3[0]).Clone(); }
         public int[] triangles { get => (int[])tris.Clone(); set => tris = (int[])(value ?? new int[0]).Clone(); }
-        public int vertexCount => verts.Length;
-        public bool isReadable => true;
         public void SetVertices(List<Vector3> v) => verts = v.ToArray();
         public void SetNormals(List<Vector3> n) => normals = n.ToArray();
-        public void SetUVs(int channel, List<Vector2> uvs) { if (channel == 0) uv = uvs.ToArray(); else uv2 = uvs.ToArray(); }
         public void SetColors(List<Color> c) => colors = c.ToArray();
         public void SetTriangles(List<int> t, int submesh) => tris = t.ToArray();
         public void SetTriangles(int[] t, int submesh) => tris = (int[])t.Clone();
-        public int[] GetTriangles(int submesh) => triangles;
         public void RecalculateBounds()
         {
             if (verts.Length == 0) { bounds = default; return; }
@@ -221,10 +178,8 @@ namespace UnityEngine
             foreach (var v in verts) b.Encapsulate(v);
             bounds = b;
         }
-        public void RecalculateNormals() { if (normals.Length != verts.Length) normals = new Vector3[verts.Length]; }
         public void RecalculateTangents() { }
         public void MarkDynamic() { }
-        public void UploadMeshData(bool markNoLongerReadable) { }
         public void Clear() { verts = new Vector3[0]; tris = new int[0]; normals = new Vector3[0]; uv = new Vector2[0]; boneWeights = new BoneWeight[0]; }
     }
 
@@ -233,7 +188,6 @@ namespace UnityEngine
         public bool enabled = true, forceRenderingOff, receiveShadows = true;
         public ShadowCastingMode shadowCastingMode = ShadowCastingMode.On;
         public int sortingOrder;
-        public string sortingLayerName = "Default";
         [SerializeField] internal Material[] materials_ = new Material[0];
         public Bounds bounds => new Bounds(transform.position, Vector3.one * Collider.MaxScale(transform));
         public bool isVisible => enabled && gameObject.activeInHierarchy;
@@ -261,7 +215,6 @@ namespace UnityEngine
     {
         public Sprite sprite;
         public Color color = Color.white;
-        public bool flipX, flipY;
     }
     public class SkinnedMeshRenderer : Renderer
     {
@@ -270,7 +223,6 @@ namespace UnityEngine
         public Transform rootBone;
         public bool updateWhenOffscreen;
         public Bounds localBounds;
-        public void BakeMesh(Mesh mesh) { }
     }
     public class MeshFilter : Component
     {
@@ -283,7 +235,6 @@ namespace UnityEngine
         public Color startColor = Color.white, endColor = Color.white;
         public Gradient colorGradient = new Gradient();
         public AnimationCurve widthCurve = AnimationCurve.Linear(0, 1, 1, 1);
-        public bool useWorldSpace = true, loop;
         public int positionCount;
         public LineTextureMode textureMode;
         public LineAlignment alignment;
@@ -294,8 +245,6 @@ namespace UnityEngine
             if (points.Length < positionCount) Array.Resize(ref points, positionCount);
             if (index < points.Length) points[index] = position;
         }
-        public void SetPositions(Vector3[] positions) { points = (Vector3[])positions.Clone(); positionCount = points.Length; }
-        public Vector3 GetPosition(int index) => index < points.Length ? points[index] : Vector3.zero;
     }
     public class TrailRenderer : Renderer
     {
@@ -315,7 +264,6 @@ namespace UnityEngine
         public LightType type = LightType.Point;
         public Color color = Color.white;
         public float range = 10f, intensity = 1f, spotAngle = 30f, shadowStrength = 1f;
-        public LightShadows shadows;
         public int cullingMask = -1;
         public LightRenderMode renderMode;
     }
@@ -325,33 +273,19 @@ namespace UnityEngine
     {
         public static Camera main => allCameras.FirstOrDefault(c => c.isActiveAndEnabled);
         public static Camera[] allCameras => FindObjectsOfType<Camera>();
-        public float fieldOfView = 60f, nearClipPlane = 0.3f, farClipPlane = 1000f;
         public int cullingMask = -1;
-        public Vector3 WorldToScreenPoint(Vector3 p) => p;
-        public Vector3 WorldToViewportPoint(Vector3 p) => p;
     }
 
     public class Animator : Behaviour
     {
         public bool fireEvents = true, applyRootMotion;
         public float speed = 1f;
-        public RuntimeAnimatorController runtimeAnimatorController;
-        public Avatar avatar;
         readonly Dictionary<string, float> parameters = new Dictionary<string, float>();
         public void SetFloat(string name, float value) => parameters[name] = value;
         public float GetFloat(string name) => parameters.TryGetValue(name, out var v) ? v : 0f;
-        public void SetBool(string name, bool value) => parameters[name] = value ? 1f : 0f;
-        public bool GetBool(string name) => GetFloat(name) != 0f;
-        public void SetInteger(string name, int value) => parameters[name] = value;
-        public void SetTrigger(string name) => parameters[name] = 1f;
         public void Play(string state, int layer = -1, float normalizedTime = 0f) { }
-        public void CrossFadeInFixedTime(string state, float duration, int layer = -1) { }
-        public int GetLayerIndex(string name) => -1;
-        public void SetLayerWeight(int layer, float weight) { }
         public void Update(float deltaTime) { }
     }
-    public class RuntimeAnimatorController : Object { }
-    public class Avatar : Object { }
 
     public enum ParticleSystemStopBehavior { StopEmittingAndClear, StopEmitting }
     public enum ParticleSystemScalingMode { Hierarchy, Local, Shape }
@@ -410,8 +344,6 @@ namespace UnityEngine
             public Burst(float time, short count) : this() { this.time = time; this.count = count; cycleCount = 1; probability = 1f; }
             public Burst(float time, float count) : this() { this.time = time; this.count = count; cycleCount = 1; probability = 1f; }
             public Burst(float time, short min, short max) : this() { this.time = time; count = new MinMaxCurve(min, max); cycleCount = 1; probability = 1f; }
-            public short minCount { get => (short)count.constantMin; set => count.constantMin = value; }
-            public short maxCount { get => (short)count.constantMax; set => count.constantMax = value; }
         }
 
         /// <summary>The values every module of one particle system writes through to.</summary>
@@ -433,7 +365,7 @@ namespace UnityEngine
             public ParticleSystemShapeType shapeType = ParticleSystemShapeType.Cone;
             public float radius = 1f, angle = 25f, radiusThickness = 1f, arc = 360f;
             public Vector3 shapeScale = Vector3.one, shapePosition, shapeRotation;
-            public bool sizeEnabled, colorEnabled, rotationEnabled, velocityEnabled, noiseEnabled, trailsEnabled, limitEnabled;
+            public bool sizeEnabled, colorEnabled, rotationEnabled, velocityEnabled, noiseEnabled;
             public MinMaxCurve size = 1f, rotationZ = 0f, velocityX = 0f, velocityY = 0f, velocityZ = 0f, strength = 1f, limit = 1f;
             public MinMaxGradient overLifetimeColor = Color.white;
             public float frequency = 0.5f, dampen = 1f, trailRatio = 1f;
@@ -442,9 +374,6 @@ namespace UnityEngine
         [SerializeField] internal Data data = new Data();
         internal bool playing;
         public bool isPlaying => playing;
-        public bool isStopped => !playing;
-        public bool isEmitting => playing;
-        public int particleCount => 0;
         public float time => 0f;
         public void Play() => playing = true;
         public void Play(bool withChildren) { playing = true; if (withChildren) foreach (var ps in GetComponentsInChildren<ParticleSystem>(true)) ps.playing = true; }
@@ -452,8 +381,6 @@ namespace UnityEngine
         public void Stop(bool withChildren) => Stop(withChildren, ParticleSystemStopBehavior.StopEmitting);
         public void Stop(bool withChildren, ParticleSystemStopBehavior behavior) { playing = false; if (withChildren) foreach (var ps in GetComponentsInChildren<ParticleSystem>(true)) ps.playing = false; }
         public void Clear(bool withChildren = true) { }
-        public void Pause() => playing = false;
-        public void Emit(int count) { }
         public void Simulate(float t) { }
 
         public MainModule main => new MainModule(this);
@@ -475,11 +402,8 @@ namespace UnityEngine
             public float duration { get => d.duration; set => d.duration = value; }
             public MinMaxCurve startDelay { get => d.startDelay; set => d.startDelay = value.constant; }
             public MinMaxCurve startLifetime { get => d.startLifetime; set => d.startLifetime = value; }
-            public float startLifetimeMultiplier { get => d.startLifetime.constant; set => d.startLifetime.constant = value; }
             public MinMaxCurve startSpeed { get => d.startSpeed; set => d.startSpeed = value; }
-            public float startSpeedMultiplier { get => d.startSpeed.constant; set => d.startSpeed.constant = value; }
             public MinMaxCurve startSize { get => d.startSize; set => d.startSize = value; }
-            public float startSizeMultiplier { get => d.startSize.constant; set => d.startSize.constant = value; }
             public bool startSize3D { get => d.startSize3D; set => d.startSize3D = value; }
             public MinMaxCurve startSizeX { get => d.startSizeX; set => d.startSizeX = value; }
             public MinMaxCurve startSizeY { get => d.startSizeY; set => d.startSizeY = value; }
@@ -487,7 +411,6 @@ namespace UnityEngine
             public MinMaxCurve startRotation { get => d.startRotation; set => d.startRotation = value; }
             public MinMaxGradient startColor { get => d.startColor; set => d.startColor = value; }
             public MinMaxCurve gravityModifier { get => d.gravity; set => d.gravity = value; }
-            public float gravityModifierMultiplier { get => d.gravity.constant; set => d.gravity.constant = value; }
             public float simulationSpeed { get => d.simulationSpeed; set => d.simulationSpeed = value; }
             public int maxParticles { get => d.maxParticles; set => d.maxParticles = value; }
             public ParticleSystemScalingMode scalingMode { get => d.scalingMode; set => d.scalingMode = value; }
@@ -501,11 +424,9 @@ namespace UnityEngine
             public MinMaxCurve rateOverTime { get => d.rateOverTime; set => d.rateOverTime = value; }
             public float rateOverTimeMultiplier { get => d.rateOverTime.constant; set => d.rateOverTime.constant = value; }
             public MinMaxCurve rateOverDistance { get => d.rateOverDistance; set => d.rateOverDistance = value; }
-            public float rateOverDistanceMultiplier { get => d.rateOverDistance.constant; set => d.rateOverDistance.constant = value; }
             public int burstCount { get => d.bursts.Length; set => Array.Resize(ref d.bursts, value); }
             public void SetBursts(Burst[] bursts) => d.bursts = (Burst[])bursts.Clone();
             public void SetBursts(Burst[] bursts, int size) { d.bursts = new Burst[size]; Array.Copy(bursts, d.bursts, size); }
-            public int GetBursts(Burst[] bursts) { Array.Copy(d.bursts, bursts, Math.Min(bursts.Length, d.bursts.Length)); return d.bursts.Length; }
             public Burst GetBurst(int index) => d.bursts[index];
             public void SetBurst(int index, Burst burst) { if (index >= d.bursts.Length) Array.Resize(ref d.bursts, index + 1); d.bursts[index] = burst; }
         }
@@ -529,7 +450,6 @@ namespace UnityEngine
             internal SizeOverLifetimeModule(ParticleSystem p) { d = p.data; }
             public bool enabled { get => d.sizeEnabled; set => d.sizeEnabled = value; }
             public MinMaxCurve size { get => d.size; set => d.size = value; }
-            public float sizeMultiplier { get => d.size.curveMultiplier; set => d.size.curveMultiplier = value; }
         }
         public struct ColorOverLifetimeModule
         {
@@ -544,7 +464,6 @@ namespace UnityEngine
             internal RotationOverLifetimeModule(ParticleSystem p) { d = p.data; }
             public bool enabled { get => d.rotationEnabled; set => d.rotationEnabled = value; }
             public MinMaxCurve z { get => d.rotationZ; set => d.rotationZ = value; }
-            public float zMultiplier { get => d.rotationZ.constant; set => d.rotationZ.constant = value; }
         }
         public struct VelocityOverLifetimeModule
         {

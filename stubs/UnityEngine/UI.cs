@@ -14,8 +14,6 @@ namespace UnityEngine
     {
         public RenderMode renderMode;
         public int sortingOrder;
-        public float scaleFactor = 1f;
-        public bool overrideSorting;
     }
 }
 
@@ -27,8 +25,6 @@ namespace UnityEngine.UI
         public bool raycastTarget = true;
         public Material material;
         public RectTransform rectTransform => transform as RectTransform ?? gameObject.AddComponent<RectTransform>();
-        public void SetAllDirty() { }
-        public void CrossFadeAlpha(float alpha, float duration, bool ignoreTimeScale) => color.a = alpha;
     }
     public class MaskableGraphic : Graphic { public bool maskable = true; }
 
@@ -36,37 +32,23 @@ namespace UnityEngine.UI
     {
         public enum Type { Simple, Sliced, Tiled, Filled }
         public enum FillMethod { Horizontal, Vertical, Radial90, Radial180, Radial360 }
-        public enum OriginHorizontal { Left, Right }
-        public enum OriginVertical { Bottom, Top }
-        public Sprite sprite, overrideSprite;
+        public Sprite sprite;
         public Type type;
         public FillMethod fillMethod = FillMethod.Radial360;
         public int fillOrigin;
         public bool fillClockwise = true, preserveAspect, fillCenter = true;
         public float fillAmount = 1f, pixelsPerUnitMultiplier = 1f;
     }
-    public class RawImage : MaskableGraphic
-    {
-        public Texture texture;
-        public Rect uvRect = new Rect(0, 0, 1, 1);
-    }
     public class Text : MaskableGraphic
     {
         public string text = "";
         public int fontSize = 14;
-    }
-    public class LayoutElement : MonoBehaviour
-    {
-        public float minWidth = -1, minHeight = -1, preferredWidth = -1, preferredHeight = -1, flexibleWidth = -1, flexibleHeight = -1;
-        public bool ignoreLayout;
     }
 }
 
 namespace TMPro
 {
     public enum TextAlignmentOptions { TopLeft = 257, Top = 258, Left = 513, Center = 514, Right = 516, Midline = 4098, Bottom = 1026, BottomLeft = 1025 }
-    public enum FontStyles { Normal = 0, Bold = 1, Italic = 2 }
-    public enum TextOverflowModes { Overflow, Ellipsis, Masking, Truncate }
     public class TMP_FontAsset : UnityEngine.Object { public UnityEngine.Material material; }
 
     public class TMP_Text : UnityEngine.UI.MaskableGraphic
@@ -79,13 +61,8 @@ namespace TMPro
         public TMP_FontAsset font;
         public UnityEngine.Material fontSharedMaterial;
         public UnityEngine.Color32 outlineColor;
-        public FontStyles fontStyle;
-        public TextOverflowModes overflowMode;
         /// <summary>A plain estimate: half the font size per character, with rich text tags left out.</summary>
         public float preferredWidth => System.Text.RegularExpressions.Regex.Replace(value, "<[^>]*>", "").Length * fontSize * 0.5f;
-        public float preferredHeight => fontSize;
-        public void SetText(string text) => this.text = text;
-        public void ForceMeshUpdate() { }
     }
     public class TextMeshProUGUI : TMP_Text { }
     public class TextMeshPro : TMP_Text { }
