@@ -134,6 +134,26 @@ namespace SilverTheHedgehog.Example
             Engine.RunFixedSteps(2);
         }
 
+        /// <summary>What the loaded game holds of Silver: his body and survivor, skins and skills, and what the optional mods show of him.</summary>
+        public static string DescribeLoad()
+        {
+            var text = new StringBuilder();
+            var index = BodyCatalog.FindBodyIndex(SilverTheHedgehogPlugin.MODNAME);
+            var survivor = SurvivorCatalog.allSurvivorDefs.FirstOrDefault(s => s.bodyPrefab == BodyCatalog.GetBodyPrefab(index));
+            text.AppendLine($"Loaded  body={SilverTheHedgehogPlugin.MODNAME} (index {(int)index}) survivor={(survivor ? Language.GetString(survivor.displayNameToken) : "-")} "
+                + $"skins=[{string.Join(", ", SkinCatalog.GetBodySkinDefs(index).Select(s => Language.GetString(s.nameToken)))}]");
+            var prefab = BodyCatalog.GetBodyPrefab(index);
+            if (prefab)
+                foreach (var skill in prefab.GetComponents<GenericSkill>())
+                    text.AppendLine($"  {skill.skillName}: {string.Join(" / ", skill.skillFamily.variants.Select(v => Language.GetString(v.skillDef.skillNameToken)))}");
+            if (RiskOfOptions.ModSettingsManager.pages.TryGetValue("SilverTheHedgehog", out var page))
+                text.AppendLine($"Settings icon={(page.icon ? page.icon.name : "-")} " + string.Join(", ", page.options.OfType<RiskOfOptions.Options.CheckBoxOption>().Select(o => o.Name + "=" + o.Value)));
+            if (Chainloader.PluginInfos.ContainsKey("droppod.lookingglass"))
+                foreach (var buff in new[] { "bdSilverBoost", "bdSilverPsychicGrabMode" })
+                    text.AppendLine($"LookingGlass {Language.GetString("NAME_" + buff)}: {Language.GetString("DESCRIPTION_" + buff)}");
+            return text.ToString().TrimEnd();
+        }
+
         public static string Describe()
         {
             var text = new StringBuilder();
@@ -146,6 +166,11 @@ namespace SilverTheHedgehog.Example
                 text.AppendLine($"Silver  Body={Name(bodyState)} Weapon={Name(weaponState)} boost={(boost ? boost.boostMeter : 0f):F1}/{(boost ? boost.maxBoostMeter : 0f):F0} "
                     + $"held={Components.PsychicHoldController.CountHeld(silver)} health={silver.healthComponent.health:F1} armor={silver.armor:F0} speed={silver.moveSpeed:F2} "
                     + $"pos={silver.transform.position} buffs=[{string.Join(",", buffs)}]");
+                var model = silver.modelLocator.modelTransform;
+                var skins = model.GetComponent<ModelSkinController>();
+                var animator = Rig.SilverAnimator.Find(model);
+                text.AppendLine($"        skin={Language.GetString(skins.skins[skins.currentSkinIndex].nameToken)} clip={(animator ? animator.BaseClip : "-")} "
+                    + $"unlocked=[{string.Join(",", user.userProfile.achievementsList)}]");
             }
             else text.AppendLine("Silver  (gone)");
             foreach (var body in CharacterBody.readOnlyInstancesList)

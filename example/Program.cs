@@ -14,6 +14,7 @@ namespace SilverTheHedgehog.Example
         {
             var words = args.Select(a => a.ToLowerInvariant()).ToArray();
             Host.Load(words.Where(w => Host.optionalMods.Contains(w)));
+            Console.WriteLine(Host.DescribeLoad());
             string skin = words.FirstOrDefault(w => !Host.optionalMods.Contains(w)) ?? "default";
             Host.SpawnSilver(skin);
             Host.Step(1);

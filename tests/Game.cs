@@ -35,6 +35,8 @@ namespace SilverTheHedgehog.Tests
         protected static CharacterBody Silver(string skin = "Default")
         {
             var body = Host.SpawnSilver(skin);
+            // No critical hits, so damage comes out exact.
+            body.baseCrit = 0f;
             Host.Step(1);
             return body;
         }

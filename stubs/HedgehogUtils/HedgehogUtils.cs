@@ -35,7 +35,6 @@ namespace HedgehogUtils
             content.entityStateTypes.Add(new[] { typeof(Boost.EntityStates.Boost), typeof(Boost.EntityStates.BoostIdle), typeof(Boost.EntityStates.Brake), typeof(Miscellaneous.Death), typeof(Launched) });
             ContentManager.collectContentPackProviders += add => add(this);
             On.RoR2.CharacterDeathBehavior.OnDeath += HoldBackDeath;
-            RecalculateStatsAPI.GetStatCoefficients += (body, args) => { };
         }
 
         /// <summary>A body under suppressDeathBuff or mid-launch does not die yet; the check waits one step, so a buff added right after the killing blow still holds it.</summary>
