@@ -48,6 +48,15 @@ namespace SilverTheHedgehog.Tests
             return enemy;
         }
 
+        /// <summary>Runs the test with the Psychic Knife picked for the primary, as a loadout picks it.</summary>
+        protected static void WithKnife(CharacterBody silver, Action test)
+        {
+            var family = silver.skillLocator.primary.skillFamily;
+            family.selectedVariantIndex = 1;
+            try { test(); }
+            finally { family.selectedVariantIndex = -1; }
+        }
+
         protected static BoostLogic Meter(CharacterBody body) => body.GetComponent<BoostLogic>();
 
         protected static string State(CharacterBody body, string machine) => EntityStateMachine.FindByCustomName(body.gameObject, machine).state.GetType().Name;

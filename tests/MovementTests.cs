@@ -24,6 +24,8 @@ namespace SilverTheHedgehog.Tests
             Assert.Equal(50f, silver.armor, 3);
             Assert.Equal(walk * (1f + StaticValues.silverPowerBoostSpeed), silver.moveSpeed, 3);
             Assert.Equal(100f - StaticValues.silverBoostNetDrain * 50 * Time.fixedDeltaTime, Meter(silver).boostMeter, 1);
+            var model = silver.modelLocator.modelTransform.GetComponent<CharacterModel>();
+            Assert.Contains(model.temporaryOverlays, o => o.originalMaterial == Modules.Assets.PowerBoostOverlay);
             Host.Step(60);
             Assert.False(silver.HasBuff(Buffs.boostBuff));
             Assert.Equal(0f, silver.armor, 3);
@@ -38,6 +40,7 @@ namespace SilverTheHedgehog.Tests
             Host.move = Vector3.forward;
             Host.Step(30, Buttons.Utility);
             Assert.False(((PowerBoostLogic)Meter(silver)).powerBoosting);
+            Assert.DoesNotContain(silver.modelLocator.modelTransform.GetComponent<CharacterModel>().temporaryOverlays, o => o.originalMaterial == Modules.Assets.PowerBoostOverlay);
             Assert.Equal(walk * (1f + StaticValues.silverBoostSpeed), silver.moveSpeed, 3);
         }
 

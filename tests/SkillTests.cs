@@ -79,17 +79,14 @@ namespace SilverTheHedgehog.Tests
         public void KnifeTapPiercesUpToItsCount()
         {
             var silver = Silver();
-            var family = silver.skillLocator.primary.skillFamily;
-            family.selectedVariantIndex = 1;
-            try
+            WithKnife(silver, () =>
             {
                 var enemies = Enumerable.Range(0, StaticValues.knifeTapPierce + 1).Select(i => Enemy(new Vector3(0f, 0f, 4f + 3f * i))).ToList();
                 Host.Step(1, Buttons.Primary);
                 Assert.Equal("PsychicKnife", State(silver, "Weapon"));
                 Host.Step(40);
                 Assert.Equal(StaticValues.knifeTapPierce, enemies.Count(e => Health(e) < 100f));
-            }
-            finally { family.selectedVariantIndex = -1; }
+            });
         }
     }
 
@@ -99,9 +96,7 @@ namespace SilverTheHedgehog.Tests
         public void ChargedKnifeLevelsWidenToASlashThatHitsEverythingInFront()
         {
             var silver = Silver();
-            var family = silver.skillLocator.primary.skillFamily;
-            family.selectedVariantIndex = 1;
-            try
+            WithKnife(silver, () =>
             {
                 var enemies = new[] { -5f, -2f, 2f, 5f }.Select(x => Enemy(new Vector3(x, 0f, 6f))).ToList();
                 Host.Step(1, Buttons.Primary);
@@ -111,8 +106,7 @@ namespace SilverTheHedgehog.Tests
                 Host.Step(Mathf.CeilToInt(StaticValues.knifeChargeTime.Sum() / Time.fixedDeltaTime) + 10, Buttons.Primary | Buttons.Secondary);
                 Host.Step(30);
                 Assert.All(enemies, e => Assert.Equal(1000f - StaticValues.knifeDamage[StaticValues.knifeDamage.Length - 1] * silver.damage, Health(e), 2));
-            }
-            finally { family.selectedVariantIndex = -1; }
+            });
         }
     }
 
