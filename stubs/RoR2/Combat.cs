@@ -201,7 +201,7 @@ namespace RoR2
             {
                 case SortMode.Distance: candidates = candidates.OrderBy(c => c.distance).ToList(); break;
                 case SortMode.Angle: candidates = candidates.OrderByDescending(c => c.dot).ToList(); break;
-                case SortMode.DistanceAndAngle: candidates = candidates.OrderBy(c => -c.dot * maxDistanceFilter + c.distance).ToList(); break;
+                case SortMode.DistanceAndAngle: candidates = candidates.OrderBy(c => c.distance * (2f - c.dot)).ToList(); break;
             }
         }
         public void FilterOutGameObject(GameObject go) => candidates.RemoveAll(c => c.box.healthComponent && c.box.healthComponent.gameObject == go);

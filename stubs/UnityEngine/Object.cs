@@ -334,7 +334,7 @@ namespace UnityEngine
         internal static readonly HashSet<MonoBehaviour> started = new HashSet<MonoBehaviour>();
         internal static readonly List<(Object obj, float time)> destroyQueue = new List<(Object, float)>();
         internal static readonly List<Coroutine> coroutines = new List<Coroutine>();
-        /// <summary>Runs after FixedUpdate each step: the physics simulation and whatever the game stand-in adds.</summary>
+        /// <summary>Runs after FixedUpdate and the physics simulation each step, for what the game stand-in adds.</summary>
         public static event Action onPhysicsStep;
 
         /// <summary>A copy of original that is a prefab: not live in the scene, no messages run on it.</summary>
@@ -357,6 +357,7 @@ namespace UnityEngine
             var behaviours = Running();
             foreach (var b in behaviours) if (b.isActiveAndEnabled && started.Add(b)) Call(b, "Start");
             foreach (var b in behaviours) if (b.isActiveAndEnabled) Call(b, "FixedUpdate");
+            Physics.Simulate();
             onPhysicsStep?.Invoke();
             ResumeCoroutines(y => y is WaitForFixedUpdate);
             behaviours = Running();

@@ -117,9 +117,7 @@ namespace UnityEngine
         public const int AllLayers = -1;
         public static Vector3 gravity = new Vector3(0f, -9.81f, 0f);
 
-        static Physics() { Engine.onPhysicsStep += Simulate; }
-
-        static void Simulate()
+        internal static void Simulate()
         {
             float dt = Time.fixedDeltaTime;
             foreach (var body in Rigidbody.all.ToArray())
