@@ -6,6 +6,17 @@ using UnityEngine;
 
 namespace On.RoR2
 {
+    internal static class HookChain
+    {
+        /// <summary>Wraps the body in each hook in the order added, so the last one added runs first.</summary>
+        internal static TOrig Build<TOrig, THook>(List<THook> hooks, TOrig body, Func<THook, TOrig, TOrig> wrap)
+        {
+            var chain = body;
+            foreach (var hook in hooks.ToArray()) chain = wrap(hook, chain);
+            return chain;
+        }
+    }
+
     public static class FootstepHandler
     {
         public delegate void orig_Footstep_string_GameObject(global::RoR2.FootstepHandler self, string childName, GameObject footstepEffect);
@@ -14,9 +25,7 @@ namespace On.RoR2
         public static event hook_Footstep_string_GameObject Footstep_string_GameObject { add => hooks.Add(value); remove => hooks.Remove(value); }
         internal static void Run(global::RoR2.FootstepHandler self, string childName, GameObject effect, orig_Footstep_string_GameObject body)
         {
-            var chain = body;
-            foreach (var h in hooks.ToArray()) { var inner = chain; chain = (s, c, e) => h(inner, s, c, e); }
-            chain(self, childName, effect);
+            HookChain.Build(hooks, body, (h, inner) => (s, c, e) => h(inner, s, c, e))(self, childName, effect);
         }
     }
 
@@ -28,9 +37,7 @@ namespace On.RoR2
         public static event hook_TakeDamage TakeDamage { add => hooks.Add(value); remove => hooks.Remove(value); }
         internal static void Run(global::RoR2.HealthComponent self, global::RoR2.DamageInfo info, orig_TakeDamage body)
         {
-            var chain = body;
-            foreach (var h in hooks.ToArray()) { var inner = chain; chain = (s, d) => h(inner, s, d); }
-            chain(self, info);
+            HookChain.Build(hooks, body, (h, inner) => (s, d) => h(inner, s, d))(self, info);
         }
     }
 
@@ -42,9 +49,7 @@ namespace On.RoR2
         public static event hook_ExecuteIfReady ExecuteIfReady { add => hooks.Add(value); remove => hooks.Remove(value); }
         internal static bool Run(global::RoR2.GenericSkill self, orig_ExecuteIfReady body)
         {
-            var chain = body;
-            foreach (var h in hooks.ToArray()) { var inner = chain; chain = s => h(inner, s); }
-            return chain(self);
+            return HookChain.Build(hooks, body, (h, inner) => s => h(inner, s))(self);
         }
     }
 
@@ -56,9 +61,7 @@ namespace On.RoR2
         public static event hook_FindBestInteractableObject FindBestInteractableObject { add => hooks.Add(value); remove => hooks.Remove(value); }
         internal static GameObject Run(global::RoR2.InteractionDriver self, orig_FindBestInteractableObject body)
         {
-            var chain = body;
-            foreach (var h in hooks.ToArray()) { var inner = chain; chain = s => h(inner, s); }
-            return chain(self);
+            return HookChain.Build(hooks, body, (h, inner) => s => h(inner, s))(self);
         }
     }
 
@@ -70,9 +73,7 @@ namespace On.RoR2
         public static event hook_OnLogin OnLogin { add => hooks.Add(value); remove => hooks.Remove(value); }
         internal static void Run(global::RoR2.UserProfile self, orig_OnLogin body)
         {
-            var chain = body;
-            foreach (var h in hooks.ToArray()) { var inner = chain; chain = s => h(inner, s); }
-            chain(self);
+            HookChain.Build(hooks, body, (h, inner) => s => h(inner, s))(self);
         }
     }
 
@@ -84,9 +85,7 @@ namespace On.RoR2
         public static event hook_RecalculateStats RecalculateStats { add => hooks.Add(value); remove => hooks.Remove(value); }
         internal static void Run(global::RoR2.CharacterBody self, orig_RecalculateStats body)
         {
-            var chain = body;
-            foreach (var h in hooks.ToArray()) { var inner = chain; chain = s => h(inner, s); }
-            chain(self);
+            HookChain.Build(hooks, body, (h, inner) => s => h(inner, s))(self);
         }
     }
 
@@ -98,9 +97,7 @@ namespace On.RoR2
         public static event hook_OnDeath OnDeath { add => hooks.Add(value); remove => hooks.Remove(value); }
         internal static void Run(global::RoR2.CharacterDeathBehavior self, orig_OnDeath body)
         {
-            var chain = body;
-            foreach (var h in hooks.ToArray()) { var inner = chain; chain = s => h(inner, s); }
-            chain(self);
+            HookChain.Build(hooks, body, (h, inner) => s => h(inner, s))(self);
         }
     }
 }
