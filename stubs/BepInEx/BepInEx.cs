@@ -69,16 +69,14 @@ namespace BepInEx.Bootstrap
     public static class Chainloader
     {
         public static Dictionary<string, PluginInfo> PluginInfos { get; } = new Dictionary<string, PluginInfo>();
-        public static GameObject ManagerObject { get; private set; }
         static readonly ManualLogSource log = Logger.CreateLogSource("BepInEx");
 
         /// <summary>
         /// Loads the plugin types: those whose hard dependencies are missing are skipped, the rest are
-        /// created in dependency order (soft ones first when present) on the manager object, so that Awake runs.
+        /// created in dependency order (soft ones first when present), each on its own GameObject, so that Awake runs.
         /// </summary>
         public static void LoadPlugins(IEnumerable<Type> pluginTypes)
         {
-            if (!ManagerObject) ManagerObject = new GameObject("BepInEx_Manager");
             var pending = pluginTypes.Select(t => (type: t, meta: (BepInPlugin)Attribute.GetCustomAttribute(t, typeof(BepInPlugin)),
                 deps: t.GetCustomAttributes(typeof(BepInDependency), true).Cast<BepInDependency>().ToArray()))
                 .Where(p => p.meta != null).ToList();
@@ -98,7 +96,7 @@ namespace BepInEx.Bootstrap
                 PluginInfos[ready.meta.GUID] = info;
                 log.LogInfo($"Loading [{ready.meta.Name} {ready.meta.Version}]");
                 BaseUnityPlugin.loading = info;
-                try { info.Instance = (BaseUnityPlugin)ManagerObject.AddComponent(ready.type); }
+                try { info.Instance = (BaseUnityPlugin)new GameObject(ready.meta.Name).AddComponent(ready.type); }
                 finally { BaseUnityPlugin.loading = null; }
             }
         }
