@@ -79,6 +79,17 @@ namespace SilverTheHedgehog.Tests
         }
 
         [Fact]
+        public void AHeldObjectGlowsForTheWholeHold()
+        {
+            var silver = Silver();
+            var chest = Host.SpawnChest(new Vector3(0f, 0f, 2f));
+            Host.Step(1, Buttons.Special);
+            Host.Step(250);
+            Assert.Contains(chest, PsychicHoldController.heldInteractables);
+            Assert.Contains(chest.GetComponentsInChildren<Transform>(), t => t.name.StartsWith("SilverPsychicSlapHand"));
+        }
+
+        [Fact]
         public void GrabModeEndsAndDropsEverythingWhenTheMeterEmpties()
         {
             var silver = Silver();
