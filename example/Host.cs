@@ -178,6 +178,8 @@ namespace SilverTheHedgehog.Example
                     text.AppendLine($"{body.name,-24} health={body.healthComponent.health:F1} pos={body.transform.position} state={Name(EntityStateMachine.FindByCustomName(body.gameObject, "Body"))}");
             foreach (var projectile in InstanceTracker.GetInstancesList<ProjectileController>())
                 text.AppendLine($"{projectile.name,-24} projectile pos={projectile.transform.position}");
+            foreach (var chest in InstanceTracker.GetInstancesList<ChestBehavior>())
+                text.AppendLine($"{chest.name,-24} chest held={Components.PsychicHoldController.heldInteractables.Contains(chest.gameObject)} pos={chest.transform.position}");
             return text.ToString().TrimEnd();
         }
 
