@@ -436,7 +436,11 @@ namespace UnityEngine
             if (obj is GameObject go)
             {
                 foreach (var child in go.transform.children.ToArray()) DestroyNow(child.gameObject);
-                foreach (var c in go.components.ToArray()) if (!(c is Transform)) DestroyNow(c);
+                // As in Unity, every component gets OnDisable, then OnDestroy, while the others can still be found.
+                var components = go.components.ToArray();
+                foreach (var c in components) if (c is MonoBehaviour m && enabledCalled.Remove(m)) Call(m, "OnDisable");
+                foreach (var c in components) if (c is MonoBehaviour m && awoken.Remove(m)) Call(m, "OnDestroy");
+                foreach (var c in components) if (!(c is Transform)) DestroyNow(c);
                 go.transform.SetParent(null, false);
                 go.destroyed = true;
                 go.transform.destroyed = true;
