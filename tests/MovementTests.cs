@@ -107,7 +107,7 @@ namespace SilverTheHedgehog.Tests
             var label = hud.GetComponentsInChildren<TMPro.TMP_Text>(true).Single();
             Assert.Contains("0/" + StaticValues.psychicHoldMax, label.text);
             Host.Step(20, Buttons.Primary | Buttons.Secondary);
-            Assert.True(hud.GetComponentsInChildren<Image>(true).Count(i => i.gameObject.name.Contains("Tick")) >= 1);
+            Assert.Equal(StaticValues.psychicOrbChargeTime.Length, hud.GetComponentsInChildren<Image>(true).Count(i => i.gameObject.name.StartsWith("Tick")));
         }
     }
 }
