@@ -95,7 +95,7 @@ namespace R2API
     {
         public class StatHookEventArgs : EventArgs
         {
-            public float baseHealthAdd, healthMultAdd, baseShieldAdd, shieldMultAdd, baseRegenAdd, regenMultAdd;
+            public float baseHealthAdd, healthMultAdd, baseRegenAdd, regenMultAdd;
             public float baseMoveSpeedAdd, moveSpeedMultAdd, moveSpeedReductionMultAdd, jumpPowerMultAdd;
             public float baseDamageAdd, damageMultAdd, baseAttackSpeedAdd, attackSpeedMultAdd, critAdd, armorAdd;
             public int jumpCountAdd;
@@ -110,7 +110,6 @@ namespace R2API
                 var args = new StatHookEventArgs();
                 GetStatCoefficients?.Invoke(self, args);
                 self.maxHealth = (self.maxHealth + args.baseHealthAdd) * (1f + args.healthMultAdd);
-                self.maxShield = (self.maxShield + args.baseShieldAdd) * (1f + args.shieldMultAdd);
                 self.regen = (self.regen + args.baseRegenAdd) * (1f + args.regenMultAdd);
                 self.moveSpeed = (self.moveSpeed + args.baseMoveSpeedAdd) * (1f + args.moveSpeedMultAdd) / (1f + args.moveSpeedReductionMultAdd);
                 self.jumpPower *= 1f + args.jumpPowerMultAdd;

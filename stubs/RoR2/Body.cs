@@ -77,14 +77,14 @@ namespace RoR2
         public GameObject preferredPodPrefab, defaultCrosshairPrefab;
         public Transform aimOriginTransform, coreTransform;
         public bool isChampion;
-        public float baseMaxHealth = 100f, levelMaxHealth = 30f, baseRegen = 1f, levelRegen = 0.2f, baseMaxShield, levelMaxShield;
+        public float baseMaxHealth = 100f, levelMaxHealth = 30f, baseRegen = 1f, levelRegen = 0.2f;
         public float baseMoveSpeed = 7f, levelMoveSpeed, baseAcceleration = 80f, baseJumpPower = 15f, levelJumpPower;
         public float baseDamage = 12f, levelDamage = 2.4f, baseAttackSpeed = 1f, levelAttackSpeed, baseCrit = 1f, levelCrit;
         public float baseArmor, levelArmor, sprintingSpeedMultiplier = 1.45f;
         public int baseJumpCount = 1;
         public float spreadBloomDecayTime = 0.45f;
 
-        [NonSerialized] public float maxHealth, regen, moveSpeed, acceleration, jumpPower, damage, attackSpeed, crit, armor, level = 1f, maxShield;
+        [NonSerialized] public float maxHealth, regen, moveSpeed, acceleration, jumpPower, damage, attackSpeed, crit, armor, level = 1f;
         [NonSerialized] public int maxJumpCount = 1;
         [NonSerialized] int[] buffs = new int[0];
         [NonSerialized] bool statsDirty = true;
@@ -178,7 +178,6 @@ namespace RoR2
             float levelUps = self.level - 1f;
             float oldMax = self.maxHealth;
             self.maxHealth = self.baseMaxHealth + self.levelMaxHealth * levelUps;
-            self.maxShield = self.baseMaxShield + self.levelMaxShield * levelUps;
             self.regen = self.baseRegen + self.levelRegen * levelUps;
             self.moveSpeed = (self.baseMoveSpeed + self.levelMoveSpeed * levelUps) * (self.isSprinting ? self.sprintingSpeedMultiplier : 1f);
             self.acceleration = self.baseAcceleration;
@@ -195,7 +194,6 @@ namespace RoR2
         public bool RollCrit() => Util.CheckRoll(crit, master);
         public void AddSpreadBloom(float value) => spreadBloomAngle = Mathf.Min(1f, spreadBloomAngle + value);
         public void SetAimTimer(float duration) => aimTimer = Mathf.Max(aimTimer, duration);
-        public void OnSkillActivated(GenericSkill skill) { }
     }
 
 
@@ -210,7 +208,7 @@ namespace RoR2
 
     public class HealthComponent : MonoBehaviour
     {
-        [NonSerialized] public float health, shield, barrier;
+        [NonSerialized] public float health;
         public bool dontShowHealthbar, godMode;
         [NonSerialized] bool killed;
         [NonSerialized] public float lastHitTime = float.NegativeInfinity;
@@ -218,9 +216,8 @@ namespace RoR2
         public CharacterBody body => GetComponent<CharacterBody>();
         public bool alive => health > 0f && !killed;
         public float fullHealth => body ? body.maxHealth : 100f;
-        public float fullCombinedHealth => fullHealth + (body ? body.maxShield : 0f);
-        public float combinedHealth => health + shield + barrier;
-        public float combinedHealthFraction => combinedHealth / Mathf.Max(1f, fullCombinedHealth);
+        public float combinedHealth => health;
+        public float combinedHealthFraction => combinedHealth / Mathf.Max(1f, fullHealth);
 
         /// <summary>Takes health (armor reduces it as in the game), kills at zero, raises the damage and death events; hooks run around it.</summary>
         public void TakeDamage(DamageInfo damageInfo) => On.RoR2.HealthComponent.Run(this, damageInfo, BaseTakeDamage);
@@ -238,10 +235,7 @@ namespace RoR2
             if (damageInfo.crit) damage *= 2f;
             damage = Mathf.Max(1f, damage);
             float before = self.combinedHealth;
-            float fromBarrier = Mathf.Min(self.barrier, damage); self.barrier -= fromBarrier;
-            float rest = damage - fromBarrier;
-            float fromShield = Mathf.Min(self.shield, rest); self.shield -= fromShield;
-            self.health -= rest - fromShield;
+            self.health -= damage;
             self.lastHitTime = Time.fixedTime;
             self.lastHitAttacker = damageInfo.attacker;
             if (damageInfo.force != Vector3.zero) self.TakeDamageForce(damageInfo.force, false, false);

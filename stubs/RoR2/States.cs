@@ -53,14 +53,10 @@ namespace EntityStates
         public virtual InterruptPriority GetMinimumInterruptPriority() => InterruptPriority.Any;
         public virtual void OnSerialize(NetworkWriter writer) { }
         public virtual void OnDeserialize(NetworkReader reader) { }
-        public virtual void ModifyNextState(EntityState nextState) { }
 
         public T GetComponent<T>() where T : Component => outer ? outer.GetComponent<T>() : null;
         public Transform GetModelTransform() => modelLocator ? modelLocator.modelTransform : null;
         public static void Destroy(UnityEngine.Object obj) => UnityEngine.Object.Destroy(obj);
-        public void PlayAnimation(string layer, string state, string param = null, float duration = 0f) { }
-        public void PlayCrossfade(string layer, string state, string param, float duration, float crossfade) { }
-        public void PlayCrossfade(string layer, string state, float crossfade) { }
     }
 
     public class BaseState : EntityState
@@ -76,8 +72,6 @@ namespace EntityStates
         public Ray GetAimRay() => inputBank ? inputBank.GetAimRay() : new Ray(transform.position, transform.forward);
         public TeamIndex GetTeam() => teamComponent ? teamComponent.teamIndex : TeamIndex.None;
         public bool RollCrit() => characterBody && characterBody.RollCrit();
-        public void StartAimMode(float duration = 2f, bool snap = false) { if (characterBody) characterBody.SetAimTimer(duration); }
-        public void StartAimMode(Ray aimRay, float duration = 2f, bool snap = false) => StartAimMode(duration, snap);
     }
 
     public class BaseSkillState : BaseState
@@ -229,7 +223,6 @@ namespace RoR2
             nextState = null;
             newState.outer = this;
             var old = state;
-            old?.ModifyNextState(newState);
             if (old != null && !(old is EntityStates.Uninitialized)) old.OnExit();
             state = newState;
             newState.OnEnter();
@@ -300,7 +293,6 @@ namespace RoR2
             stock -= def.stockToConsume;
             if (def.cancelSprintingOnActivation && characterBody) characterBody.isSprinting = false;
             if (def.resetCooldownTimerOnUse) rechargeStopwatch = 0f;
-            characterBody?.OnSkillActivated(this);
             return true;
         }
         public void RunRecharge(float dt)

@@ -88,7 +88,6 @@ namespace UnityEngine
             if (d < 1e-15f) return 0f;
             return Mathf.Acos(Mathf.Clamp(Dot(from, to) / d, -1f, 1f)) * Mathf.Rad2Deg;
         }
-        public static float SignedAngle(Vector3 from, Vector3 to, Vector3 axis) => Angle(from, to) * Mathf.Sign(Dot(axis, Cross(from, to)));
         public static Vector3 Reflect(Vector3 d, Vector3 n) => d - 2f * Dot(d, n) * n;
         public static Vector3 MoveTowards(Vector3 current, Vector3 target, float maxDelta)
         {
@@ -192,20 +191,6 @@ namespace UnityEngine
         }
         public static Quaternion Euler(Vector3 e) => Euler(e.x, e.y, e.z);
         public static Quaternion Euler(float x, float y, float z) => AngleAxis(y, Vector3.up) * AngleAxis(x, Vector3.right) * AngleAxis(z, Vector3.forward);
-        public Vector3 eulerAngles
-        {
-            get
-            {
-                var f = this * Vector3.forward;
-                var u = this * Vector3.up;
-                float pitch = -Mathf.Asin(Mathf.Clamp(f.y, -1f, 1f)) * Mathf.Rad2Deg;
-                float yaw = Mathf.Atan2(f.x, f.z) * Mathf.Rad2Deg;
-                var noRoll = Euler(pitch, yaw, 0f);
-                var u0 = noRoll * Vector3.up;
-                float roll = Vector3.SignedAngle(u0, u, f);
-                return new Vector3(Mathf.Repeat(pitch, 360f), Mathf.Repeat(yaw, 360f), Mathf.Repeat(roll, 360f));
-            }
-        }
         public static Quaternion LookRotation(Vector3 forward) => LookRotation(forward, Vector3.up);
         public static Quaternion LookRotation(Vector3 forward, Vector3 up)
         {
