@@ -19,7 +19,6 @@ namespace AncientScepter
             scepter = ScriptableObject.CreateInstance<ItemDef>();
             scepter.name = "ITEM_ANCIENT_SCEPTER";
             scepter.nameToken = "ITEM_ANCIENT_SCEPTER_NAME";
-            scepter.tier = ItemTier.Tier3;
             ContentManager.collectContentPackProviders += add => add(this);
         }
 

@@ -27,13 +27,6 @@ namespace BepInEx
         public BepInDependency(string DependencyGUID, DependencyFlags Flags = DependencyFlags.HardDependency) { this.DependencyGUID = DependencyGUID; this.Flags = Flags; }
     }
 
-    [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
-    public class BepInIncompatibility : Attribute
-    {
-        public string IncompatibilityGUID { get; }
-        public BepInIncompatibility(string guid) { IncompatibilityGUID = guid; }
-    }
-
     public class PluginInfo
     {
         public BepInPlugin Metadata { get; internal set; }

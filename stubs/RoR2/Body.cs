@@ -68,13 +68,12 @@ namespace RoR2
         static readonly List<CharacterBody> instances = new List<CharacterBody>();
         public static IReadOnlyList<CharacterBody> readOnlyInstancesList => instances;
         public static event Action<CharacterBody> onBodyStartGlobal;
-        public static event Action<CharacterBody> onBodyDestroyGlobal;
 
         public string baseNameToken = "", subtitleNameToken = "";
         public BodyIndex bodyIndex = BodyIndex.None;
         public Color bodyColor = Color.white;
         public Texture portraitIcon;
-        public GameObject preferredPodPrefab, defaultCrosshairPrefab;
+        public GameObject defaultCrosshairPrefab;
         public Transform aimOriginTransform, coreTransform;
         public bool isChampion;
         public float baseMaxHealth = 100f, levelMaxHealth = 30f, baseRegen = 1f, levelRegen = 0.2f;
@@ -123,7 +122,6 @@ namespace RoR2
             if (health && health.health <= 0f) health.health = maxHealth;
             onBodyStartGlobal?.Invoke(this);
         }
-        void OnDestroy() => onBodyDestroyGlobal?.Invoke(this);
         void FixedUpdate()
         {
             if (statsDirty) RecalculateStats();
@@ -209,21 +207,17 @@ namespace RoR2
     public class HealthComponent : MonoBehaviour
     {
         [NonSerialized] public float health;
-        public bool dontShowHealthbar, godMode;
         [NonSerialized] bool killed;
-        [NonSerialized] public float lastHitTime = float.NegativeInfinity;
-        [NonSerialized] public GameObject lastHitAttacker;
         public CharacterBody body => GetComponent<CharacterBody>();
         public bool alive => health > 0f && !killed;
         public float fullHealth => body ? body.maxHealth : 100f;
-        public float combinedHealth => health;
-        public float combinedHealthFraction => combinedHealth / Mathf.Max(1f, fullHealth);
+        public float combinedHealthFraction => health / Mathf.Max(1f, fullHealth);
 
         /// <summary>Takes health (armor reduces it as in the game), kills at zero, raises the damage and death events; hooks run around it.</summary>
         public void TakeDamage(DamageInfo damageInfo) => On.RoR2.HealthComponent.Run(this, damageInfo, BaseTakeDamage);
         static void BaseTakeDamage(HealthComponent self, DamageInfo damageInfo)
         {
-            if (!NetworkServer.active || !self.alive || self.godMode || damageInfo == null) return;
+            if (!NetworkServer.active || !self.alive || damageInfo == null) return;
             if (damageInfo.rejected) return;
             float damage = damageInfo.damage;
             var body = self.body;
@@ -234,10 +228,8 @@ namespace RoR2
             }
             if (damageInfo.crit) damage *= 2f;
             damage = Mathf.Max(1f, damage);
-            float before = self.combinedHealth;
+            float before = self.health;
             self.health -= damage;
-            self.lastHitTime = Time.fixedTime;
-            self.lastHitAttacker = damageInfo.attacker;
             if (damageInfo.force != Vector3.zero) self.TakeDamageForce(damageInfo.force, false, false);
             var report = new DamageReport(damageInfo, self, damage, before);
             GlobalEventManager.RaiseDamageDealt(report);
@@ -263,7 +255,6 @@ namespace RoR2
             Die(new DamageReport(info, this, info.damage, info.damage));
         }
 
-        public void TakeDamageForce(DamageInfo damageInfo, bool alwaysApply = false, bool disableAirControlUntilCollision = false) => TakeDamageForce(damageInfo.force, alwaysApply, disableAirControlUntilCollision);
         public void TakeDamageForce(Vector3 force, bool alwaysApply = false, bool disableAirControlUntilCollision = false)
         {
             var motor = body ? body.characterMotor : null;
@@ -275,14 +266,6 @@ namespace RoR2
             }
             var rb = GetComponent<Rigidbody>();
             if (rb) rb.velocity += force / Mathf.Max(1f, rb.mass);
-        }
-
-        public float Heal(float amount, ProcChainMask procChainMask, bool nonRegen = true)
-        {
-            if (!alive) return 0f;
-            float before = health;
-            health = Mathf.Min(fullHealth, health + amount);
-            return health - before;
         }
     }
 
@@ -327,7 +310,6 @@ namespace RoR2
         [NonSerialized] public int jumpCountValue;
         public KinematicCharacterMotor Motor => GetComponent<KinematicCharacterMotor>() ?? gameObject.AddComponent<KinematicCharacterMotor>();
         public CharacterBody body => GetComponent<CharacterBody>();
-        public Vector3 previousPosition { get; private set; }
         public bool hasEffectiveAuthority => true;
 
 
@@ -335,7 +317,6 @@ namespace RoR2
         {
             var motor = Motor;
             float dt = Time.fixedDeltaTime;
-            previousPosition = transform.position;
             if (!motor.movementSolving) return;
             var b = body;
             float speed = b ? b.moveSpeed : 7f;
@@ -504,20 +485,14 @@ namespace RoR2
             items[(int)index] = Mathf.Max(0, items[(int)index] + count);
             foreach (var body in CharacterBody.readOnlyInstancesList) if (body.inventory == this) body.MarkAllStatsDirty();
         }
-        public void RemoveItem(ItemDef def, int count = 1) => GiveItem(def, -count);
-        public void RemoveItem(ItemIndex index, int count = 1) => GiveItem(index, -count);
     }
 
-    public enum ItemTier { Tier1, Tier2, Tier3, Lunar, Boss, NoTier }
     public class ItemDef : ScriptableObject
     {
         public ItemIndex itemIndex = ItemIndex.None;
         public string nameToken = "", pickupToken = "", descriptionToken = "", loreToken = "";
         public Sprite pickupIconSprite;
-        public ItemTier tier = ItemTier.NoTier;
-        public ItemTag[] tags = new ItemTag[0];
     }
-    public enum ItemTag { Any, Damage, Healing, Utility }
 }
 
 namespace KinematicCharacterController

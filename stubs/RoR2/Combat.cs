@@ -59,7 +59,6 @@ namespace RoR2
         public GameObject attacker;
         public CharacterBody attackerBody, victimBody;
         public HealthComponent victim;
-        public CharacterMaster attackerMaster, victimMaster;
         public TeamIndex attackerTeamIndex, victimTeamIndex;
         public float damageDealt, combinedHealthBeforeDamage;
         public DotController.DotIndex dotType;
@@ -72,8 +71,6 @@ namespace RoR2
             attacker = damageInfo.attacker;
             attackerBody = attacker ? attacker.GetComponent<CharacterBody>() : null;
             victimBody = victim ? victim.body : null;
-            attackerMaster = attackerBody ? attackerBody.master : null;
-            victimMaster = victimBody ? victimBody.master : null;
             attackerTeamIndex = attackerBody && attackerBody.teamComponent ? attackerBody.teamComponent.teamIndex : TeamIndex.None;
             victimTeamIndex = victimBody && victimBody.teamComponent ? victimBody.teamComponent.teamIndex : TeamIndex.None;
             dotType = damageInfo.dotIndex;
@@ -89,11 +86,10 @@ namespace RoR2
         }
         public static event Action<DamageReport> onServerDamageDealt;
         public static event Action<DamageReport> onCharacterDeathGlobal;
-        public static event Action<DamageInfo, GameObject> onHitEnemyGlobal;
         internal static void RaiseDamageDealt(DamageReport report) => onServerDamageDealt?.Invoke(report);
         internal static void RaiseDeath(DamageReport report) => onCharacterDeathGlobal?.Invoke(report);
-        /// <summary>The on-hit item procs; the stand-in has no items that proc, so it only raises the event.</summary>
-        public void OnHitEnemy(DamageInfo damageInfo, GameObject victim) => onHitEnemyGlobal?.Invoke(damageInfo, victim);
+        /// <summary>The on-hit item procs; the stand-in has no items that proc.</summary>
+        public void OnHitEnemy(DamageInfo damageInfo, GameObject victim) { }
         public void OnHitAll(DamageInfo damageInfo, GameObject hitObject) { }
     }
 
@@ -281,8 +277,6 @@ namespace RoR2
 
     public static class EffectManager
     {
-        /// <summary>Stand-in only: every effect spawned, for a host to see.</summary>
-        public static int spawnedCount;
         public static void SpawnEffect(GameObject effectPrefab, EffectData effectData, bool transmit)
         {
             if (!effectPrefab || effectData == null) return;
@@ -291,7 +285,6 @@ namespace RoR2
             var component = instance.GetComponent<EffectComponent>();
             if (component) component.effectData = effectData.Clone();
             else if (effectData.scale != 1f) instance.transform.localScale = Vector3.one * effectData.scale;
-            spawnedCount++;
         }
         public static void SpawnEffect(EffectIndex index, EffectData effectData, bool transmit) { var def = EffectCatalog.GetEffectDef(index); if (def != null) SpawnEffect(def.prefab, effectData, transmit); }
         public static void SimpleEffect(GameObject effectPrefab, Vector3 position, Quaternion rotation, bool transmit) => SpawnEffect(effectPrefab, new EffectData { origin = position, rotation = rotation }, transmit);
@@ -301,14 +294,12 @@ namespace RoR2
     public class DestroyOnTimer : MonoBehaviour
     {
         public float duration;
-        public bool resetAgeOnDisable;
         [NonSerialized] float age;
         void FixedUpdate()
         {
             age += Time.fixedDeltaTime;
             if (age >= duration) Destroy(gameObject);
         }
-        void OnDisable() { if (resetAgeOnDisable) age = 0f; }
     }
 
     public class Tracer : MonoBehaviour
@@ -392,13 +383,9 @@ namespace RoR2
     public static class Util
     {
         static uint lastSoundId;
-        /// <summary>Stand-in only: the sound events asked for, newest last. Nothing is played.</summary>
-        public static readonly List<string> playedSounds = new List<string>();
         public static uint PlaySound(string soundString, GameObject gameObject)
         {
             if (string.IsNullOrEmpty(soundString)) return 0;
-            playedSounds.Add(soundString);
-            if (playedSounds.Count > 256) playedSounds.RemoveAt(0);
             return ++lastSoundId;
         }
         public static uint PlaySound(string soundString, GameObject gameObject, string rtpcName, float rtpcValue) => PlaySound(soundString, gameObject);

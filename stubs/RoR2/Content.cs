@@ -328,7 +328,6 @@ namespace RoR2
         public string name = "Player";
         public readonly List<string> achievementsList = new List<string>();
         readonly HashSet<string> unlockables = new HashSet<string>();
-        public bool loggedIn { get; private set; }
         public bool HasAchievement(string achievementName) => achievementsList.Contains(achievementName);
         /// <summary>Records the achievement and grants the unlockable it rewards.</summary>
         public void AddAchievement(string achievementName, bool isExternal)
@@ -338,13 +337,11 @@ namespace RoR2
             var def = AchievementManager.GetAchievementDef(achievementName);
             string reward = def != null ? def.unlockableRewardIdentifier : achievementName;
             if (!string.IsNullOrEmpty(reward)) unlockables.Add(reward);
-            onAchievementGranted?.Invoke(this, achievementName);
         }
-        public static event Action<UserProfile, string> onAchievementGranted;
         public bool HasUnlockable(string unlockableName) => unlockables.Contains(unlockableName);
         public bool HasUnlockable(UnlockableDef def) => !def || HasUnlockable(def.cachedName);
         /// <summary>Runs when the profile logs in; hooks run around it.</summary>
-        public void OnLogin() => On.RoR2.UserProfile.Run(this, self => self.loggedIn = true);
+        public void OnLogin() => On.RoR2.UserProfile.Run(this, self => { });
     }
 
     public class LocalUser

@@ -118,7 +118,7 @@ namespace RoR2
             chest.AddComponent<MeshRenderer>().sharedMaterial = new Material(Shader.Find("Hopoo Games/Deferred/Standard")) { name = "matChest1" };
             chest.AddComponent<ChestBehavior>();
             chest.AddComponent<PurchaseInteraction>().displayNameToken = "CHEST1_NAME";
-            chest.AddComponent<SpecialObjectAttributes>().bestName = "Chest";
+            chest.AddComponent<SpecialObjectAttributes>();
             chest.AddComponent<Highlight>();
             return chest;
         }
@@ -146,7 +146,6 @@ namespace RoR2
             magazine.name = "SecondarySkillMagazine";
             magazine.nameToken = "ITEM_SECONDARYSKILLMAGAZINE_NAME";
             magazine.pickupIconSprite = BlankSprite("texMagazineIcon");
-            magazine.tier = ItemTier.Tier1;
             RoR2Content.Items.SecondarySkillMagazine = magazine;
 
             var fireball = Projectile("LemurianBigFireball", 0.5f);

@@ -184,7 +184,6 @@ namespace RoR2.Projectile
         public bool fireChildren, canRejectForce = true;
         public int childrenCount;
         public float childrenDamageCoefficient = 0.1f;
-        public string explosionSoundString = "";
         [NonSerialized] protected bool alive = true;
 
         /// <summary>Explodes on the server with the projectile's owner, team and damage, then removes the projectile.</summary>
@@ -198,7 +197,6 @@ namespace RoR2.Projectile
                 var damage = GetComponent<ProjectileDamage>();
                 var filter = GetComponent<TeamFilter>();
                 if (explosionEffect) EffectManager.SpawnEffect(explosionEffect, new EffectData { origin = transform.position, scale = blastRadius }, true);
-                Util.PlaySound(explosionSoundString, gameObject);
                 if (damage && blastRadius > 0f)
                 {
                     new BlastAttack
@@ -245,12 +243,9 @@ namespace RoR2.Projectile
     public class ProjectileStickOnImpact : MonoBehaviour, IProjectileImpactBehavior
     {
         [NonSerialized] public bool stuck;
-        public bool ignoreCharacters, ignoreWorld;
         public void OnProjectileImpact(ProjectileImpactInfo impactInfo)
         {
             if (stuck) return;
-            bool character = impactInfo.collider.GetComponent<HurtBox>();
-            if (character ? ignoreCharacters : ignoreWorld) return;
             stuck = true;
             var rb = GetComponent<Rigidbody>();
             if (rb) { rb.velocity = Vector3.zero; rb.isKinematic = true; }

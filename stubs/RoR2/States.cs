@@ -44,7 +44,6 @@ namespace EntityStates
         public TeamComponent teamComponent => outer ? outer.GetComponent<TeamComponent>() : null;
         public CameraTargetParams cameraTargetParams => outer ? outer.GetComponent<CameraTargetParams>() : null;
         public bool isAuthority => true;
-        public bool isLocalPlayer => characterBody && characterBody.isPlayerControlled;
 
         public virtual void OnEnter() { }
         public virtual void OnExit() { }

@@ -43,7 +43,6 @@ namespace RoR2
         [NonSerialized] public PassengerInfo passengerInfo;
         [NonSerialized] public readonly CallbackCheck<Interactability, CharacterBody> enterVehicleAllowedCheck = new CallbackCheck<Interactability, CharacterBody>();
         [NonSerialized] public readonly CallbackCheck<Interactability, CharacterBody> exitVehicleAllowedCheck = new CallbackCheck<Interactability, CharacterBody>();
-        public event Action<GameObject> onPassengerEnter, onPassengerExit;
         public bool hasPassenger => passengerBodyObject;
         Transform Seat => seatPosition ? seatPosition : transform;
 
@@ -69,7 +68,6 @@ namespace RoR2
                 if (machine && state != null) machine.SetNextState(state);
             }
             FollowSeat();
-            onPassengerEnter?.Invoke(bodyObject);
         }
 
         public void EjectPassenger() => EjectPassenger(passengerBodyObject);
@@ -90,7 +88,6 @@ namespace RoR2
                 if (motor && rb) motor.velocity = rb.velocity * exitVelocityFraction;
             }
             if (exitPosition) bodyObject.transform.position = exitPosition.position;
-            onPassengerExit?.Invoke(bodyObject);
         }
 
         void FollowSeat()
@@ -108,7 +105,6 @@ namespace RoR2
     {
         public static readonly List<SpecialObjectAttributes> specialObjectAttributes = new List<SpecialObjectAttributes>();
         public bool grabbable = true, isTargetable = true, isVisible = true, locked;
-        public string bestName = "";
         public bool IsPresent() => isActiveAndEnabled && isVisible;
         void OnEnable() => specialObjectAttributes.Add(this);
         void OnDisable() => specialObjectAttributes.Remove(this);

@@ -7,7 +7,6 @@ namespace UnityEngine.ResourceManagement.AsyncOperations
     public struct AsyncOperationHandle<T>
     {
         internal T result;
-        public T Result => result;
         public T WaitForCompletion() => result;
     }
 }
@@ -21,15 +20,5 @@ namespace UnityEngine.AddressableAssets
         public static void Register(string key, Object asset) => assets[key] = asset;
         public static AsyncOperationHandle<T> LoadAssetAsync<T>(object key) where T : Object
             => new AsyncOperationHandle<T> { result = key is string k && assets.TryGetValue(k, out var asset) ? asset as T : null };
-    }
-    public class AssetReference
-    {
-        public string AssetGUID;
-        public AssetReference() { }
-        public AssetReference(string guid) { AssetGUID = guid; }
-    }
-    public class AssetReferenceGameObject : AssetReference
-    {
-        public AssetReferenceGameObject(string guid) : base(guid) { }
     }
 }

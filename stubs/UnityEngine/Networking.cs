@@ -36,7 +36,6 @@ namespace UnityEngine.Networking
         public bool isServer => NetworkServer.active;
         public bool isClient => true;
         public bool hasAuthority => true;
-        public bool isLocalPlayer => false;
     }
 
     public static class NetworkServer
@@ -68,16 +67,9 @@ namespace UnityEngine.Networking
         public bool isServer => NetworkServer.active;
         public bool isClient => true;
         public bool hasAuthority => true;
-        public bool isLocalPlayer => false;
         public bool localPlayerAuthority => true;
         public virtual bool OnSerialize(NetworkWriter writer, bool initialState) => false;
         public virtual void OnDeserialize(NetworkReader reader, bool initialState) { }
-    }
-
-    public class MessageBase
-    {
-        public virtual void Serialize(NetworkWriter writer) { }
-        public virtual void Deserialize(NetworkReader reader) { }
     }
 
     public class NetworkWriter
@@ -111,7 +103,6 @@ namespace UnityEngine.Networking
             var identity = go ? go.GetComponent<NetworkIdentity>() : null;
             WritePackedUInt32(identity ? identity.netId.Value : 0u);
         }
-        public void Write(MessageBase message) => message.Serialize(this);
         public void WritePackedUInt32(uint v)
         {
             do { byte b = (byte)(v & 0x7F); v >>= 7; if (v != 0) b |= 0x80; writer.Write(b); } while (v != 0);
@@ -142,7 +133,6 @@ namespace UnityEngine.Networking
         public Vector3 ReadVector3() => new Vector3(ReadSingle(), ReadSingle(), ReadSingle());
         public NetworkInstanceId ReadNetworkId() => new NetworkInstanceId(ReadPackedUInt32());
         public GameObject ReadGameObject() => NetworkServer.FindLocalObject(new NetworkInstanceId(ReadPackedUInt32()));
-        public T ReadMessage<T>() where T : MessageBase, new() { var m = new T(); m.Deserialize(this); return m; }
         public uint ReadPackedUInt32()
         {
             uint v = 0; int shift = 0; byte b;

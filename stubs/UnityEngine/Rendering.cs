@@ -41,14 +41,12 @@ namespace UnityEngine
         Shader shaderValue;
         internal Dictionary<string, object> values = new Dictionary<string, object>();
         internal HashSet<string> keywords = new HashSet<string>();
-        public int renderQueue = 2000;
         public Material(Shader shader) { shaderValue = shader; name = shader ? shader.name : ""; }
         public Material(Material source)
         {
             shaderValue = source.shaderValue;
             values = new Dictionary<string, object>(source.values);
             keywords = new HashSet<string>(source.keywords);
-            renderQueue = source.renderQueue;
             name = source.name;
         }
         internal override Object CloneAsset() => new Material(this);
@@ -187,7 +185,6 @@ namespace UnityEngine
     {
         public bool enabled = true, forceRenderingOff, receiveShadows = true;
         public ShadowCastingMode shadowCastingMode = ShadowCastingMode.On;
-        public int sortingOrder;
         [SerializeField] internal Material[] materials_ = new Material[0];
         public Bounds bounds => new Bounds(transform.position, Vector3.one * Collider.MaxScale(transform));
         public bool isVisible => enabled && gameObject.activeInHierarchy;
@@ -229,33 +226,15 @@ namespace UnityEngine
         public Mesh sharedMesh;
         public Mesh mesh { get => sharedMesh; set => sharedMesh = value; }
     }
-    public class LineRenderer : Renderer
-    {
-        public float startWidth = 1f, endWidth = 1f, widthMultiplier = 1f;
-        public Color startColor = Color.white, endColor = Color.white;
-        public Gradient colorGradient = new Gradient();
-        public AnimationCurve widthCurve = AnimationCurve.Linear(0, 1, 1, 1);
-        public int positionCount;
-        public LineTextureMode textureMode;
-        public LineAlignment alignment;
-        public int numCapVertices, numCornerVertices;
-        Vector3[] points = new Vector3[0];
-        public void SetPosition(int index, Vector3 position)
-        {
-            if (points.Length < positionCount) Array.Resize(ref points, positionCount);
-            if (index < points.Length) points[index] = position;
-        }
-    }
+    public class LineRenderer : Renderer { }
     public class TrailRenderer : Renderer
     {
-        public float time = 5f, minVertexDistance = 0.1f, widthMultiplier = 1f, startWidth = 1f, endWidth = 1f;
+        public float time = 5f, minVertexDistance = 0.1f, widthMultiplier = 1f;
         public AnimationCurve widthCurve = AnimationCurve.Linear(0, 1, 1, 1);
         public Gradient colorGradient = new Gradient();
-        public Color startColor = Color.white, endColor = Color.white;
         public bool autodestruct, emitting = true;
         public LineTextureMode textureMode;
         public LineAlignment alignment;
-        public int numCapVertices, numCornerVertices;
         public void Clear() { }
     }
 
@@ -263,17 +242,13 @@ namespace UnityEngine
     {
         public LightType type = LightType.Point;
         public Color color = Color.white;
-        public float range = 10f, intensity = 1f, spotAngle = 30f, shadowStrength = 1f;
-        public int cullingMask = -1;
-        public LightRenderMode renderMode;
+        public float range = 10f, intensity = 1f;
     }
-    public enum LightRenderMode { Auto, ForcePixel, ForceVertex }
 
     public class Camera : Behaviour
     {
         public static Camera main => allCameras.FirstOrDefault(c => c.isActiveAndEnabled);
         public static Camera[] allCameras => FindObjectsOfType<Camera>();
-        public int cullingMask = -1;
     }
 
     public class Animator : Behaviour
@@ -350,8 +325,8 @@ namespace UnityEngine
         [Serializable]
         public class Data
         {
-            public bool loop = true, playOnAwake = true, prewarm;
-            public float duration = 5f, gravityModifier, simulationSpeed = 1f, startDelay, rateOverTimeMultiplier = 10f;
+            public bool loop = true, playOnAwake = true;
+            public float duration = 5f;
             public MinMaxCurve startLifetime = 5f, startSpeed = 5f, startSize = 1f, startSizeX = 1f, startSizeY = 1f, startSizeZ = 1f, startRotation = 0f, gravity = 0f;
             public bool startSize3D;
             public MinMaxGradient startColor = Color.white;
@@ -363,18 +338,15 @@ namespace UnityEngine
             public Burst[] bursts = new Burst[0];
             public bool shapeEnabled = true;
             public ParticleSystemShapeType shapeType = ParticleSystemShapeType.Cone;
-            public float radius = 1f, angle = 25f, radiusThickness = 1f, arc = 360f;
-            public Vector3 shapeScale = Vector3.one, shapePosition, shapeRotation;
-            public bool sizeEnabled, colorEnabled, rotationEnabled, velocityEnabled, noiseEnabled;
-            public MinMaxCurve size = 1f, rotationZ = 0f, velocityX = 0f, velocityY = 0f, velocityZ = 0f, strength = 1f, limit = 1f;
+            public float radius = 1f, angle = 25f, radiusThickness = 1f;
+            public bool sizeEnabled, colorEnabled, rotationEnabled;
+            public MinMaxCurve size = 1f, rotationZ = 0f;
             public MinMaxGradient overLifetimeColor = Color.white;
-            public float frequency = 0.5f, dampen = 1f, trailRatio = 1f;
         }
 
         [SerializeField] internal Data data = new Data();
         internal bool playing;
         public bool isPlaying => playing;
-        public float time => 0f;
         public void Play() => playing = true;
         public void Play(bool withChildren) { playing = true; if (withChildren) foreach (var ps in GetComponentsInChildren<ParticleSystem>(true)) ps.playing = true; }
         public void Stop() => playing = false;
@@ -389,8 +361,6 @@ namespace UnityEngine
         public SizeOverLifetimeModule sizeOverLifetime => new SizeOverLifetimeModule(this);
         public ColorOverLifetimeModule colorOverLifetime => new ColorOverLifetimeModule(this);
         public RotationOverLifetimeModule rotationOverLifetime => new RotationOverLifetimeModule(this);
-        public VelocityOverLifetimeModule velocityOverLifetime => new VelocityOverLifetimeModule(this);
-        public NoiseModule noise => new NoiseModule(this);
 
         public struct MainModule
         {
@@ -398,9 +368,7 @@ namespace UnityEngine
             internal MainModule(ParticleSystem p) { d = p.data; }
             public bool loop { get => d.loop; set => d.loop = value; }
             public bool playOnAwake { get => d.playOnAwake; set => d.playOnAwake = value; }
-            public bool prewarm { get => d.prewarm; set => d.prewarm = value; }
             public float duration { get => d.duration; set => d.duration = value; }
-            public MinMaxCurve startDelay { get => d.startDelay; set => d.startDelay = value.constant; }
             public MinMaxCurve startLifetime { get => d.startLifetime; set => d.startLifetime = value; }
             public MinMaxCurve startSpeed { get => d.startSpeed; set => d.startSpeed = value; }
             public MinMaxCurve startSize { get => d.startSize; set => d.startSize = value; }
@@ -411,7 +379,6 @@ namespace UnityEngine
             public MinMaxCurve startRotation { get => d.startRotation; set => d.startRotation = value; }
             public MinMaxGradient startColor { get => d.startColor; set => d.startColor = value; }
             public MinMaxCurve gravityModifier { get => d.gravity; set => d.gravity = value; }
-            public float simulationSpeed { get => d.simulationSpeed; set => d.simulationSpeed = value; }
             public int maxParticles { get => d.maxParticles; set => d.maxParticles = value; }
             public ParticleSystemScalingMode scalingMode { get => d.scalingMode; set => d.scalingMode = value; }
             public ParticleSystemSimulationSpace simulationSpace { get => d.simulationSpace; set => d.simulationSpace = value; }
@@ -438,11 +405,7 @@ namespace UnityEngine
             public ParticleSystemShapeType shapeType { get => d.shapeType; set => d.shapeType = value; }
             public float radius { get => d.radius; set => d.radius = value; }
             public float angle { get => d.angle; set => d.angle = value; }
-            public float arc { get => d.arc; set => d.arc = value; }
             public float radiusThickness { get => d.radiusThickness; set => d.radiusThickness = value; }
-            public Vector3 scale { get => d.shapeScale; set => d.shapeScale = value; }
-            public Vector3 position { get => d.shapePosition; set => d.shapePosition = value; }
-            public Vector3 rotation { get => d.shapeRotation; set => d.shapeRotation = value; }
         }
         public struct SizeOverLifetimeModule
         {
@@ -464,24 +427,6 @@ namespace UnityEngine
             internal RotationOverLifetimeModule(ParticleSystem p) { d = p.data; }
             public bool enabled { get => d.rotationEnabled; set => d.rotationEnabled = value; }
             public MinMaxCurve z { get => d.rotationZ; set => d.rotationZ = value; }
-        }
-        public struct VelocityOverLifetimeModule
-        {
-            readonly Data d;
-            internal VelocityOverLifetimeModule(ParticleSystem p) { d = p.data; }
-            public bool enabled { get => d.velocityEnabled; set => d.velocityEnabled = value; }
-            public MinMaxCurve x { get => d.velocityX; set => d.velocityX = value; }
-            public MinMaxCurve y { get => d.velocityY; set => d.velocityY = value; }
-            public MinMaxCurve z { get => d.velocityZ; set => d.velocityZ = value; }
-            public ParticleSystemSimulationSpace space { get; set; }
-        }
-        public struct NoiseModule
-        {
-            readonly Data d;
-            internal NoiseModule(ParticleSystem p) { d = p.data; }
-            public bool enabled { get => d.noiseEnabled; set => d.noiseEnabled = value; }
-            public MinMaxCurve strength { get => d.strength; set => d.strength = value; }
-            public float frequency { get => d.frequency; set => d.frequency = value; }
         }
     }
 }

@@ -9,11 +9,8 @@ namespace UnityEngine
         public float alpha = 1f;
         public bool blocksRaycasts = true, interactable = true, ignoreParentGroups;
     }
-    public enum RenderMode { ScreenSpaceOverlay, ScreenSpaceCamera, WorldSpace }
     public sealed class Canvas : Behaviour
     {
-        public RenderMode renderMode;
-        public int sortingOrder;
     }
 }
 
