@@ -303,8 +303,8 @@ namespace RoR2
 
     public class CharacterMotor : MonoBehaviour
     {
-        public Vector3 velocity, moveDirection, rootMotion;
-        public float mass = 100f, airControl = 0.25f, jumpCount;
+        public Vector3 velocity, moveDirection;
+        public float mass = 100f, airControl = 0.25f;
         public bool disableAirControlUntilCollision, isFlying, useGravity = true;
         [NonSerialized] public bool isGrounded;
         [NonSerialized] public int jumpCountValue;
@@ -326,8 +326,7 @@ namespace RoR2
             horizontal = Vector3.MoveTowards(horizontal, target, accel * dt);
             velocity = new Vector3(horizontal.x, isFlying ? moveDirection.y * speed : velocity.y, horizontal.z);
             if (!isFlying && useGravity && !isGrounded) velocity.y += Physics.gravity.y * dt;
-            transform.position += (velocity + rootMotion) * dt;
-            rootMotion = Vector3.zero;
+            transform.position += velocity * dt;
             bool wasGrounded = isGrounded;
             isGrounded = false;
             if (motor.groundSolving && !isFlying && velocity.y <= 0.01f)
@@ -343,7 +342,6 @@ namespace RoR2
                     disableAirControlUntilCollision = false;
                 }
             }
-            jumpCount = jumpCountValue;
         }
     }
 

@@ -77,26 +77,12 @@ namespace UnityEngine.Networking
         readonly MemoryStream stream = new MemoryStream();
         readonly BinaryWriter writer;
         public NetworkWriter() { writer = new BinaryWriter(stream, Encoding.UTF8); }
-        public short Position => (short)stream.Position;
         public byte[] ToArray() { writer.Flush(); return stream.ToArray(); }
         public void Write(byte v) => writer.Write(v);
-        public void Write(sbyte v) => writer.Write(v);
         public void Write(bool v) => writer.Write(v);
-        public void Write(short v) => writer.Write(v);
-        public void Write(ushort v) => writer.Write(v);
         public void Write(int v) => writer.Write(v);
-        public void Write(uint v) => writer.Write(v);
-        public void Write(long v) => writer.Write(v);
-        public void Write(ulong v) => writer.Write(v);
         public void Write(float v) => writer.Write(v);
-        public void Write(double v) => writer.Write(v);
-        public void Write(string v) => writer.Write(v ?? "");
-        public void Write(char v) => writer.Write(v);
-        public void Write(byte[] buffer, int count) => writer.Write(buffer, 0, count);
-        public void Write(Vector2 v) { Write(v.x); Write(v.y); }
         public void Write(Vector3 v) { Write(v.x); Write(v.y); Write(v.z); }
-        public void Write(Quaternion q) { Write(q.x); Write(q.y); Write(q.z); Write(q.w); }
-        public void Write(Color c) { Write(c.r); Write(c.g); Write(c.b); Write(c.a); }
         public void Write(NetworkInstanceId id) => WritePackedUInt32(id.Value);
         public void Write(GameObject go)
         {
@@ -113,23 +99,10 @@ namespace UnityEngine.Networking
     {
         readonly BinaryReader reader;
         public NetworkReader(byte[] buffer) { reader = new BinaryReader(new MemoryStream(buffer), Encoding.UTF8); }
-        public NetworkReader(NetworkWriter writer) : this(writer.ToArray()) { }
-        public uint Position => (uint)reader.BaseStream.Position;
-        public int Length => (int)reader.BaseStream.Length;
         public byte ReadByte() => reader.ReadByte();
-        public sbyte ReadSByte() => reader.ReadSByte();
         public bool ReadBoolean() => reader.ReadBoolean();
-        public short ReadInt16() => reader.ReadInt16();
-        public ushort ReadUInt16() => reader.ReadUInt16();
         public int ReadInt32() => reader.ReadInt32();
-        public uint ReadUInt32() => reader.ReadUInt32();
-        public long ReadInt64() => reader.ReadInt64();
-        public ulong ReadUInt64() => reader.ReadUInt64();
         public float ReadSingle() => reader.ReadSingle();
-        public double ReadDouble() => reader.ReadDouble();
-        public string ReadString() => reader.ReadString();
-        public char ReadChar() => reader.ReadChar();
-        public byte[] ReadBytes(int count) => reader.ReadBytes(count);
         public Vector3 ReadVector3() => new Vector3(ReadSingle(), ReadSingle(), ReadSingle());
         public NetworkInstanceId ReadNetworkId() => new NetworkInstanceId(ReadPackedUInt32());
         public GameObject ReadGameObject() => NetworkServer.FindLocalObject(new NetworkInstanceId(ReadPackedUInt32()));
