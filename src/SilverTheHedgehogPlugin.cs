@@ -150,6 +150,7 @@ namespace SilverTheHedgehog
         {
             On.RoR2.FootstepHandler.Footstep_string_GameObject += SilverFootstep;
             On.RoR2.HealthComponent.TakeDamage += TakeDamage;
+            On.RoR2.HealthComponent.TakeDamage += Components.ThrownProjectileHitGuard.RejectHitsOnTeam;
             RoR2.GlobalEventManager.onServerDamageDealt += DamageRefillsBoost;
             R2API.RecalculateStatsAPI.GetStatCoefficients += RecalculateStats;
             On.RoR2.GenericSkill.ExecuteIfReady += BlockSkillsWhileCharging;

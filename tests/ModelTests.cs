@@ -41,6 +41,28 @@ namespace SilverTheHedgehog.Tests
             Assert.Equal(walking + 1, feet.footstepCount);
         }
 
+        [Fact]
+        public void ASkillFiredToTheSideTurnsTheModel()
+        {
+            var silver = Silver();
+            Host.aim = Vector3.right;
+            Host.Step(1, Buttons.Secondary);
+            Host.Step(15);
+            Assert.Equal(0f, Vector3.Angle(Vector3.right, silver.modelLocator.modelBaseTransform.forward), 1);
+        }
+
+        [Fact]
+        public void TheHomingReticleClearsWhenSilverDies()
+        {
+            var silver = Silver();
+            Enemy(new Vector3(0f, 0f, 20f));
+            Host.Step(10);
+            Assert.Single(Object.FindObjectsOfType<HedgehogUtils.LockOnIndicator>());
+            Hit(silver, null, 10000f);
+            Host.Step(10);
+            Assert.Empty(Object.FindObjectsOfType<HedgehogUtils.LockOnIndicator>());
+        }
+
         [Theory]
         [InlineData("Default", 0, 0, 0)]
         [InlineData("Future", 1, 0, 0)]

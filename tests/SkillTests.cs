@@ -61,6 +61,17 @@ namespace SilverTheHedgehog.Tests
         }
 
         [Fact]
+        public void AFullChargeInGrabModeHoldsTheMeter()
+        {
+            var silver = Silver();
+            Host.Step(1, Buttons.Special);
+            Host.Step(Mathf.CeilToInt(StaticValues.psychicOrbChargeTime.Sum() / Time.fixedDeltaTime) + 10, Buttons.Primary | Buttons.Secondary);
+            float full = Meter(silver).boostMeter;
+            Host.Step(50, Buttons.Primary | Buttons.Secondary);
+            Assert.Equal(full, Meter(silver).boostMeter, 2);
+        }
+
+        [Fact]
         public void ChargeLevelsFollowTheChargeTimes()
         {
             var silver = Silver();
@@ -154,11 +165,10 @@ namespace SilverTheHedgehog.Tests
             var enemy = Enemy(new Vector3(0f, 0f, 3f));
             var meter = Meter(silver);
             meter.boostMeter = 50f;
-            meter.boostRegen = 0f;
             Host.Step(1, Buttons.Primary);
             Host.Step(20);
             Assert.True(Health(enemy) < 100f);
-            Assert.Equal(50f + meter.maxBoostMeter * 0.01f * StaticValues.psychicBlastProcCoefficient, meter.boostMeter, 3);
+            Assert.Equal(50f + meter.maxBoostMeter * 0.01f * StaticValues.psychicBlastProcCoefficient + meter.boostRegen * 21 * Time.fixedDeltaTime, meter.boostMeter, 3);
         }
 
         [Fact]

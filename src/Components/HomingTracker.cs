@@ -129,7 +129,7 @@ namespace SilverTheHedgehog.Components {
                 // In Boost, Death and transformation states the reticle is cleared, but
                 // trackingTarget keeps its last value.
                 System.Type st = bodyState.state.GetType();
-                if (typeof(Boost).IsAssignableFrom(st) || st == typeof(SkillStates.Death)
+                if (typeof(Boost).IsAssignableFrom(st) || st == typeof(SkillStates.SilverDeath)
                     || typeof(TransformationBase).IsAssignableFrom(st)) {
                     SetIndicatorTarget(null);
                     return;

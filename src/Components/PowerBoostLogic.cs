@@ -25,10 +25,20 @@ namespace SilverTheHedgehog.Components
             return healthComponent && healthComponent.alive && healthComponent.combinedHealthFraction >= powerBoostHealthFraction;
         }
 
-        // The meter does not refill on its own while grab mode is on or while hovering.
+        // The regen the body was built with.
+        float regen;
+
+        protected override void Awake()
+        {
+            base.Awake();
+            regen = boostRegen;
+        }
+
+        // The meter does not refill on its own while grab mode is on or while hovering; the drains
+        // that add boostRegen to cancel the regen then cancel nothing.
         protected override void FixedUpdate()
         {
-            if (body && (body.HasBuff(Modules.Buffs.psychicGrabModeBuff) || body.HasBuff(Modules.Buffs.psychicHoverBuff))) return;
+            boostRegen = body && (body.HasBuff(Modules.Buffs.psychicGrabModeBuff) || body.HasBuff(Modules.Buffs.psychicHoverBuff)) ? 0f : regen;
             base.FixedUpdate();
         }
 

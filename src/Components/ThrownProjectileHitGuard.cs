@@ -10,12 +10,7 @@ namespace SilverTheHedgehog.Components
     {
         public TeamIndex team;
 
-        static ThrownProjectileHitGuard()
-        {
-            On.RoR2.HealthComponent.TakeDamage += RejectHitsOnTeam;
-        }
-
-        private static void RejectHitsOnTeam(On.RoR2.HealthComponent.orig_TakeDamage orig, HealthComponent self, DamageInfo damageInfo)
+        internal static void RejectHitsOnTeam(On.RoR2.HealthComponent.orig_TakeDamage orig, HealthComponent self, DamageInfo damageInfo)
         {
             var guard = damageInfo != null && damageInfo.inflictor ? damageInfo.inflictor.GetComponent<ThrownProjectileHitGuard>() : null;
             if (guard && self && self.body && self.body.teamComponent && self.body.teamComponent.teamIndex == guard.team) damageInfo.rejected = true;

@@ -51,11 +51,11 @@ namespace SilverTheHedgehog.Rig
             public Channel[] channels;
         }
 
+        public enum ChannelType { Rotation, Position, Scale }
+
         /// <summary>
         /// data holds count keyframes of 4 floats for rotation and 3 otherwise.
         /// </summary>
-        public enum ChannelType { Rotation, Position, Scale }
-
         internal struct Channel
         {
             public int node;

@@ -136,6 +136,7 @@ namespace SilverTheHedgehog.Modules.Survivors
             var modelBase = new GameObject("ModelBase");
             modelBase.transform.SetParent(body.transform, false);
             modelBase.transform.localPosition = new Vector3(0f, -capsule.height * 0.5f, 0f);
+            body.AddComponent<CharacterDirection>().targetTransform = modelBase.transform;
             GameObject model = Assets.LoadSurvivorModel("mdl" + bodyName);
             model.transform.SetParent(modelBase.transform, false);
             var modelLocator = body.AddComponent<ModelLocator>();
