@@ -18,7 +18,7 @@ namespace SilverTheHedgehog.Example
 
     public static class Host
     {
-        public static readonly string[] optionalMods = { "lookingglass", "riskofoptions", "scepter" };
+        public static readonly string[] optionalMods = { "lookingglass", "riskofoptions", "scepter", "hideopenedchests" };
         public static LocalUser user;
         public static Run run;
         public static CharacterBody silver;
@@ -39,6 +39,7 @@ namespace SilverTheHedgehog.Example
             if (named.Contains("lookingglass")) types.AddRange(PluginTypes(typeof(LookingGlass.LookingGlassPlugin)));
             if (named.Contains("riskofoptions")) types.AddRange(PluginTypes(typeof(RiskOfOptions.ModSettingsManager)));
             if (named.Contains("scepter")) types.AddRange(PluginTypes(typeof(AncientScepter.AncientScepterPlugin)));
+            if (named.Contains("hideopenedchests")) types.AddRange(PluginTypes(typeof(HideOpenedChests.HideOpenedChestsPlugin)));
             Chainloader.LoadPlugins(types);
 
             RoR2Application.FinishLoading();
@@ -50,20 +51,25 @@ namespace SilverTheHedgehog.Example
         static IEnumerable<Type> PluginTypes(params Type[] fromAssemblies)
             => fromAssemblies.SelectMany(t => t.Assembly.GetTypes()).Where(t => Attribute.IsDefined(t, typeof(BepInEx.BepInPlugin)));
 
-        /// <summary>Spawns Silver from his body prefab as the local player, in the named skin (Default, Future, Venice or Metal).</summary>
-        public static CharacterBody SpawnSilver(string skin = "Default", Vector3 position = default)
+        /// <summary>
+        /// Spawns Silver from his body prefab as the local player, in the named skin (Default, Future, Venice or Metal),
+        /// with the Psychic Knife for the primary when asked for, as the game's loadout picks a variant.
+        /// </summary>
+        public static CharacterBody SpawnSilver(string skin = "Default", bool knife = false)
         {
             var prefab = BodyCatalog.FindBodyPrefab(SilverTheHedgehogPlugin.MODNAME);
             var master = new GameObject("SilverMaster");
             master.AddComponent<Inventory>();
             master.AddComponent<PlayerCharacterMasterController>();
             var characterMaster = master.AddComponent<CharacterMaster>();
-            var body = UnityEngine.Object.Instantiate(prefab, position + Vector3.up * 0.9f, Quaternion.identity).GetComponent<CharacterBody>();
+            var body = UnityEngine.Object.Instantiate(prefab, Vector3.up * 0.9f, Quaternion.identity).GetComponent<CharacterBody>();
             body.master = characterMaster;
             characterMaster.bodyInstanceObject = body.gameObject;
             var skins = body.modelLocator.modelTransform.GetComponent<ModelSkinController>();
             int index = Array.FindIndex(skins.skins, s => s.nameToken.IndexOf(skin, StringComparison.OrdinalIgnoreCase) >= 0);
             skins.ApplySkin(Math.Max(0, index));
+            var primary = body.skillLocator.primary.skillFamily;
+            primary.selectedVariantIndex = knife ? Array.FindIndex(primary.variants, v => v.skillDef.skillNameToken.EndsWith("PRIMARY_KNIFE_NAME")) : -1;
             NetworkServer.Spawn(body.gameObject);
             silver = body;
             aim = Vector3.forward;
@@ -100,6 +106,36 @@ namespace SilverTheHedgehog.Example
             simple.desiredForwardSpeed = 8f;
             NetworkServer.Spawn(projectile);
             return projectile;
+        }
+
+        /// <summary>Gives Silver count of the item with that catalog name, one a step as picking them up does; false for an unknown name.</summary>
+        public static bool Give(string item, int count)
+        {
+            var index = ItemCatalog.FindItemIndex(item);
+            if (index == ItemIndex.None) return false;
+            for (int i = 0; i < count; i++)
+            {
+                silver.inventory.GiveItem(index);
+                Step(1);
+            }
+            return true;
+        }
+
+        /// <summary>Transforms Silver as HedgehogUtils transforms a body, or ends the Super form when he has it.</summary>
+        public static void Super()
+        {
+            if (silver.HasBuff(HedgehogUtils.Buffs.superFormBuff)) silver.RemoveBuff(HedgehogUtils.Buffs.superFormBuff);
+            else EntityStateMachine.FindByCustomName(silver.gameObject, "Body").SetNextState(new HedgehogUtils.Forms.EntityStates.TransformationBase());
+        }
+
+        /// <summary>Switches the named checkbox on Silver's Risk of Options page as a player does; false without the page or that option.</summary>
+        public static bool SetOption(string name, bool value)
+        {
+            if (!RiskOfOptions.ModSettingsManager.pages.TryGetValue("SilverTheHedgehog", out var page)) return false;
+            var option = page.options.OfType<RiskOfOptions.Options.CheckBoxOption>().FirstOrDefault(o => string.Equals(o.Name, name, StringComparison.OrdinalIgnoreCase));
+            if (option == null) return false;
+            option.Value = value;
+            return true;
         }
 
         /// <summary>Runs n fixed steps with the buttons held, the aim and the movement as set.</summary>
@@ -163,14 +199,17 @@ namespace SilverTheHedgehog.Example
                 var weaponState = EntityStateMachine.FindByCustomName(silver.gameObject, "Weapon");
                 var boost = silver.GetComponent<HedgehogUtils.Boost.BoostLogic>();
                 var buffs = silver.activeBuffsList.Select(b => BuffCatalog.GetBuffDef(b).name + (silver.GetBuffCount(b) > 1 ? "x" + silver.GetBuffCount(b) : ""));
+                var prompt = silver.GetComponent<InteractionDriver>().FindBestInteractableObject();
                 text.AppendLine($"Silver  Body={Name(bodyState)} Weapon={Name(weaponState)} boost={(boost ? boost.boostMeter : 0f):F1}/{(boost ? boost.maxBoostMeter : 0f):F0} "
                     + $"held={Components.PsychicHoldController.CountHeld(silver)} health={silver.healthComponent.health:F1} armor={silver.armor:F0} speed={silver.moveSpeed:F2} "
-                    + $"pos={silver.transform.position} buffs=[{string.Join(",", buffs)}]");
+                    + $"pos={silver.transform.position} buffs=[{string.Join(",", buffs)}] prompt={(prompt ? prompt.name : "-")}");
                 var model = silver.modelLocator.modelTransform;
                 var skins = model.GetComponent<ModelSkinController>();
                 var animator = Rig.SilverAnimator.Find(model);
+                var look = model.GetComponentsInChildren<Renderer>().Where(r => r.isVisible).SelectMany(r => r.sharedMaterials).Where(m => m).Select(m => m.name).Distinct();
                 text.AppendLine($"        skin={Language.GetString(skins.skins[skins.currentSkinIndex].nameToken)} clip={(animator ? animator.BaseClip : "-")} "
-                    + $"unlocked=[{string.Join(",", user.userProfile.achievementsList)}]");
+                    + $"look=[{string.Join(",", look)}] unlocked=[{string.Join(",", user.userProfile.achievementsList)}]");
+                if (boost && boost.boostHUD) text.AppendLine(DescribeHud(boost.boostHUD.transform));
             }
             else text.AppendLine("Silver  (gone)");
             foreach (var body in CharacterBody.readOnlyInstancesList)
@@ -180,7 +219,25 @@ namespace SilverTheHedgehog.Example
                 text.AppendLine($"{projectile.name,-24} projectile pos={projectile.transform.position}");
             foreach (var chest in InstanceTracker.GetInstancesList<ChestBehavior>())
                 text.AppendLine($"{chest.name,-24} chest held={Components.PsychicHoldController.heldInteractables.Contains(chest.gameObject)} pos={chest.transform.position}");
+            text.AppendLine($"sounds  [{string.Join(", ", AkSoundEngine.posted.GroupBy(e => e).Select(g => g.Key + (g.Count() > 1 ? " x" + g.Count() : "")))}]");
+            AkSoundEngine.posted.Clear();
             return text.ToString().TrimEnd();
+        }
+
+        /// <summary>What the boost bar shows: the reserve fill, the floor marker's place along the bar, the charge bar and the held counter.</summary>
+        static string DescribeHud(Transform hud)
+        {
+            var reserve = hud.Find("Background/SilverReservedFill").GetComponent<UnityEngine.UI.Image>();
+            var fill = (RectTransform)hud.Find("Background/Fill");
+            var marker = hud.Find("Background/SilverGrabFloorMarker");
+            float floor = (marker.localPosition.x - fill.localPosition.x) / fill.rect.width + fill.pivot.x;
+            var charge = hud.Find("SilverChargeBar");
+            var chargeFill = (RectTransform)charge.Find("Fill");
+            int ticks = charge.GetComponentsInChildren<Transform>(true).Count(t => t.name.StartsWith("Tick"));
+            var counter = hud.Find("SilverHoldCounter");
+            return $"hud     reserve={(reserve.enabled ? reserve.fillAmount.ToString("F2") : "-")} floor={floor:F2} "
+                + $"charge={(charge.GetComponent<CanvasGroup>().alpha > 0f ? chargeFill.anchorMax.x.ToString("F2") : "-")} ticks={ticks} "
+                + $"counter={(counter.gameObject.activeSelf ? counter.GetComponentInChildren<TMPro.TMP_Text>(true).text : "-")}";
         }
 
         static string Name(EntityStateMachine machine) => machine && machine.state != null ? machine.state.GetType().Name : "-";

@@ -1,6 +1,8 @@
-// The start command: loads the plug-ins (HedgehogUtils and Silver, plus lookingglass, riskofoptions and
-// scepter when named), spawns Silver in the skin named (default, future, venice, metal), then reads lines:
+// The start command: loads the plug-ins (HedgehogUtils and Silver, plus lookingglass, riskofoptions, scepter
+// and hideopenedchests when named), spawns Silver in the skin named (default, future, venice, metal), with
+// the Psychic Knife for the primary when `knife` is named, then reads lines:
 //   spawn enemy|chest|projectile X Y Z     aim X Y Z     move X Y Z     N [primary] [secondary] [utility] [special] [jump] [sprint]
+//   give ITEM [N]     super     option NAME true|false
 using System;
 using System.Globalization;
 using System.Linq;
@@ -15,8 +17,8 @@ namespace SilverTheHedgehog.Example
             var words = args.Select(a => a.ToLowerInvariant()).ToArray();
             Host.Load(words.Where(w => Host.optionalMods.Contains(w)));
             Console.WriteLine(Host.DescribeLoad());
-            string skin = words.FirstOrDefault(w => !Host.optionalMods.Contains(w)) ?? "default";
-            Host.SpawnSilver(skin);
+            string skin = words.FirstOrDefault(w => !Host.optionalMods.Contains(w) && w != "knife") ?? "default";
+            Host.SpawnSilver(skin, words.Contains("knife"));
             Host.Step(1);
             Console.WriteLine(Host.Describe());
             string line;
@@ -49,6 +51,13 @@ namespace SilverTheHedgehog.Example
                     break;
                 case "aim": Host.aim = Vector(parts, 1); break;
                 case "move": Host.move = Vector(parts, 1); break;
+                case "give":
+                    if (!Host.Give(parts[1], parts.Length > 2 ? int.Parse(parts[2], CultureInfo.InvariantCulture) : 1)) throw new FormatException();
+                    break;
+                case "super": Host.Super(); Host.Step(1); break;
+                case "option":
+                    if (!Host.SetOption(string.Join(" ", parts.Skip(1).Take(parts.Length - 2)), bool.Parse(parts[parts.Length - 1]))) throw new FormatException();
+                    break;
                 default:
                     var held = Buttons.None;
                     foreach (var word in parts.Skip(1)) held |= (Buttons)Enum.Parse(typeof(Buttons), word, true);

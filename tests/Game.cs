@@ -1,6 +1,4 @@
 using System;
-using BepInEx;
-using BepInEx.Bootstrap;
 using HedgehogUtils.Boost;
 using RoR2;
 using SilverTheHedgehog.Example;
@@ -11,19 +9,14 @@ using Xunit;
 
 namespace SilverTheHedgehog.Tests
 {
-    /// <summary>A mod whose name marks it as one that hides opened chests.</summary>
-    [BepInPlugin("test.hideopenedchests", "HideOpenedChests", "1.0.0")]
-    public class HideOpenedChestsPlugin : BaseUnityPlugin { }
-
     /// <summary>
-    /// The plug-in is loaded once per test run through the start's host, with all optional mods and
-    /// a chest-hiding mod; each test starts from an empty scene.
+    /// The plug-in is loaded once per test run through the start's host, with all optional mods (a
+    /// chest-hiding mod among them); each test starts from an empty scene.
     /// </summary>
     public abstract class Game : IDisposable
     {
         protected Game()
         {
-            if (!RoR2Application.loadFinished) Chainloader.LoadPlugins(new[] { typeof(HideOpenedChestsPlugin) });
             Host.Load(Host.optionalMods);
             Host.Clear();
             Host.aim = Vector3.forward;
@@ -32,9 +25,9 @@ namespace SilverTheHedgehog.Tests
 
         public void Dispose() => Host.Clear();
 
-        protected static CharacterBody Silver(string skin = "Default")
+        protected static CharacterBody Silver(string skin = "Default", bool knife = false)
         {
-            var body = Host.SpawnSilver(skin);
+            var body = Host.SpawnSilver(skin, knife);
             // No critical hits, so damage comes out exact.
             body.baseCrit = 0f;
             Host.Step(1);
@@ -46,15 +39,6 @@ namespace SilverTheHedgehog.Tests
             var enemy = Host.SpawnEnemy(at);
             Host.Step(1);
             return enemy;
-        }
-
-        /// <summary>Runs the test with the Psychic Knife picked for the primary, as a loadout picks it.</summary>
-        protected static void WithKnife(CharacterBody silver, Action test)
-        {
-            var family = silver.skillLocator.primary.skillFamily;
-            family.selectedVariantIndex = 1;
-            try { test(); }
-            finally { family.selectedVariantIndex = -1; }
         }
 
         protected static BoostLogic Meter(CharacterBody body) => body.GetComponent<BoostLogic>();

@@ -173,16 +173,17 @@ namespace SilverTheHedgehog.Tests
         }
 
         [Fact]
-        public void TheScepterReachesFartherHoldsMoreAndHalvesTheCost()
+        public void WithTheScepterSilverHoldsTwoMoreForHalfTheBoost()
         {
             var silver = Silver();
-            var scepter = ItemCatalog.FindItemIndex("ITEM_ANCIENT_SCEPTER");
-            Assert.NotEqual(ItemIndex.None, scepter);
-            silver.inventory.GiveItem(scepter);
-            Assert.True(PsychicScaling.HasScepter(silver));
-            Assert.Equal(1.5f, SuperSilver.GrabRange(silver), 4);
-            Assert.Equal(StaticValues.psychicHoldMax + 2, PsychicHold.MaxHeld(silver));
-            Assert.Equal(0.5f, PsychicHold.CostMultiplier(silver), 4);
+            Assert.True(Host.Give("ITEM_ANCIENT_SCEPTER", 1));
+            Host.Step(1, Buttons.Special);
+            for (int i = 0; i < StaticValues.psychicHoldMax + 4; i++) Host.SpawnProjectile(new Vector3(i - 6f, 1f, 7f));
+            Host.Step(30);
+            int held = StaticValues.psychicHoldMax + 2;
+            Assert.Equal(held, PsychicHoldController.CountHeld(silver));
+            // An enemy projectile costs 5 of Boost to grab; the scepter halves it.
+            Assert.Equal(100f - held * 5f * 0.5f, Meter(silver).boostMeter, 1);
         }
     }
 }

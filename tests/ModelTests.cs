@@ -37,6 +37,7 @@ namespace SilverTheHedgehog.Tests
             Host.move = Vector3.forward;
             Host.Step(20);
             int walking = feet.footstepCount;
+            Assert.True(walking > 0);
             feet.Footstep("FootL", null);
             Assert.Equal(walking + 1, feet.footstepCount);
         }
@@ -103,10 +104,12 @@ namespace SilverTheHedgehog.Tests
             Host.Step(2);
             Host.Step(1, Buttons.Special);
             Host.Step(20);
+            var target = Enemy(new Vector3(12f, 0f, 20f));
             Host.Step(1, Buttons.Secondary);
             Host.Step(15);
             var launch = Object.FindObjectsOfType<HedgehogUtils.Launch.LaunchProjectileController>().Single();
-            Assert.True(launch.GetComponent<SuperLaunchHoming>());
+            Host.Step(5);
+            Assert.True(Vector3.Angle(launch.movementVector, target.corePosition - launch.transform.position) < 5f);
         }
     }
 }

@@ -96,18 +96,26 @@ namespace SilverTheHedgehog.Tests
         public void TheBoostBarGetsTheReserveTheChargeBarAndTheHeldCounter()
         {
             var silver = Silver();
-            var hud = Meter(silver).boostHUD;
-            Assert.True(hud.GetComponent<SilverBoostReserveHUD>());
-            Assert.True(hud.transform.Find("Background/SilverGrabFloorMarker"));
-            Assert.True(hud.GetComponent<SilverChargeBarHUD>());
-            Assert.True(hud.GetComponent<SilverHoldCounterHUD>());
+            var meter = Meter(silver);
+            var hud = meter.boostHUD.transform;
             Assert.True(hud.GetComponentInChildren<PowerBoostHUD>());
-            Host.Step(1, Buttons.Special);
-            Host.Step(3);
-            var label = hud.GetComponentsInChildren<TMPro.TMP_Text>(true).Single();
-            Assert.Contains("0/" + StaticValues.psychicHoldMax, label.text);
+            var fill = (RectTransform)hud.Find("Background/Fill");
+            Assert.Equal(0.3f, (hud.Find("Background/SilverGrabFloorMarker").localPosition.x - fill.localPosition.x) / fill.rect.width + fill.pivot.x, 3);
+
             Host.Step(20, Buttons.Primary | Buttons.Secondary);
-            Assert.Equal(StaticValues.psychicOrbChargeTime.Length, hud.GetComponentsInChildren<Image>(true).Count(i => i.gameObject.name.StartsWith("Tick")));
+            var ticks = hud.GetComponentsInChildren<Image>(true).Where(i => i.gameObject.name.StartsWith("Tick")).ToList();
+            var times = StaticValues.psychicOrbChargeTime;
+            Assert.Equal(times.Length, ticks.Count);
+            for (int i = 0; i < ticks.Count; i++) Assert.Equal(times.Take(i + 1).Sum() / times.Sum(), ticks[i].rectTransform.anchorMin.x, 3);
+            Host.Step(30);
+
+            Hit(Enemy(new Vector3(0f, 0f, 3f)), silver, 1000f);
+            Host.Step(2);
+            Host.Step(1, Buttons.Special);
+            Host.Step(5);
+            Assert.Contains("1/" + StaticValues.psychicHoldMax, hud.GetComponentsInChildren<TMPro.TMP_Text>(true).Single().text);
+            // A held body keeps 4 of Boost in reserve, shown on top of the meter.
+            Assert.Equal((meter.boostMeter + 4f) / 100f, hud.Find("Background/SilverReservedFill").GetComponent<Image>().fillAmount, 3);
         }
     }
 }

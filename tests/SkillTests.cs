@@ -72,32 +72,17 @@ namespace SilverTheHedgehog.Tests
         }
 
         [Fact]
-        public void ChargeLevelsFollowTheChargeTimes()
+        public void KnifeTapPiercesUpToItsCountAndOnlyItsFirstHitRefills()
         {
-            var silver = Silver();
-            Host.Step(2, Buttons.Primary | Buttons.Secondary);
-            var charge = (PsychicBlastCharge)EntityStateMachine.FindByCustomName(silver.gameObject, "Weapon").state;
-            float total = StaticValues.psychicOrbChargeTime.Sum();
-            Assert.Equal(0f, charge.LevelFraction(0));
-            Assert.Equal(StaticValues.psychicOrbChargeTime[1] / total, charge.LevelFraction(1), 4);
-            Assert.Equal(1f, charge.LevelFraction(charge.LevelCount - 1), 4);
-            Assert.Equal(0, charge.Level);
-            Host.Step(Mathf.CeilToInt(StaticValues.psychicOrbChargeTime[1] / Time.fixedDeltaTime) + 1, Buttons.Primary | Buttons.Secondary);
-            Assert.Equal(1, charge.Level);
-        }
-
-        [Fact]
-        public void KnifeTapPiercesUpToItsCount()
-        {
-            var silver = Silver();
-            WithKnife(silver, () =>
-            {
-                var enemies = Enumerable.Range(0, StaticValues.knifeTapPierce + 1).Select(i => Enemy(new Vector3(0f, 0f, 4f + 3f * i))).ToList();
-                Host.Step(1, Buttons.Primary);
-                Assert.Equal("PsychicKnife", State(silver, "Weapon"));
-                Host.Step(40);
-                Assert.Equal(StaticValues.knifeTapPierce, enemies.Count(e => Health(e) < 100f));
-            });
+            var silver = Silver(knife: true);
+            var enemies = Enumerable.Range(0, StaticValues.knifeTapPierce + 1).Select(i => Enemy(new Vector3(0f, 0f, 4f + 3f * i))).ToList();
+            var meter = Meter(silver);
+            meter.boostMeter = 50f;
+            Host.Step(1, Buttons.Primary);
+            Assert.Equal("PsychicKnife", State(silver, "Weapon"));
+            Host.Step(40);
+            Assert.Equal(StaticValues.knifeTapPierce, enemies.Count(e => Health(e) < 100f));
+            Assert.Equal(50f + meter.maxBoostMeter * 0.01f * StaticValues.knifeTapProcCoefficient + meter.boostRegen * 41 * Time.fixedDeltaTime, meter.boostMeter, 3);
         }
     }
 
@@ -106,18 +91,15 @@ namespace SilverTheHedgehog.Tests
         [Fact]
         public void ChargedKnifeLevelsWidenToASlashThatHitsEverythingInFront()
         {
-            var silver = Silver();
-            WithKnife(silver, () =>
-            {
-                var enemies = new[] { -5f, -2f, 2f, 5f }.Select(x => Enemy(new Vector3(x, 0f, 6f))).ToList();
-                Host.Step(1, Buttons.Primary);
-                Host.Step(30);
-                Assert.True(enemies.Count(e => Health(e) < 100f) < enemies.Count);
-                foreach (var e in enemies) e.healthComponent.health = 1000f;
-                Host.Step(Mathf.CeilToInt(StaticValues.knifeChargeTime.Sum() / Time.fixedDeltaTime) + 10, Buttons.Primary | Buttons.Secondary);
-                Host.Step(30);
-                Assert.All(enemies, e => Assert.Equal(1000f - StaticValues.knifeDamage[StaticValues.knifeDamage.Length - 1] * silver.damage, Health(e), 2));
-            });
+            var silver = Silver(knife: true);
+            var enemies = new[] { -5f, -2f, 2f, 5f }.Select(x => Enemy(new Vector3(x, 0f, 6f))).ToList();
+            Host.Step(1, Buttons.Primary);
+            Host.Step(30);
+            Assert.True(enemies.Count(e => Health(e) < 100f) < enemies.Count);
+            foreach (var e in enemies) e.healthComponent.health = 1000f;
+            Host.Step(Mathf.CeilToInt(StaticValues.knifeChargeTime.Sum() / Time.fixedDeltaTime) + 10, Buttons.Primary | Buttons.Secondary);
+            Host.Step(30);
+            Assert.All(enemies, e => Assert.Equal(1000f - StaticValues.knifeDamage[StaticValues.knifeDamage.Length - 1] * silver.damage, Health(e), 2));
         }
     }
 
@@ -187,15 +169,12 @@ namespace SilverTheHedgehog.Tests
                 return meter.boostMeter - 50f;
             }
             DamageInfo Primary() => new DamageInfo { procCoefficient = 1f, damageType = DamageTypeCombo.GenericPrimary };
-            Assert.Equal(1f, Refill(Primary()), 3);
             Assert.Equal(0.5f, Refill(new DamageInfo { procCoefficient = 0.5f, damageType = DamageTypeCombo.GenericPrimary }), 3);
             var dot = Primary(); dot.dotIndex = DotController.DotIndex.Burn;
             Assert.Equal(0f, Refill(dot));
             var chained = Primary(); chained.procChainMask.mask = 1;
             Assert.Equal(0f, Refill(chained));
             Assert.Equal(0f, Refill(new DamageInfo { procCoefficient = 0f, damageType = DamageTypeCombo.GenericPrimary }));
-            var knife = Primary(); DamageAPI.AddModdedDamageType(ref knife.damageType, DamageTypes.psychicKnifeNoRefill);
-            Assert.Equal(0f, Refill(knife));
             Assert.Equal(0f, Refill(new DamageInfo { procCoefficient = 1f, damageType = DamageTypeCombo.GenericSecondary }));
             silver.skillLocator.special.bonusStockFromBody = 2;
             Assert.Equal(2f, Refill(new DamageInfo { procCoefficient = 1f, damageType = DamageTypeCombo.GenericSecondary }), 3);

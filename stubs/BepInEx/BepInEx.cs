@@ -1,8 +1,11 @@
 // Stand-in for the BepInEx loader (not the real one): plugin attributes, a chainloader that loads plugin
-// types in dependency order, log sources that write to the console, and in-memory config entries.
+// types in dependency order, log sources that write to the console, and config entries kept in config/*.cfg files.
 using System;
 using System.Collections.Generic;
+using System.Globalization;
+using System.IO;
 using System.Linq;
+using System.Text;
 using BepInEx.Configuration;
 using BepInEx.Logging;
 using UnityEngine;
@@ -172,19 +175,70 @@ namespace BepInEx.Configuration
         public SettingChangedEventArgs(ConfigEntryBase changed) { ChangedSetting = changed; }
     }
 
+    /// <summary>
+    /// A config file: `[Section]` headers, `Key = value` lines and `#` comments. Read when it exists; written
+    /// with each bound entry's value, default and description when it doesn't, and again at each bind.
+    /// </summary>
     public class ConfigFile
     {
         readonly Dictionary<ConfigDefinition, ConfigEntryBase> entries = new Dictionary<ConfigDefinition, ConfigEntryBase>();
+        // The file's values, kept as text until their entry is bound.
+        readonly Dictionary<ConfigDefinition, string> fileValues = new Dictionary<ConfigDefinition, string>();
         public string ConfigFilePath { get; }
         public event EventHandler<SettingChangedEventArgs> SettingChanged;
-        public ConfigFile(string path, bool saveOnInit) { ConfigFilePath = path; }
+        public ConfigFile(string path, bool saveOnInit)
+        {
+            ConfigFilePath = path;
+            if (File.Exists(path)) Reload();
+            else if (saveOnInit) Save();
+        }
+
+        void Reload()
+        {
+            string section = "";
+            foreach (var raw in File.ReadAllLines(ConfigFilePath))
+            {
+                var line = raw.Trim();
+                if (line.Length == 0 || line.StartsWith("#")) continue;
+                if (line.StartsWith("[") && line.EndsWith("]")) { section = line.Substring(1, line.Length - 2).Trim(); continue; }
+                int split = line.IndexOf('=');
+                if (split > 0) fileValues[new ConfigDefinition(section, line.Substring(0, split).Trim())] = line.Substring(split + 1).Trim();
+            }
+        }
+
+        public void Save()
+        {
+            var text = new StringBuilder();
+            foreach (var section in entries.Keys.Concat(fileValues.Keys).Select(d => d.Section).Distinct().OrderBy(n => n))
+            {
+                text.AppendLine($"[{section}]").AppendLine();
+                foreach (var entry in entries.Values.Where(e => e.Definition.Section == section))
+                {
+                    if (!string.IsNullOrEmpty(entry.Description.Description)) text.AppendLine("## " + entry.Description.Description);
+                    text.AppendLine("# Setting type: " + entry.SettingType.Name).AppendLine("# Default value: " + Text(entry.DefaultValue));
+                    text.AppendLine($"{entry.Definition.Key} = {Text(entry.BoxedValue)}").AppendLine();
+                }
+                foreach (var unbound in fileValues.Where(v => v.Key.Section == section && !entries.ContainsKey(v.Key)))
+                    text.AppendLine($"{unbound.Key.Key} = {unbound.Value}").AppendLine();
+            }
+            var folder = Path.GetDirectoryName(ConfigFilePath);
+            if (!string.IsNullOrEmpty(folder)) Directory.CreateDirectory(folder);
+            File.WriteAllText(ConfigFilePath, text.ToString());
+        }
+
+        static string Text(object value) => value is bool b ? (b ? "true" : "false") : Convert.ToString(value, CultureInfo.InvariantCulture);
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, string description) => Bind(new ConfigDefinition(section, key), defaultValue, new ConfigDescription(description));
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, ConfigDescription description = null) => Bind(new ConfigDefinition(section, key), defaultValue, description);
         public ConfigEntry<T> Bind<T>(ConfigDefinition definition, T defaultValue, ConfigDescription description = null)
         {
             if (entries.TryGetValue(definition, out var existing)) return (ConfigEntry<T>)existing;
-            var entry = new ConfigEntry<T>(defaultValue) { ConfigFile = this, Definition = definition, Description = description ?? ConfigDescription.Empty, DefaultValue = defaultValue };
+            var initial = defaultValue;
+            if (fileValues.TryGetValue(definition, out var text))
+                try { initial = (T)Convert.ChangeType(text, typeof(T), CultureInfo.InvariantCulture); }
+                catch (FormatException) { }
+            var entry = new ConfigEntry<T>(initial) { ConfigFile = this, Definition = definition, Description = description ?? ConfigDescription.Empty, DefaultValue = defaultValue };
             entries[definition] = entry;
+            Save();
             return entry;
         }
         public bool ContainsKey(ConfigDefinition key) => entries.ContainsKey(key);

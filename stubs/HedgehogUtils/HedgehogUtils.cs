@@ -1,7 +1,7 @@
 // Working replacement for the HedgehogUtils mod library (not the real mod), written from the plug-in's
 // calls: its buffs, the boost meter with its bar on the HUD, the boost, boost idle and brake states, the
-// death state, launches that fly a body along a direction and hurt what they meet, and the effects and
-// lock-on indicator it hands out.
+// death state, the transformation into the Super form, launches that fly a body along a direction and
+// hurt what they meet, and the effects and lock-on indicator it hands out.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -384,7 +384,18 @@ namespace HedgehogUtils.Miscellaneous
 
 namespace HedgehogUtils.Forms.EntityStates
 {
-    public class TransformationBase : global::EntityStates.BaseState { }
+    /// <summary>The transformation: a short wind-up that ends by granting the Super form buff and returning to the main state.</summary>
+    public class TransformationBase : global::EntityStates.BaseState
+    {
+        public float duration = 1f;
+        public override void FixedUpdate()
+        {
+            base.FixedUpdate();
+            if (fixedAge < duration) return;
+            if (NetworkServer.active) characterBody.AddBuff(Buffs.superFormBuff);
+            if (isAuthority) outer.SetNextStateToMain();
+        }
+    }
 }
 
 namespace HedgehogUtils.Launch

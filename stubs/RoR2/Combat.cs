@@ -382,11 +382,10 @@ namespace RoR2
 
     public static class Util
     {
-        static uint lastSoundId;
         public static uint PlaySound(string soundString, GameObject gameObject)
         {
             if (string.IsNullOrEmpty(soundString)) return 0;
-            return ++lastSoundId;
+            return AkSoundEngine.PostEvent(soundString, gameObject);
         }
         public static uint PlaySound(string soundString, GameObject gameObject, string rtpcName, float rtpcValue) => PlaySound(soundString, gameObject);
         public static Quaternion QuaternionSafeLookRotation(Vector3 forward) => forward.sqrMagnitude > 1e-10f ? Quaternion.LookRotation(forward) : Quaternion.identity;

@@ -218,9 +218,17 @@ namespace RoR2BepInExPack.GameAssetPaths
     public static class RoR2_Base_Merc { public const string OmniImpactVFXSlashMerc_prefab = "RoR2/Base/Merc/OmniImpactVFXSlashMerc.prefab"; }
 }
 
-/// <summary>Stand-in for Wwise's sound engine: ids are hashed from event names; nothing plays.</summary>
+/// <summary>Stand-in for Wwise's sound engine: ids are hashed from event names; events posted are kept, nothing plays.</summary>
 public static class AkSoundEngine
 {
+    static uint lastPlayingId;
+    /// <summary>Stand-in only: the events posted, in order, for the host to read and clear.</summary>
+    public static readonly List<string> posted = new List<string>();
+    public static uint PostEvent(string eventName, GameObject gameObject)
+    {
+        posted.Add(eventName);
+        return ++lastPlayingId;
+    }
     public static uint GetIDFromString(string name)
     {
         // FNV-1 over the lower-cased name, as Wwise hashes event names.
