@@ -77,7 +77,8 @@ namespace HedgehogUtils
 
     public static class Helpers
     {
-        public static string ScepterDescription(string text) => "\n<color=#d299ff>SCEPTER: " + text + "</color>";
+        /// <summary>A skill description's last line: what the scepter adds to the skill.</summary>
+        public static string ScepterDescription(string text) => "\n<style=cIsUtility>With the scepter:</style> " + text;
     }
 
     /// <summary>Sits on the lock-on indicator: recolours its sprites and replays its lock-on animation.</summary>

@@ -21,7 +21,6 @@ namespace R2API
     [BepInPlugin("com.bepis.r2api.sound", "R2API.Sound", "1.0.0")] public class SoundPlugin : BaseUnityPlugin { }
     [BepInPlugin("com.bepis.r2api.director", "R2API.Director", "1.0.0")] public class DirectorPlugin : BaseUnityPlugin { }
     [BepInPlugin("com.bepis.r2api.damagetype", "R2API.DamageType", "1.0.0")] public class DamageTypePlugin : BaseUnityPlugin { }
-    [BepInPlugin("com.bepis.r2api.recalculatestats", "R2API.RecalculateStats", "1.0.0")] public class RecalculateStatsPlugin : BaseUnityPlugin { }
 
     public static class LanguageAPI
     {

@@ -105,7 +105,6 @@ namespace RoR2
         public bool isPlayerControlled => master && master.playerCharacterMasterController;
         public bool hasEffectiveAuthority => true;
         public bool hasAuthority => true;
-        public bool isElite => false;
         public Vector3 corePosition => coreTransform ? coreTransform.position : transform.position;
         public Vector3 footPosition { get { var c = GetComponent<CapsuleCollider>(); return transform.position + Vector3.down * (c ? c.height * 0.5f : 0f); } }
         public Vector3 aimOrigin => aimOriginTransform ? aimOriginTransform.position : corePosition;
@@ -157,11 +156,6 @@ namespace RoR2
             statsDirty = true;
         }
         public void SetBuffCount(BuffIndex index, int count) { if (index == BuffIndex.None) return; buffs[Index(index)] = Mathf.Max(0, count); statsDirty = true; }
-        [NonSerialized] readonly List<(BuffDef def, float end)> timedBuffs = new List<(BuffDef, float)>();
-        void Update()
-        {
-            foreach (var t in timedBuffs.Where(t => Time.fixedTime >= t.end).ToArray()) { timedBuffs.Remove(t); RemoveBuff(t.def); }
-        }
         public IEnumerable<BuffIndex> activeBuffsList
         {
             get { for (int i = 0; i < buffs.Length; i++) if (buffs[i] > 0) yield return (BuffIndex)i; }
@@ -356,7 +350,6 @@ namespace RoR2
             get => forwardValue;
             set { value.y = 0f; if (value.sqrMagnitude > 1e-6f) forwardValue = value.normalized; if (targetTransform) targetTransform.rotation = Quaternion.LookRotation(forwardValue); }
         }
-        public float yaw => Mathf.Atan2(forwardValue.x, forwardValue.z) * Mathf.Rad2Deg;
         void Update()
         {
             if (moveVector.sqrMagnitude > 1e-6f) forward = Vector3.RotateTowards(forwardValue, moveVector, turnSpeed * Mathf.Deg2Rad * Time.deltaTime, 0f);
@@ -372,7 +365,7 @@ namespace RoR2
             public bool justPressed => down && !wasDown;
             public void PushState(bool newState) { wasDown = down; down = newState; }
         }
-        public ButtonState skill1, skill2, skill3, skill4, jump, sprint, interact, activateEquipment, ping;
+        public ButtonState skill1, skill2, skill3, skill4, jump, sprint;
         public Vector3 moveVector;
         [SerializeField] Vector3 aim = Vector3.forward;
         public Vector3 aimDirection { get => aim; set { if (value.sqrMagnitude > 1e-8f) aim = value.normalized; } }
@@ -419,8 +412,6 @@ namespace RoR2
     public struct ItemDisplayRule
     {
         public GameObject followerPrefab;
-        public string childName;
-        public Vector3 localPos, localAngles, localScale;
     }
 
     public class ChildLocator : MonoBehaviour
@@ -488,7 +479,7 @@ namespace RoR2
     public class ItemDef : ScriptableObject
     {
         public ItemIndex itemIndex = ItemIndex.None;
-        public string nameToken = "", pickupToken = "", descriptionToken = "", loreToken = "";
+        public string nameToken = "";
         public Sprite pickupIconSprite;
     }
 }

@@ -1,7 +1,7 @@
 // Stand-in for the game's combat and effects (not the real game): damage info and reports, the damage and
 // death events, blast attacks on enemy hurtboxes in a radius, searches that filter hurtboxes by team,
 // distance and angle, effects spawned from their prefabs, overlays, highlights and indicators that hold
-// their values, and Util.
+// their values, BurnEffectController's burn overlay, and Util.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -10,10 +10,10 @@ using UnityEngine.Networking;
 
 namespace RoR2
 {
-    [Flags] public enum DamageType : uint { Generic = 0, NonLethal = 1 << 1, BypassArmor = 1 << 2, IgniteOnHit = 1 << 7, Stun1s = 1 << 5, BypassOneShotProtection = 1 << 8, Silent = 1 << 13, AOE = 1 << 30 }
+    [Flags] public enum DamageType : uint { Generic = 0 }
     [Flags] public enum DamageTypeExtended : uint { Generic = 0 }
-    [Flags] public enum DamageSource : uint { NoneSpecified = 0, Primary = 1, Secondary = 2, Utility = 4, Special = 8, Equipment = 16, Hazard = 32, DOT = 64 }
-    public enum DamageColorIndex : byte { Default, Poison, CritHeal, Item, Fragile, WeakPoint, Heal, Luminous, Bleed, Electrocution, DeathMark, Count }
+    [Flags] public enum DamageSource : uint { NoneSpecified = 0, Primary = 1, Secondary = 2, Special = 8 }
+    public enum DamageColorIndex : byte { Default }
 
     [Serializable]
     public struct DamageTypeCombo
@@ -50,7 +50,7 @@ namespace RoR2
 
     public class DotController : MonoBehaviour
     {
-        public enum DotIndex { None = -1, Bleed, Burn, Helfire, PercentBurn, Poison, Blight, SuperBleed }
+        public enum DotIndex { None = -1, Burn = 1 }
     }
 
     public class DamageReport
@@ -165,7 +165,7 @@ namespace RoR2
     {
         public enum SortMode { None, Distance, Angle, DistanceAndAngle }
         public TeamMask teamMaskFilter = TeamMask.all;
-        public bool filterByLoS = true, filterByDistinctEntity;
+        public bool filterByLoS = true;
         public Vector3 searchOrigin, searchDirection;
         public SortMode sortMode = SortMode.Distance;
         public float minDistanceFilter, maxDistanceFilter = float.PositiveInfinity, minAngleFilter, maxAngleFilter = 180f;
@@ -225,7 +225,7 @@ namespace RoR2
     {
         public Vector3 origin, start;
         public Quaternion rotation = Quaternion.identity;
-        public float scale = 1f, genericFloat;
+        public float scale = 1f;
         public Color32 color = Color.white;
         public GameObject rootObject;
         public short modelChildIndex = -1;
@@ -392,7 +392,6 @@ namespace RoR2
         public static Quaternion QuaternionSafeLookRotation(Vector3 forward, Vector3 upwards) => forward.sqrMagnitude > 1e-10f ? Quaternion.LookRotation(forward, upwards) : Quaternion.identity;
         public static GameObject FindNetworkObject(NetworkInstanceId id) => ClientScene.FindLocalObject(id);
         public static bool CheckRoll(float percentChance, CharacterMaster master = null) => percentChance > 0f && UnityEngine.Random.Range(0f, 100f) < percentChance;
-        public static float Remap(float value, float inMin, float inMax, float outMin, float outMax) => outMin + (value - inMin) / (inMax - inMin) * (outMax - outMin);
     }
 }
 

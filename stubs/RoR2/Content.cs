@@ -117,13 +117,10 @@ namespace RoR2
             for (int i = 0; i < BodyCatalog.bodyPrefabs.Length; i++) { var b = BodyCatalog.bodyPrefabs[i].GetComponent<CharacterBody>(); if (b) b.bodyIndex = (BodyIndex)i; }
             SkillCatalog.skillDefs = packs.SelectMany(p => p.skillDefs).ToArray();
             for (int i = 0; i < SkillCatalog.skillDefs.Length; i++) SkillCatalog.skillDefs[i].skillIndex = i;
-            SkillCatalog.skillFamilies = packs.SelectMany(p => p.skillFamilies).ToArray();
             SurvivorCatalog.survivorDefs = packs.SelectMany(p => p.survivorDefs).ToArray();
-            UnlockableCatalog.unlockableDefs = packs.SelectMany(p => p.unlockableDefs).ToArray();
             ProjectileCatalog.projectilePrefabs = packs.SelectMany(p => p.projectilePrefabs).ToArray();
             EffectCatalog.effectDefs = packs.SelectMany(p => p.effectDefs).ToArray();
             for (int i = 0; i < EffectCatalog.effectDefs.Length; i++) EffectCatalog.effectDefs[i].index = (EffectIndex)i;
-            NetworkSoundEventCatalog.networkSoundEventDefs = packs.SelectMany(p => p.networkSoundEventDefs).ToArray();
             foreach (var type in packs.SelectMany(p => p.entityStateTypes)) EntityStateCatalog.stateTypes.Add(type);
             SkinCatalog.Build();
             AchievementManager.Collect();
@@ -159,7 +156,6 @@ namespace RoR2
     public static class SkillCatalog
     {
         internal static SkillDef[] skillDefs = new SkillDef[0];
-        internal static SkillFamily[] skillFamilies = new SkillFamily[0];
         public static IEnumerable<SkillDef> allSkillDefs => skillDefs;
     }
 
@@ -167,11 +163,6 @@ namespace RoR2
     {
         internal static SurvivorDef[] survivorDefs = new SurvivorDef[0];
         public static IEnumerable<SurvivorDef> allSurvivorDefs => survivorDefs;
-    }
-
-    public static class UnlockableCatalog
-    {
-        internal static UnlockableDef[] unlockableDefs = new UnlockableDef[0];
     }
 
     public static class ProjectileCatalog
@@ -186,11 +177,6 @@ namespace RoR2
         internal static EffectDef[] effectDefs = new EffectDef[0];
         public static EffectDef GetEffectDef(EffectIndex index) => index >= 0 && (int)index < effectDefs.Length ? effectDefs[(int)index] : null;
         public static EffectDef FindEffectDef(GameObject prefab) => effectDefs.FirstOrDefault(d => d.prefab == prefab);
-    }
-
-    public static class NetworkSoundEventCatalog
-    {
-        internal static NetworkSoundEventDef[] networkSoundEventDefs = new NetworkSoundEventDef[0];
     }
 
     public static class SkinCatalog

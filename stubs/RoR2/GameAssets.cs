@@ -1,9 +1,11 @@
 // Stand-in for the game's own assets and content (not the real game): blank placeholders at the paths and
 // addresses the plug-in names, in the plainest form its code expects, plus the game's base content pack
-// (the buffs, items and projectiles the plug-in looks up), Wwise's AkSoundEngine and RoR2BepInExPack's paths.
+// (the buffs, items and projectiles the plug-in looks up), Wwise's AkSoundEngine (which keeps the events
+// posted) and RoR2BepInExPack's paths.
 using System;
 using System.Collections;
 using System.Collections.Generic;
+using System.Linq;
 using RoR2.ContentManagement;
 using RoR2.Projectile;
 using UnityEngine;
@@ -115,6 +117,10 @@ namespace RoR2
             var chest = Engine.NewPrefab(name);
             chest.AddComponent<NetworkIdentity>();
             chest.AddComponent<BoxCollider>().size = new Vector3(1.5f, 1f, 1f);
+            // A blank box mesh the size of its collider.
+            var box = new Mesh { name = name, vertices = Enumerable.Range(0, 8).Select(i => new Vector3((i & 1) == 0 ? -0.75f : 0.75f, (i & 2) == 0 ? -0.5f : 0.5f, (i & 4) == 0 ? -0.5f : 0.5f)).ToArray() };
+            box.RecalculateBounds();
+            chest.AddComponent<MeshFilter>().sharedMesh = box;
             chest.AddComponent<MeshRenderer>().sharedMaterial = new Material(Shader.Find("Hopoo Games/Deferred/Standard")) { name = "matChest1" };
             chest.AddComponent<ChestBehavior>();
             chest.AddComponent<PurchaseInteraction>().displayNameToken = "CHEST1_NAME";

@@ -68,7 +68,7 @@ namespace RoR2.Projectile
     public class ProjectileController : NetworkBehaviour
     {
         public GameObject ghostPrefab;
-        public bool allowPrediction = true, cannotBeDeleted, canImpactOnTrigger;
+        public bool allowPrediction = true, cannotBeDeleted;
         public string startSound = "";
         public RoR2.Audio.LoopSoundDef flightSoundLoop;
         public float procCoefficient = 1f;
@@ -154,7 +154,7 @@ namespace RoR2.Projectile
 
     public class ProjectileSimple : MonoBehaviour
     {
-        public float desiredForwardSpeed = 20f, lifetime = 5f, oscillateMagnitude = 20f, oscillateSpeed, deltaHeight;
+        public float desiredForwardSpeed = 20f, lifetime = 5f, deltaHeight;
         public bool updateAfterFiring, enableVelocityOverLifetime, oscillate;
         public AnimationCurve velocityOverLifetime;
         [NonSerialized] float stopwatch;
@@ -219,7 +219,7 @@ namespace RoR2.Projectile
     public class ProjectileImpactExplosion : ProjectileExplosion, IProjectileImpactBehavior
     {
         public bool destroyOnEnemy = true, destroyOnWorld = true, timerAfterImpact, explodeOnLifeTimeExpiration = true;
-        public float lifetime = 10f, lifetimeAfterImpact, lifetimeRandomOffset;
+        public float lifetime = 10f, lifetimeAfterImpact;
         public GameObject impactEffect;
         [NonSerialized] float stopwatch, stopwatchAfterImpact;
         [NonSerialized] bool hasImpact;

@@ -8,19 +8,18 @@ using UnityEngine.Rendering;
 
 namespace UnityEngine.Rendering
 {
-    public enum ShadowCastingMode { Off, On, TwoSided, ShadowsOnly }
-    public enum CullMode { Off, Front, Back }
+    public enum ShadowCastingMode { Off, On }
+    public enum CullMode { Off, Back = 2 }
 }
 
 namespace UnityEngine
 {
-    public enum TextureFormat { Alpha8 = 1, RGB24 = 3, RGBA32 = 4, ARGB32 = 5, DXT1 = 10, DXT5 = 12 }
-    public enum TextureWrapMode { Repeat, Clamp, Mirror, MirrorOnce }
-    public enum FilterMode { Point, Bilinear, Trilinear }
-    public enum LightType { Spot, Directional, Point, Area }
-    public enum LineTextureMode { Stretch, Tile, DistributePerSegment, RepeatPerSegment }
-    public enum LineAlignment { View, TransformZ, Local = 1 }
-    public enum SpriteMeshType { FullRect, Tight }
+    public enum TextureFormat { RGBA32 = 4 }
+    public enum TextureWrapMode { Repeat, Clamp }
+    public enum FilterMode { Bilinear = 1, Trilinear }
+    public enum LightType { Point = 2 }
+    public enum LineTextureMode { Stretch }
+    public enum LineAlignment { View }
 
     public class Shader : Object
     {
@@ -99,7 +98,6 @@ namespace UnityEngine
                 return white;
             }
         }
-        static Texture2D black;
         public void SetPixel(int x, int y, Color color)
         {
             if (x < 0 || y < 0 || x >= width || y >= height) return;
@@ -148,7 +146,6 @@ namespace UnityEngine
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot) => Create(texture, rect, pivot, 100f);
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit)
             => new Sprite { texture = texture, rect = rect, pivot = pivot, pixelsPerUnit = pixelsPerUnit, name = texture ? texture.name : "" };
-        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit, uint extrude, SpriteMeshType meshType) => Create(texture, rect, pivot, pixelsPerUnit);
     }
 
 
@@ -186,7 +183,19 @@ namespace UnityEngine
         public bool enabled = true, forceRenderingOff, receiveShadows = true;
         public ShadowCastingMode shadowCastingMode = ShadowCastingMode.On;
         [SerializeField] internal Material[] materials_ = new Material[0];
-        public Bounds bounds => new Bounds(transform.position, Vector3.one * Collider.MaxScale(transform));
+        /// <summary>The box of the renderer's mesh (its MeshFilter's, or a skinned renderer's own), moved and scaled by its transform.</summary>
+        public Bounds bounds
+        {
+            get
+            {
+                var filter = GetComponent<MeshFilter>();
+                var mesh = this is SkinnedMeshRenderer skinned ? skinned.sharedMesh : filter ? filter.sharedMesh : null;
+                if (!mesh) return new Bounds(transform.position, Vector3.zero);
+                var scale = transform.lossyScale;
+                return new Bounds(transform.position + Vector3.Scale(mesh.bounds.center, scale),
+                    Vector3.Scale(mesh.bounds.size, new Vector3(Mathf.Abs(scale.x), Mathf.Abs(scale.y), Mathf.Abs(scale.z))));
+            }
+        }
         public bool isVisible => enabled && gameObject.activeInHierarchy;
         public Material sharedMaterial
         {
@@ -253,23 +262,17 @@ namespace UnityEngine
 
     public class Animator : Behaviour
     {
-        public bool fireEvents = true, applyRootMotion;
-        public float speed = 1f;
-        readonly Dictionary<string, float> parameters = new Dictionary<string, float>();
-        public void SetFloat(string name, float value) => parameters[name] = value;
-        public float GetFloat(string name) => parameters.TryGetValue(name, out var v) ? v : 0f;
-        public void Play(string state, int layer = -1, float normalizedTime = 0f) { }
-        public void Update(float deltaTime) { }
+        public bool fireEvents = true;
     }
 
     public enum ParticleSystemStopBehavior { StopEmittingAndClear, StopEmitting }
     public enum ParticleSystemScalingMode { Hierarchy, Local, Shape }
-    public enum ParticleSystemSimulationSpace { Local, World, Custom }
+    public enum ParticleSystemSimulationSpace { Local, World }
     public enum ParticleSystemGradientMode { Color, Gradient, TwoColors, TwoGradients, RandomColor }
-    public enum ParticleSystemCurveMode { Constant, Curve, TwoCurves, TwoConstants }
-    public enum ParticleSystemRenderMode { Billboard, Stretch, HorizontalBillboard, VerticalBillboard, Mesh, None }
-    public enum ParticleSystemRenderSpace { View, World, Local, Facing, Velocity }
-    public enum ParticleSystemShapeType { Sphere = 0, Hemisphere = 2, Cone = 4, Box = 5, Circle = 10, Edge = 12 }
+    public enum ParticleSystemCurveMode { Constant, Curve, TwoConstants = 3 }
+    public enum ParticleSystemRenderMode { Billboard, Stretch, HorizontalBillboard }
+    public enum ParticleSystemRenderSpace { Local = 2 }
+    public enum ParticleSystemShapeType { Sphere = 0, Cone = 4 }
 
     public class ParticleSystemRenderer : Renderer
     {
@@ -287,11 +290,10 @@ namespace UnityEngine
         {
             public ParticleSystemCurveMode mode;
             public float constant, constantMin, constantMax, curveMultiplier;
-            public AnimationCurve curve, curveMin, curveMax;
+            public AnimationCurve curve;
             public MinMaxCurve(float constant) : this() { this.constant = constantMax = constant; mode = ParticleSystemCurveMode.Constant; curveMultiplier = 1f; }
             public MinMaxCurve(float min, float max) : this() { constantMin = min; constantMax = max; constant = max; mode = ParticleSystemCurveMode.TwoConstants; curveMultiplier = 1f; }
             public MinMaxCurve(float multiplier, AnimationCurve curve) : this() { curveMultiplier = multiplier; this.curve = curve; mode = ParticleSystemCurveMode.Curve; }
-            public MinMaxCurve(float multiplier, AnimationCurve min, AnimationCurve max) : this() { curveMultiplier = multiplier; curveMin = min; curveMax = max; mode = ParticleSystemCurveMode.TwoCurves; }
             public static implicit operator MinMaxCurve(float constant) => new MinMaxCurve(constant);
             public float Evaluate(float t) => mode == ParticleSystemCurveMode.Curve && curve != null ? curve.Evaluate(t) * curveMultiplier : constant;
         }
@@ -301,11 +303,10 @@ namespace UnityEngine
         {
             public ParticleSystemGradientMode mode;
             public Color color, colorMin, colorMax;
-            public Gradient gradient, gradientMin, gradientMax;
+            public Gradient gradient, gradientMax;
             public MinMaxGradient(Color color) : this() { this.color = colorMax = color; mode = ParticleSystemGradientMode.Color; }
             public MinMaxGradient(Color min, Color max) : this() { colorMin = min; colorMax = max; color = max; mode = ParticleSystemGradientMode.TwoColors; }
             public MinMaxGradient(Gradient gradient) : this() { this.gradient = gradientMax = gradient; mode = ParticleSystemGradientMode.Gradient; }
-            public MinMaxGradient(Gradient min, Gradient max) : this() { gradientMin = min; gradientMax = max; gradient = max; mode = ParticleSystemGradientMode.TwoGradients; }
             public static implicit operator MinMaxGradient(Color color) => new MinMaxGradient(color);
             public static implicit operator MinMaxGradient(Gradient gradient) => new MinMaxGradient(gradient);
         }
@@ -313,12 +314,9 @@ namespace UnityEngine
         [Serializable]
         public struct Burst
         {
-            public float time, repeatInterval, probability;
+            public float time;
             public MinMaxCurve count;
-            public int cycleCount;
-            public Burst(float time, short count) : this() { this.time = time; this.count = count; cycleCount = 1; probability = 1f; }
-            public Burst(float time, float count) : this() { this.time = time; this.count = count; cycleCount = 1; probability = 1f; }
-            public Burst(float time, short min, short max) : this() { this.time = time; count = new MinMaxCurve(min, max); cycleCount = 1; probability = 1f; }
+            public Burst(float time, short count) : this() { this.time = time; this.count = count; }
         }
 
         /// <summary>The values every module of one particle system writes through to.</summary>
@@ -352,8 +350,6 @@ namespace UnityEngine
         public void Stop() => playing = false;
         public void Stop(bool withChildren) => Stop(withChildren, ParticleSystemStopBehavior.StopEmitting);
         public void Stop(bool withChildren, ParticleSystemStopBehavior behavior) { playing = false; if (withChildren) foreach (var ps in GetComponentsInChildren<ParticleSystem>(true)) ps.playing = false; }
-        public void Clear(bool withChildren = true) { }
-        public void Simulate(float t) { }
 
         public MainModule main => new MainModule(this);
         public EmissionModule emission => new EmissionModule(this);
@@ -393,7 +389,6 @@ namespace UnityEngine
             public MinMaxCurve rateOverDistance { get => d.rateOverDistance; set => d.rateOverDistance = value; }
             public int burstCount { get => d.bursts.Length; set => Array.Resize(ref d.bursts, value); }
             public void SetBursts(Burst[] bursts) => d.bursts = (Burst[])bursts.Clone();
-            public void SetBursts(Burst[] bursts, int size) { d.bursts = new Burst[size]; Array.Copy(bursts, d.bursts, size); }
             public Burst GetBurst(int index) => d.bursts[index];
             public void SetBurst(int index, Burst burst) { if (index >= d.bursts.Length) Array.Resize(ref d.bursts, index + 1); d.bursts[index] = burst; }
         }

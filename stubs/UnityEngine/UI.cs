@@ -7,7 +7,7 @@ namespace UnityEngine
     public sealed class CanvasGroup : Behaviour
     {
         public float alpha = 1f;
-        public bool blocksRaycasts = true, interactable = true, ignoreParentGroups;
+        public bool blocksRaycasts = true, interactable = true;
     }
     public sealed class Canvas : Behaviour
     {
@@ -23,18 +23,18 @@ namespace UnityEngine.UI
         public Material material;
         public RectTransform rectTransform => transform as RectTransform ?? gameObject.AddComponent<RectTransform>();
     }
-    public class MaskableGraphic : Graphic { public bool maskable = true; }
+    public class MaskableGraphic : Graphic { }
 
     public class Image : MaskableGraphic
     {
-        public enum Type { Simple, Sliced, Tiled, Filled }
-        public enum FillMethod { Horizontal, Vertical, Radial90, Radial180, Radial360 }
+        public enum Type { Filled = 3 }
+        public enum FillMethod { Horizontal, Vertical, Radial360 = 4 }
         public Sprite sprite;
         public Type type;
         public FillMethod fillMethod = FillMethod.Radial360;
         public int fillOrigin;
-        public bool fillClockwise = true, preserveAspect, fillCenter = true;
-        public float fillAmount = 1f, pixelsPerUnitMultiplier = 1f;
+        public bool fillClockwise = true, preserveAspect;
+        public float fillAmount = 1f;
     }
     public class Text : MaskableGraphic
     {
@@ -45,16 +45,16 @@ namespace UnityEngine.UI
 
 namespace TMPro
 {
-    public enum TextAlignmentOptions { TopLeft = 257, Top = 258, Left = 513, Center = 514, Right = 516, Midline = 4098, Bottom = 1026, BottomLeft = 1025 }
+    public enum TextAlignmentOptions { TopLeft = 257, Center = 514 }
     public class TMP_FontAsset : UnityEngine.Object { public UnityEngine.Material material; }
 
     public class TMP_Text : UnityEngine.UI.MaskableGraphic
     {
         string value = "";
         public virtual string text { get => value; set => this.value = value ?? ""; }
-        public float fontSize = 36f, outlineWidth, characterSpacing, lineSpacing;
+        public float fontSize = 36f, outlineWidth;
         public TextAlignmentOptions alignment = TextAlignmentOptions.TopLeft;
-        public bool enableWordWrapping = true, richText = true, enableAutoSizing;
+        public bool enableWordWrapping = true, richText = true;
         public TMP_FontAsset font;
         public UnityEngine.Material fontSharedMaterial;
         public UnityEngine.Color32 outlineColor;
