@@ -19,7 +19,6 @@ namespace RoR2
     public struct TeamMask
     {
         public byte a;
-        public static TeamMask none => default;
         public static TeamMask all => new TeamMask { a = 0x1F };
         public bool HasTeam(TeamIndex team) => team >= 0 && (a & (1 << (int)team)) != 0;
         public void RemoveTeam(TeamIndex team) { if (team >= 0) a &= (byte)~(1 << (int)team); }
@@ -61,7 +60,7 @@ namespace RoR2
         public Sprite iconSprite;
         public bool isElite => eliteDef;
     }
-    public class EliteDef : ScriptableObject { public BuffDef eliteEquipmentDef; }
+    public class EliteDef : ScriptableObject { }
 
     public class CharacterBody : NetworkBehaviour
     {

@@ -402,7 +402,6 @@ namespace RoR2
         public class EffectParams
         {
             public UnityEngine.Material overlayMaterial;
-            public string startSound = "", stopSound = "";
         }
         public static EffectParams normalEffect = new EffectParams { overlayMaterial = new UnityEngine.Material(UnityEngine.Shader.Find("Hopoo Games/FX/Cloud Intersection Remap")) { name = "matOnFire" } };
     }

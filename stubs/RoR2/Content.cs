@@ -54,7 +54,7 @@ namespace RoR2.ContentManagement
     }
 
     public class LoadStaticContentAsyncArgs { public float progress; public void ReportProgress(float value) => progress = value; }
-    public class GetContentPackAsyncArgs { public ContentPack output = new ContentPack(); public int retriesRemaining; public float progress; public void ReportProgress(float value) => progress = value; }
+    public class GetContentPackAsyncArgs { public ContentPack output = new ContentPack(); public float progress; public void ReportProgress(float value) => progress = value; }
     public class FinalizeAsyncArgs { public float progress; public void ReportProgress(float value) => progress = value; }
 
     public interface IContentPackProvider
@@ -404,7 +404,7 @@ namespace RoR2
     }
 
     public enum DifficultyIndex { Invalid = -1, Easy, Normal, Hard, Eclipse1, Eclipse8 = 10 }
-    public class GameEndingDef : ScriptableObject { public bool isWin; public string endingTextToken = ""; public string cachedName = ""; }
+    public class GameEndingDef : ScriptableObject { public bool isWin; public string cachedName = ""; }
     public class RunReport { public GameEndingDef gameEnding; public DifficultyIndex ruleBook_difficulty; }
 
     public class Run : MonoBehaviour

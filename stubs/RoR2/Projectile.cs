@@ -327,5 +327,5 @@ namespace RoR2.Projectile
 
 namespace RoR2.Audio
 {
-    public class LoopSoundDef : UnityEngine.ScriptableObject { public string startSoundName = "", stopSoundName = ""; }
+    public class LoopSoundDef : UnityEngine.ScriptableObject { }
 }

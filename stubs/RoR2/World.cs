@@ -118,8 +118,7 @@ namespace RoR2
 
     public class PurchaseInteraction : MonoBehaviour
     {
-        public string displayNameToken = "", contextToken = "";
-        public bool available = true;
+        public string displayNameToken = "";
         public int cost;
     }
 

@@ -24,7 +24,7 @@ namespace UnityEngine.Networking
     public sealed class NetworkIdentity : MonoBehaviour
     {
         uint id;
-        public bool serverOnly, localPlayerAuthority;
+        public bool localPlayerAuthority;
         public NetworkInstanceId netId
         {
             get

@@ -103,7 +103,7 @@ namespace UnityEngine
         internal static readonly List<Rigidbody> all = new List<Rigidbody>();
         public Rigidbody() { all.Add(this); }
         public Vector3 velocity, angularVelocity;
-        public float mass = 1f, drag, angularDrag = 0.05f, maxAngularVelocity = 7f;
+        public float mass = 1f, drag;
         public bool isKinematic, useGravity = true, freezeRotation, detectCollisions = true;
         public RigidbodyInterpolation interpolation;
         public CollisionDetectionMode collisionDetectionMode;

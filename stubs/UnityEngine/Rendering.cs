@@ -56,7 +56,6 @@ namespace UnityEngine
         public void SetColor(string property, Color value) => values[property] = value;
         public Color GetColor(string property) => values.TryGetValue(property, out var v) && v is Color c ? c : Color.clear;
         public void SetFloat(string property, float value) => values[property] = value;
-        public float GetFloat(string property) => values.TryGetValue(property, out var v) ? Convert.ToSingle(v) : 0f;
         public void SetInt(string property, int value) => values[property] = (float)value;
         public void SetTexture(string property, Texture value) => values[property] = value;
         public Texture GetTexture(string property) => values.TryGetValue(property, out var v) ? v as Texture : null;
@@ -154,7 +153,7 @@ namespace UnityEngine
         Vector3[] verts = new Vector3[0];
         int[] tris = new int[0];
         public Vector3[] normals = new Vector3[0];
-        public Vector2[] uv = new Vector2[0], uv2 = new Vector2[0];
+        public Vector2[] uv = new Vector2[0];
         public Color[] colors = new Color[0];
         public BoneWeight[] boneWeights = new BoneWeight[0];
         public Matrix4x4[] bindposes = new Matrix4x4[0];
@@ -278,7 +277,7 @@ namespace UnityEngine
     {
         public ParticleSystemRenderMode renderMode;
         public ParticleSystemRenderSpace alignment;
-        public float maxParticleSize = 0.5f, minParticleSize, lengthScale = 2f, velocityScale, cameraVelocityScale, sortingFudge;
+        public float maxParticleSize = 0.5f, lengthScale = 2f, velocityScale;
         public Mesh mesh;
         public Material trailMaterial;
     }
