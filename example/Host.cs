@@ -108,11 +108,11 @@ namespace SilverTheHedgehog.Example
             return projectile;
         }
 
-        /// <summary>Gives Silver count of the item with that catalog name, one a step as picking them up does; false for an unknown name.</summary>
+        /// <summary>Gives Silver count of the item with that catalog name, one a step as picking them up does; false for an unknown name or no Silver.</summary>
         public static bool Give(string item, int count)
         {
             var index = ItemCatalog.FindItemIndex(item);
-            if (index == ItemIndex.None) return false;
+            if (index == ItemIndex.None || !silver) return false;
             for (int i = 0; i < count; i++)
             {
                 silver.inventory.GiveItem(index);
@@ -121,11 +121,13 @@ namespace SilverTheHedgehog.Example
             return true;
         }
 
-        /// <summary>Transforms Silver as HedgehogUtils transforms a body, or ends the Super form when he has it.</summary>
-        public static void Super()
+        /// <summary>Transforms Silver as HedgehogUtils transforms a body, or ends the Super form when he has it; false with no Silver.</summary>
+        public static bool Super()
         {
+            if (!silver) return false;
             if (silver.HasBuff(HedgehogUtils.Buffs.superFormBuff)) silver.RemoveBuff(HedgehogUtils.Buffs.superFormBuff);
             else EntityStateMachine.FindByCustomName(silver.gameObject, "Body").SetNextState(new HedgehogUtils.Forms.EntityStates.TransformationBase());
+            return true;
         }
 
         /// <summary>Switches the named checkbox on Silver's Risk of Options page as a player does; false without the page or that option.</summary>

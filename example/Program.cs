@@ -54,7 +54,10 @@ namespace SilverTheHedgehog.Example
                 case "give":
                     if (!Host.Give(parts[1], parts.Length > 2 ? int.Parse(parts[2], CultureInfo.InvariantCulture) : 1)) throw new FormatException();
                     break;
-                case "super": Host.Super(); Host.Step(1); break;
+                case "super":
+                    if (!Host.Super()) throw new FormatException();
+                    Host.Step(1);
+                    break;
                 case "option":
                     if (!Host.SetOption(string.Join(" ", parts.Skip(1).Take(parts.Length - 2)), bool.Parse(parts[parts.Length - 1]))) throw new FormatException();
                     break;
