@@ -206,7 +206,7 @@ namespace BepInEx.Configuration
             }
         }
 
-        public void Save()
+        void Save()
         {
             var text = new StringBuilder();
             foreach (var section in entries.Keys.Concat(fileValues.Keys).Select(d => d.Section).Distinct().OrderBy(n => n))
