@@ -208,7 +208,8 @@ namespace SilverTheHedgehog.Example
                 var model = silver.modelLocator.modelTransform;
                 var skins = model.GetComponent<ModelSkinController>();
                 var animator = Rig.SilverAnimator.Find(model);
-                var look = model.GetComponentsInChildren<Renderer>().Where(r => r.isVisible).SelectMany(r => r.sharedMaterials).Where(m => m).Select(m => m.name).Distinct();
+                var look = model.GetComponentsInChildren<Renderer>().Where(r => r.isVisible).SelectMany(r => r.sharedMaterials)
+                    .Concat(model.GetComponent<CharacterModel>().temporaryOverlays.Select(o => o.originalMaterial)).Where(m => m).Select(m => m.name).Distinct();
                 text.AppendLine($"        skin={Language.GetString(skins.skins[skins.currentSkinIndex].nameToken)} clip={(animator ? animator.BaseClip : "-")} "
                     + $"look=[{string.Join(",", look)}] unlocked=[{string.Join(",", user.userProfile.achievementsList)}]");
                 if (boost && boost.boostHUD) text.AppendLine(DescribeHud(boost.boostHUD.transform));

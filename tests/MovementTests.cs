@@ -40,7 +40,9 @@ namespace SilverTheHedgehog.Tests
             Host.move = Vector3.forward;
             Host.Step(30, Buttons.Utility);
             Assert.False(((PowerBoostLogic)Meter(silver)).powerBoosting);
-            Assert.DoesNotContain(silver.modelLocator.modelTransform.GetComponent<CharacterModel>().temporaryOverlays, o => o.originalMaterial == Modules.Assets.PowerBoostOverlay);
+            var overlays = silver.modelLocator.modelTransform.GetComponent<CharacterModel>().temporaryOverlays;
+            Assert.DoesNotContain(overlays, o => o.originalMaterial == Modules.Assets.PowerBoostOverlay);
+            Assert.Contains(overlays, o => o.originalMaterial == HedgehogUtils.Assets.boostOverlay);
             Assert.Equal(walk * (1f + StaticValues.silverBoostSpeed), silver.moveSpeed, 3);
         }
 

@@ -800,6 +800,11 @@ namespace SilverTheHedgehog.Components
         {
             if (isInteractable && !thrown && NetworkServer.active)
             {
+                // A drop is no throw, so the reserve goes back here as it does for a dropped body;
+                // the launch below marks the object thrown, and OnDestroy then refunds nothing.
+                BoostLogic boost = holder ? holder.GetComponent<BoostLogic>() : null;
+                if (boost) boost.AddBoost(boostReserve);
+                boostReserve = 0f;
                 ServerLaunchInteractable(SafePoint(HolderReference(transform.position), transform.position, interactableRadius), Vector3.down, 4f, null, 0f, false);
                 return;
             }

@@ -244,7 +244,7 @@ namespace SilverTheHedgehog.Rig
                 if (!displayAuraSoundOn)
                 {
                     displayAuraSoundOn = true;
-                    Util.PlaySound("Play_silver_psych_on", gameObject);
+                    displayAuraSoundId = Util.PlaySound("Play_silver_psych_on", gameObject);
                 }
             }
         }

@@ -89,7 +89,7 @@ namespace SilverTheHedgehog.SkillStates
                 return Assets.SuperBoostOverlay;
             if (((PowerBoostLogic)boostLogic).powerBoosting)
                 return Assets.PowerBoostOverlay ? Assets.PowerBoostOverlay : base.GetOverlayMaterial();
-            return null;
+            return base.GetOverlayMaterial();
         }
 
         public override GameObject GetAuraPrefab()
