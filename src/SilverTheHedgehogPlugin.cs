@@ -178,8 +178,8 @@ namespace SilverTheHedgehog
         {
             // Token keys come from the buff asset name, so renaming the BuffDef changes which
             // token LookingGlass shows.
-            LookingGlassLanguageAPI.SetupToken(language, $"NAME_{((UnityEngine.Object)buff).name}", name);
-            LookingGlassLanguageAPI.SetupToken(language, $"DESCRIPTION_{((UnityEngine.Object)buff).name}", description);
+            LookingGlassLanguageAPI.SetupToken(language, $"NAME_{buff.name}", name);
+            LookingGlassLanguageAPI.SetupToken(language, $"DESCRIPTION_{buff.name}", description);
         }
 
         static void RiskOfOptionsSetup()

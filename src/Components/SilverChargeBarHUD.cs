@@ -150,7 +150,7 @@ namespace SilverTheHedgehog.Components
                 fill.rectTransform.anchorMax = new Vector2(charge.Fill, 0.5f);
                 // A different charge state instance means a new charge. Flash tracking restarts so
                 // its levels flash again from level 0.
-                if ((object)charge != lastCharge)
+                if (charge != lastCharge)
                 {
                     lastCharge = charge;
                     lastLevel = -1;

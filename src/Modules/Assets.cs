@@ -385,7 +385,7 @@ namespace SilverTheHedgehog.Modules
 
             boostFlashEffect = HedgehogUtils.Assets.CreateBoostFlashEffect("SilverBoostFlash", null,
                 new Color(0.07f, 0.07f, 0.07f), Color.black, false, 0.9f);
-            boostAuraEffect = HedgehogUtils.Assets.CreateBoostAuraEffect("SilverBoostAura", null, new Color(0.07f, 0.07f, 0.07f), Color.black, Color.black, 0.9f); ;
+            boostAuraEffect = HedgehogUtils.Assets.CreateBoostAuraEffect("SilverBoostAura", null, new Color(0.07f, 0.07f, 0.07f), Color.black, Color.black, 0.9f);
             // A failure here is logged and leaves powerBoostHud null.
             try
             {

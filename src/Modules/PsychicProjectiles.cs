@@ -125,7 +125,7 @@ namespace SilverTheHedgehog.Modules {
             GameObject original = LegacyResourcesAPI.Load<GameObject>("Prefabs/Projectiles/LemurianBigFireball");
             // On this early return no statics change, so the super snapshot taken next repeats the
             // normal values with only isSuper set.
-            if (!(bool)original) {
+            if (!original) {
                 Log.Error("[Silver] LemurianBigFireball nao encontrado; Primary sem projetil.");
                 return;
             }
@@ -239,7 +239,7 @@ namespace SilverTheHedgehog.Modules {
                 var effectComponent = knifeHitEffect.GetComponent<EffectComponent>();
                 // Adds a sound component only when the cloned effect carries no sound of its own.
                 if (!effectComponent || string.IsNullOrEmpty(effectComponent.soundName)) knifeHitEffect.AddComponent<PsychicKnifeHitSound>();
-                Log.Info("[Silver] efeito de acerto da Psychic Knife: OmniImpactVFXSlashMerc (som do efeito: " + ((bool)effectComponent && !string.IsNullOrEmpty(effectComponent.soundName) ? effectComponent.soundName : "nenhum") + ")");
+                Log.Info("[Silver] efeito de acerto da Psychic Knife: OmniImpactVFXSlashMerc (som do efeito: " + (effectComponent && !string.IsNullOrEmpty(effectComponent.soundName) ? effectComponent.soundName : "nenhum") + ")");
                 Assets.RegisterEffect(knifeHitEffect);
             } catch (Exception exception) { Log.Error("[Silver] efeito de acerto da Psychic Knife: " + exception); knifeHitEffect = null; }
             return knifeHitEffect;
@@ -348,7 +348,7 @@ namespace SilverTheHedgehog.Modules {
                 if (typeName == "AkEvent" || typeName == "AkAmbient" || typeName == "PlaySoundOnEvent" || typeName == "LoopSoundPlayer") UnityEngine.Object.DestroyImmediate(component);
             }
             GameObject ghost = CreateKnifeGhost(name + "Ghost", bladeMaterial, width, height, lifeSpan, speed);
-            if ((bool)ghost) {
+            if (ghost) {
                 controller.ghostPrefab = ghost;
                 // Must follow the ghostPrefab assignment so the controller uses this ghost.
                 ClearGhostReference(controller);
@@ -575,12 +575,12 @@ namespace SilverTheHedgehog.Modules {
             // inherits the projectile's scale. Every other blast gets its own ghost fixed at the
             // blast's scale.
             GameObject ghost = name.StartsWith("SilverPsychicBall") || !ghostMaterial ? orbGhost : CreateOrbGhost(name + "Ghost", ghostMaterial, scale);
-            if ((bool)ghost) { controller.ghostPrefab = ghost; ClearGhostReference(controller); }
+            if (ghost) { controller.ghostPrefab = ghost; ClearGhostReference(controller); }
             if (worldGrace > 0f) blast.AddComponent<ProjectileWorldGrace>().grace = worldGrace;
             if (!name.StartsWith("SilverPsychicBall"))
                 blast.AddComponent<PsychicProximityFuse>().radius = name == "SilverPsychicBlast" ? 1f : 0.5f + 0.6f * scale;
             if (homing) {
-                if ((bool)simple) simple.updateAfterFiring = true;
+                if (simple) simple.updateAfterFiring = true;
                 // The target finder and steering need a ProjectileTargetComponent. An existing one
                 // is reused.
                 if (!blast.GetComponent<ProjectileTargetComponent>()) blast.AddComponent<ProjectileTargetComponent>();
