@@ -25,7 +25,7 @@ namespace SilverTheHedgehog.SkillStates
             PsychicProjectiles.Set shots = PsychicProjectiles.For(characterBody);
             // Attack speed is floored at 0.01 so the division never blows up. A tap at attack
             // speed 2 lasts 0.3 / 2 = 0.15 s.
-            duration = (Knife ? 0.45f : 0.3f) / Mathf.Max(0.01f, attackSpeedStat);
+            duration = (Knife ? StaticValues.knifeTapInterval : StaticValues.psychicBlastFireInterval) / Mathf.Max(0.01f, attackSpeedStat);
             characterBody.SetAimTimer(2f);
             SilverAnimator anim = SilverAnimator.Find(GetModelTransform());
             if (Knife) { anim?.KnifeStart(); anim?.KnifeRelease(); }
@@ -119,7 +119,7 @@ namespace SilverTheHedgehog.SkillStates
                 flat = flat.sqrMagnitude > 0.0001f ? flat.normalized : body.transform.forward;
                 // The muzzle flash sits 1 m ahead on the flat aim and 0.1 m above the core. It is
                 // visual only, and the projectile still leaves from the aim origin.
-                Vector3 pos = body.corePosition + flat * 1f + Vector3.up * 0.1f;
+                Vector3 pos = body.corePosition + flat * StaticValues.psychicBlastFrontDistance + Vector3.up * StaticValues.psychicBlastFrontHeight;
                 EffectData d = new EffectData { origin = pos, rotation = Util.QuaternionSafeLookRotation(shot), rootObject = body.gameObject, modelChildIndex = -1 };
                 EffectManager.SpawnEffect(muzzle, d, true);
             }
@@ -127,7 +127,7 @@ namespace SilverTheHedgehog.SkillStates
             // A non-knife shot homes at charge index 3 or above (3 + 1 >= 4), or whenever the set
             // is super, which includes a super tap at level -1. Knives never home. The target
             // comes from the body's HomingTracker, and a shot without one flies straight.
-            if (!knife && (level + 1 >= 4 || set.isSuper))   // only the capped shot homes
+            if (!knife && (level + 1 >= StaticValues.psychicOrbHomingFromLevel || set.isSuper))   // only the capped shot homes
             {
                 HomingTracker ht = body.GetComponent<HomingTracker>();
                 HurtBox hb = ht ? ht.GetTrackingTarget() : null;
@@ -234,7 +234,7 @@ namespace SilverTheHedgehog.SkillStates
                     // speed 1 and a cost factor of 1, that is 20 * 0.02 = 0.4 per tick on top of
                     // the cancelled regen.
                     float drain = boostLogic.boostRegen;
-                    if (level < MaxLevel) drain += 20f * attackSpeedStat * PsychicScaling.CooldownCostFactor(characterBody);
+                    if (level < MaxLevel) drain += StaticValues.psychicOrbBoostPerSecond * attackSpeedStat * PsychicScaling.CooldownCostFactor(characterBody);
                     boostLogic.RemoveBoost(drain * Time.fixedDeltaTime);
                 }
             }
@@ -292,7 +292,7 @@ namespace SilverTheHedgehog.SkillStates
         public override void OnEnter()
         {
             base.OnEnter();
-            duration = 0.4f / Mathf.Max(0.01f, attackSpeedStat);
+            duration = StaticValues.psychicBlastEndLag / Mathf.Max(0.01f, attackSpeedStat);
             PsychicProjectiles.Set set = PsychicProjectiles.For(super);
             // Tap is -1; clamp the charged index against this set's charge count.
             int chargeCount = Knife ? (set.knifePrefabs != null ? set.knifePrefabs.Length : 1) : set.orbPrefabs.Length;
@@ -316,7 +316,7 @@ namespace SilverTheHedgehog.SkillStates
         internal static readonly System.Collections.Generic.Dictionary<CharacterBody, float> lastChargedFire
             = new System.Collections.Generic.Dictionary<CharacterBody, float>();
         internal static bool SecondaryLocked(CharacterBody body)
-            => body && lastChargedFire.TryGetValue(body, out float t) && Time.time - t < 0.35f;
+            => body && lastChargedFire.TryGetValue(body, out float t) && Time.time - t < StaticValues.psychicChargedSecondaryLockout;
 
         public override void FixedUpdate()
         {
@@ -458,7 +458,7 @@ namespace SilverTheHedgehog.SkillStates
                         releasedEarly = true;
                 }
                 // Releases during the first 0.1 s are remembered, so a quick tap still swings.
-                if (fixedAge < 0.1f)
+                if (fixedAge < StaticValues.psychicSecondaryComboWindow)
                     return;
                 Commit();
                 if (redirected)
@@ -467,14 +467,14 @@ namespace SilverTheHedgehog.SkillStates
             characterBody.SetAimTimer(2f);
             SkillAirStop.Apply(this, startVelocity, fixedAge - commitAge, 0.35f, 0.15f);
             SkillAirStop.FaceAim(this);
-            if (chargeSoundId == 0 && fixedAge >= 0.15f)
+            if (chargeSoundId == 0 && fixedAge >= StaticValues.psychicSlapTapThreshold)
                 chargeSoundId = Util.PlaySound("Play_silver_psych_charge", gameObject);
             if (!isAuthority) return;
             // At 0.7 s the charged swing fires whether or not the button is still held.
-            if (fixedAge >= 0.7f) { outer.SetNextState(new PsychicSlapFire { charged = true }); return; }
+            if (fixedAge >= StaticValues.psychicSlapChargeTime) { outer.SetNextState(new PsychicSlapFire { charged = true }); return; }
             if (!inputBank.skill2.down) releasedEarly = true;
             // An early release still waits until 0.25 s before the weak swing.
-            if (releasedEarly && fixedAge >= 0.25f)
+            if (releasedEarly && fixedAge >= StaticValues.psychicSlapMinCharge)
                 outer.SetNextState(new PsychicSlapFire { charged = false });
         }
 
@@ -499,11 +499,11 @@ namespace SilverTheHedgehog.SkillStates
         /// The range is 28 m charged or 12 m weak, times the SuperSilver factor. It limits the cone
         /// search only, not the 3 m sphere.
         /// </summary>
-        private float Range => (charged ? 28f : 12f) * SuperSilver.SlapRange(characterBody);
+        private float Range => (charged ? StaticValues.psychicSlapChargedRange : StaticValues.psychicSlapRange) * SuperSilver.SlapRange(characterBody);
         public override void OnEnter()
         {
             base.OnEnter();
-            duration = 0.3f / attackSpeedStat;
+            duration = StaticValues.psychicSlapEndLag / attackSpeedStat;
             startVelocity = characterMotor ? characterMotor.velocity : Vector3.zero;
             characterBody.SetAimTimer(2f);
             SkillAirStop.FaceAim(this);
@@ -557,10 +557,9 @@ namespace SilverTheHedgehog.SkillStates
             // Close-range sphere: a target just outside the cone or without a clean LoS still counts.
             Vector3 flatAim = new Vector3(aim.direction.x, 0f, aim.direction.z);
             flatAim = flatAim.sqrMagnitude > 0.0001f ? flatAim.normalized : characterBody.transform.forward;
-            Vector3 handCenter = characterBody.corePosition + flatAim * 1.5f;
+            Vector3 handCenter = characterBody.corePosition + flatAim * StaticValues.psychicSlapCloseForward;
             TeamMask enemies = TeamMask.GetEnemyTeams(GetTeam());
-            float clearRadius = 3f;
-            foreach (Collider col in Physics.OverlapSphere(handCenter, clearRadius, LayerIndex.entityPrecise.mask, QueryTriggerInteraction.Collide))
+            foreach (Collider col in Physics.OverlapSphere(handCenter, StaticValues.psychicSlapCloseRadius, LayerIndex.entityPrecise.mask, QueryTriggerInteraction.Collide))
             {
                 HurtBox hb = col ? col.GetComponent<HurtBox>() : null;
                 if (!hb || !hb.healthComponent || hb.healthComponent.gameObject == gameObject || !enemies.HasTeam(hb.teamIndex))
@@ -588,10 +587,10 @@ namespace SilverTheHedgehog.SkillStates
                 {
                     attacker = gameObject,
                     inflictor = gameObject,
-                    damage = damageStat * (charged ? 3f : 1f),
+                    damage = damageStat * (charged ? StaticValues.psychicSlapChargedDamage : StaticValues.psychicSlapDamage),
                     crit = RollCrit(),
                     position = target.transform.position,
-                    procCoefficient = 0.5f,
+                    procCoefficient = StaticValues.psychicSlapProcCoefficient,
                     damageColorIndex = DamageColorIndex.Default,
                     damageType = DamageType.Generic,
                     force = Vector3.zero
@@ -629,7 +628,7 @@ namespace SilverTheHedgehog.SkillStates
                             Vector3 launch = victim.corePosition + (dir + Vector3.up * 0.25f).normalized
                                              * 30f;
                             SilverTheHedgehogPlugin.instance.StartCoroutine(PsychicHoldController.LaunchNextFrame(
-                                victim, characterBody, launch, damageStat * 3f, info.crit));
+                                victim, characterBody, launch, damageStat * StaticValues.psychicSlapLaunchDamage, info.crit));
                         }
                     }
                     else
@@ -643,8 +642,8 @@ namespace SilverTheHedgehog.SkillStates
                         // Mass is capped at 400. A 100-mass foe gets a force of 3000 flat and 1000
                         // up. A 1000-mass foe is treated as 400, so it gets 12000 flat and 4000
                         // up.
-                        mass = Mathf.Min(mass, 400f);
-                        Vector3 impulse = dir * 30f + Vector3.up * 10f;
+                        mass = Mathf.Min(mass, StaticValues.psychicSlapMaxMass);
+                        Vector3 impulse = dir * StaticValues.psychicSlapKnockSpeed + Vector3.up * StaticValues.psychicSlapLift;
                         hc.TakeDamageForce(impulse * mass, true, true);
                     }
                 }

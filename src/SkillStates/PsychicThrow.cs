@@ -65,7 +65,7 @@ namespace SilverTheHedgehog.SkillStates
                     return;
                 }
                 // Gather one more object every 0.15s (scaled by attack speed) while held, until all are gathered
-                if (fixedAge >= 0.3f &&
+                if (fixedAge >= StaticValues.psychicBallGatherDelay &&
                     PsychicHoldController.CountHeld(characterBody) > PsychicHoldController.CountGathered(characterBody))
                 {
                     // gatherTimer starts at 0, so the first gather fires on the first eligible
@@ -73,7 +73,7 @@ namespace SilverTheHedgehog.SkillStates
                     gatherTimer -= Time.fixedDeltaTime;
                     if (gatherTimer <= 0f)
                     {
-                        gatherTimer = 0.15f / attackSpeedStat;
+                        gatherTimer = StaticValues.psychicBallGatherInterval / attackSpeedStat;
                         Util.PlaySound("Play_silver_psych_toss", gameObject);
                         Util.PlaySound("Play_silver_psych_ting", gameObject);
                         Util.PlaySound("Play_silver_psych_slap", gameObject);
@@ -82,7 +82,7 @@ namespace SilverTheHedgehog.SkillStates
                     }
                 }
             }
-            else if ((releaseAge += Time.fixedDeltaTime) >= 0.3f / attackSpeedStat)
+            else if ((releaseAge += Time.fixedDeltaTime) >= StaticValues.psychicThrowDuration / attackSpeedStat)
             {
                 outer.SetNextStateToMain();
             }

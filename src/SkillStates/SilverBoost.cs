@@ -25,7 +25,7 @@ namespace SilverTheHedgehog.SkillStates
                 var drain = base.boostMeterDrain;
                 // This cancels regen: with regen 10, drain becomes 25, so the net loss stays 15
                 // whatever the regen.
-                if (drain > 0f && boostLogic) drain = boostLogic.boostRegen + 15f;
+                if (drain > 0f && boostLogic) drain = boostLogic.boostRegen + StaticValues.silverBoostNetDrain;
                 return drain;
             }
         }
