@@ -22,7 +22,7 @@ namespace SilverTheHedgehog.Components
             Vector3 center = transform.position;
             float phase = Random.Range(0f, Mathf.PI * 2f);
             // Without an attacker the scatter still happens, with zero damage.
-            float damage = attacker ? attacker.damage * 1f : 0f;
+            float damage = attacker ? attacker.damage * StaticValues.psychicBallScatterDamage : 0f;
             for (int i = 0; i < count; i++)
             {
                 PsychicHoldController pc = members[i];

@@ -64,13 +64,13 @@ namespace SilverTheHedgehog.Components
         /// Bodies hit harder (6 thrown, 4 in a ball) than projectiles and world objects (3.5 and
         /// 2.5).
         /// </summary>
-        public float ThrowDamageCoefficient => (isProjectile || isInteractable ? 3.5f : 6f);
-        public float BallDamageCoefficient => (isProjectile || isInteractable ? 2.5f : 4f);
+        public float ThrowDamageCoefficient => (isProjectile || isInteractable ? StaticValues.psychicProjectileThrowDamageCoefficient : StaticValues.psychicThrowDamageCoefficient);
+        public float BallDamageCoefficient => (isProjectile || isInteractable ? StaticValues.psychicBallProjectileCoefficient : StaticValues.psychicBallBodyCoefficient);
 
         /// <summary>
         /// For example, 4 for a body and 2 for anything else, times the holder's cost multiplier.
         /// </summary>
-        public float ReserveAmount => (isProjectile || isInteractable ? 2f : 4f) * Modules.PsychicHold.CostMultiplier(holder);
+        public float ReserveAmount => (isProjectile || isInteractable ? StaticValues.psychicProjectileThrowBoostReserve : StaticValues.psychicThrowBoostReserve) * Modules.PsychicHold.CostMultiplier(holder);
 
         public static float TotalReserve(CharacterBody holder)
         {
@@ -150,7 +150,7 @@ namespace SilverTheHedgehog.Components
             // For example, an interactable radius of 1 gives 0.6; the result stays between 0.3 and
             // 1.5.
             from = SafePoint(HolderReference(from), from, Mathf.Clamp(interactableRadius * 0.6f, 0.3f, 1.5f));
-            StartFlightLocal(from, direction.sqrMagnitude > 0.0001f ? direction.normalized : Vector3.forward, 55f);
+            StartFlightLocal(from, direction.sqrMagnitude > 0.0001f ? direction.normalized : Vector3.forward, StaticValues.psychicInteractableThrowSpeed);
             // The flight bit carries start, direction and speed, which is all clients need to run
             // the flight themselves.
             SetDirtyBit(DirtyFlight);
@@ -226,7 +226,7 @@ namespace SilverTheHedgehog.Components
             }
             flightLast = position;
             // After a while without hitting anything the object carries on as a plain thrown object.
-            if (flightTime > 1.25f)
+            if (flightTime > StaticValues.psychicInteractableMaxFlight)
             {
                 flying = false;
                 ServerLaunchInteractable(position, flightDirection, flightSpeed * 0.6f, flightAttacker, 0f, false);
@@ -245,7 +245,7 @@ namespace SilverTheHedgehog.Components
                 inflictor = gameObject,
                 teamIndex = attacker && attacker.teamComponent ? attacker.teamComponent.teamIndex : TeamIndex.Player,
                 position = point,
-                radius = 4f,
+                radius = StaticValues.psychicInteractableImpactRadius,
                 baseDamage = flightDamage,
                 crit = flightCrit,
                 procCoefficient = 1f,
@@ -263,7 +263,7 @@ namespace SilverTheHedgehog.Components
             flying = false;
             // The start point is pushed radius + 0.3 off the surface, then pulled back by
             // SafePoint if that would cross world geometry.
-            ServerLaunchInteractable(SafePoint(flightLast, point + normal * (radius + 0.3f), radius), direction, 12f, attacker, 0f, false);
+            ServerLaunchInteractable(SafePoint(flightLast, point + normal * (radius + 0.3f), radius), direction, StaticValues.psychicInteractableBounceSpeed, attacker, 0f, false);
         }
 
         public bool IsHeld => holder;
@@ -373,7 +373,7 @@ namespace SilverTheHedgehog.Components
         public static float ClusterRadius(int count)
         {
             // A single object sits in the middle; several spread out enough to be counted.
-            return count > 1 ? 0.55f * Mathf.Pow(count, 1f / 3f) : 0f;
+            return count > 1 ? StaticValues.psychicBallClusterSpacing * Mathf.Pow(count, 1f / 3f) : 0f;
         }
 
         // Each cluster member takes its own point on the sphere, so the count reads at a glance.
@@ -430,7 +430,7 @@ namespace SilverTheHedgehog.Components
             int total = CountGathered(holder);
             float clusterSize = Mathf.Max(ItemRadius, ClusterRadius(total));
             return holder.corePosition
-                + aim.normalized * (holder.radius + clusterSize + 1.5f)
+                + aim.normalized * (holder.radius + clusterSize + StaticValues.psychicThrowReadyDistance)
                 + Vector3.up * 0.5f
                 + ClusterOffset(gatherIndex, total);
         }
@@ -484,7 +484,7 @@ namespace SilverTheHedgehog.Components
                 horizontal.y = 0f;
                 Vector3 flightDirection = (horizontal.normalized + Vector3.up * 0.7f).normalized;
                 Vector3 start = origin + Vector3.up * 1.5f;
-                ServerLaunchInteractable(SafePoint(origin, start, interactableRadius), flightDirection, 22f, attacker, damage, crit);
+                ServerLaunchInteractable(SafePoint(origin, start, interactableRadius), flightDirection, StaticValues.psychicInteractableScatterSpeed, attacker, damage, crit);
                 return;
             }
             // With thrown set, OnDestroy leaves the death-suppression buff alone; LaunchNextFrame
@@ -724,7 +724,7 @@ namespace SilverTheHedgehog.Components
                 RescueIfUnderground(target, start);
                 heldInteractables.Remove(target);
                 // Held off from being grabbed again right after landing.
-                regrabBlockedUntil[target] = Time.time + 2f;
+                regrabBlockedUntil[target] = Time.time + StaticValues.psychicInteractableRegrabDelay;
                 HealthComponent health = target.GetComponent<HealthComponent>();
                 // Drops pass no attacker, so only objects that were thrown, scattered or
                 // relaunched from a flight are killed on landing. The kill is credited to that
@@ -805,7 +805,7 @@ namespace SilverTheHedgehog.Components
                 BoostLogic boost = holder ? holder.GetComponent<BoostLogic>() : null;
                 if (boost) boost.AddBoost(boostReserve);
                 boostReserve = 0f;
-                ServerLaunchInteractable(SafePoint(HolderReference(transform.position), transform.position, interactableRadius), Vector3.down, 4f, null, 0f, false);
+                ServerLaunchInteractable(SafePoint(HolderReference(transform.position), transform.position, interactableRadius), Vector3.down, StaticValues.psychicInteractableDropSpeed, null, 0f, false);
                 return;
             }
             Destroy(gameObject);
@@ -1020,7 +1020,7 @@ namespace SilverTheHedgehog.Components
 
             // At least 40. For example, a projectile caught at 25 leaves at 40, and one caught at
             // 60 keeps 60.
-            float speed = Mathf.Max(projectileSpeed, 40f);
+            float speed = Mathf.Max(projectileSpeed, StaticValues.psychicProjectileMinThrowSpeed);
             ProjectileSimple simple = projectile.GetComponent<ProjectileSimple>();
             if (simple)
             {
@@ -1273,7 +1273,7 @@ namespace SilverTheHedgehog.Components
         {
             const float RingSpacing = 1.5f;
             int ring = slot / 5;
-            float phaseOffset = slot * 72f + ring * 36f + age * 90f;
+            float phaseOffset = slot * 72f + ring * 36f + age * StaticValues.psychicHoldOrbitSpeed;
             Vector3 radial = Quaternion.AngleAxis(phaseOffset, Vector3.up) * Vector3.forward;
             return holder.corePosition + radial * (orbitRadius + ring * RingSpacing) + Vector3.up * (1f + ring * 1.2f);
         }
@@ -1423,10 +1423,9 @@ namespace SilverTheHedgehog.Components
                 target = Assets.PsychicPaleOutline;
                 // Near expiry it flashes faster and faster, visibly running out instead of vanishing.
                 float remaining = duration - age;
-                const float warningWindow = 0.6f;
-                if (remaining < warningWindow)
+                if (remaining < StaticValues.psychicVulnerableBlinkTime)
                 {
-                    float urgency = 1f - Mathf.Clamp01(remaining / warningWindow);
+                    float urgency = 1f - Mathf.Clamp01(remaining / StaticValues.psychicVulnerableBlinkTime);
                     float rate = Mathf.Lerp(4f, 12f, urgency);
                     if (Mathf.Repeat(age * rate, 1f) >= 0.5f) showOutline = false;
                 }

@@ -38,20 +38,20 @@ namespace SilverTheHedgehog.Modules
         {
             // Example: maxStock 3 gives 2 extra stacks, so 1/(1+0.5) ≈ 0.667; with the scepter
             // that becomes ≈ 0.333, before CooldownCostFactor is applied.
-            return 1f / (1f + 0.25f * ExtraSpecialStacks(holder))
+            return 1f / (1f + StaticValues.psychicSpecialCostReductionPerStack * ExtraSpecialStacks(holder))
                    * PsychicScaling.CooldownCostFactor(holder)
-                   * (PsychicScaling.HasScepter(holder) ? 0.5f : 1f);
+                   * (PsychicScaling.HasScepter(holder) ? PsychicScaling.scepterCostMultiplier : 1f);
         }
 
         //Quantos alvos podem ser segurados ao mesmo tempo: sem limite no Super, senao 8 + pentes + cetro.
         internal static int MaxHeld(CharacterBody holder)
         {
-            if (SuperSilver.IsSuper(holder)) return 999;
+            if (SuperSilver.IsSuper(holder)) return StaticValues.superHoldMax;
             int magazines = holder && holder.inventory ? holder.inventory.GetItemCount(RoR2Content.Items.SecondarySkillMagazine) : 0;
-            int scepter = PsychicScaling.HasScepter(holder) ? 2 : 0;
+            int scepter = PsychicScaling.HasScepter(holder) ? PsychicScaling.scepterExtraHeld : 0;
             // Example: 3 magazines with the scepter give 8 + 3 + 2 = 13. Super's 999 is the "no
             // limit" value.
-            return 8 + magazines + scepter;
+            return StaticValues.psychicHoldMax + magazines + scepter;
         }
 
         static readonly string[] ungrabbableNames = //Objetos do mapa que nao podem ser segurados.
@@ -190,19 +190,19 @@ namespace SilverTheHedgehog.Modules
             foreach (var corpse in gathered) coefficient += corpse.BallDamageCoefficient;
             // Example: three members with a coefficient of 2 each give 6 × 0.75 = 4.5× the
             // holder's damage. The explosion applies no knockback force.
-            damage.damage = holder.damage * coefficient * 0.75f;
+            damage.damage = holder.damage * coefficient * StaticValues.psychicBallDamageMultiplier;
             damage.crit = crit;
             damage.force = 0f;
             damage.damageColorIndex = DamageColorIndex.Default;
             // The radius grows with member count: 4 members give 6 + 6 = 12, which
             // SuperSilver.BlastRadius then scales.
             ball.GetComponent<RoR2.Projectile.ProjectileImpactExplosion>().blastRadius =
-                (6f + 1.5f * count) * SuperSilver.BlastRadius(holder);
+                (StaticValues.psychicBallRadiusBase + StaticValues.psychicBallRadiusPerItem * count) * SuperSilver.BlastRadius(holder);
             var interactCollider = ball.GetComponent<SphereCollider>();
             // The collider grows with the cluster, but never below the prefab's own radius and
             // never above 2.
             if (interactCollider) interactCollider.radius = Mathf.Clamp(PsychicHoldController.ClusterRadius(count) * 0.6f,
-                interactCollider.radius, 2f);
+                interactCollider.radius, StaticValues.psychicBallMaxColliderRadius);
             var bola = ball.GetComponent<PsychicBallProjectile>();
             bola.attacker = holder;
             bola.crit = crit;
@@ -223,7 +223,7 @@ namespace SilverTheHedgehog.Modules
             // Returns false without adding the buff or creating a vehicle.
             if (!LaunchManager.TargetCanBeLaunched(target)) return false; //boss etc: nao trava nem marca
             var veiculo = UnityEngine.Object.Instantiate(holdVehiclePrefab, target.corePosition, Quaternion.identity);
-            veiculo.GetComponent<PsychicHoldController>().ServerSetupVulnerable(2f);
+            veiculo.GetComponent<PsychicHoldController>().ServerSetupVulnerable(StaticValues.psychicVulnerableDuration);
             veiculo.GetComponent<VehicleSeat>().AssignPassenger(target.gameObject);
             target.AddBuff(HedgehogUtils.Buffs.suppressDeathBuff);
             NetworkServer.Spawn(veiculo);
@@ -239,13 +239,13 @@ namespace SilverTheHedgehog.Modules
             var logic = holder.GetComponent<BoostLogic>();
             if (logic && logic.boostExists)
             {
-                float cost = 10f * CostMultiplier(holder);
+                float cost = (StaticValues.psychicGrabBoostCost + StaticValues.psychicThrowBoostReserve) * CostMultiplier(holder);
                 // A grab is refused if paying would leave the meter under 30% of its maximum. With
                 // a max of 100 and a multiplier of 1, the meter must be at least 40. The smaller
                 // figure passed to ServerAttach is zero when the holder has no boost meter.
-                if (logic.boostMeter - cost < logic.maxBoostMeter * 0.3f) return false;
+                if (logic.boostMeter - cost < logic.maxBoostMeter * StaticValues.psychicGrabBoostFloor) return false;
                 logic.RemoveBoost(cost);
-                boostCost = 4f * CostMultiplier(holder);
+                boostCost = StaticValues.psychicThrowBoostReserve * CostMultiplier(holder);
             }
             corpse.ServerAttach(holder, boostCost);
             return true;
@@ -397,7 +397,7 @@ namespace SilverTheHedgehog.Modules
         static bool TryGrabNearestInteractable(CharacterBody holder)
         {
             if (!holdObjectPrefab || PsychicHoldController.CountHeld(holder) >= MaxHeld(holder)) return false;
-            float range = 8f * SuperSilver.GrabRange(holder) + holder.radius; //Silver grande segura tudo de mais longe
+            float range = StaticValues.psychicInteractableGrabRadius * SuperSilver.GrabRange(holder) + holder.radius; //Silver grande segura tudo de mais longe
             ReportNearbyChests(holder, range);
             // Starting at range² drops anything out of reach. Because of the >= test, ties keep
             // the first candidate found.
@@ -437,12 +437,12 @@ namespace SilverTheHedgehog.Modules
             var logic = holder.GetComponent<BoostLogic>();
             if (logic && logic.boostExists)
             {
-                float cost = 5f * CostMultiplier(holder);
+                float cost = (StaticValues.psychicProjectileGrabBoostCost + StaticValues.psychicProjectileThrowBoostReserve) * CostMultiplier(holder);
                 // Objects cost 5 (with 2 passed on) rather than 10 and 4, under the same 30%
                 // floor.
-                if (logic.boostMeter - cost < logic.maxBoostMeter * 0.3f) return false;
+                if (logic.boostMeter - cost < logic.maxBoostMeter * StaticValues.psychicGrabBoostFloor) return false;
                 logic.RemoveBoost(cost);
-                boostCost = 2f * CostMultiplier(holder);
+                boostCost = StaticValues.psychicProjectileThrowBoostReserve * CostMultiplier(holder);
             }
             var obj = UnityEngine.Object.Instantiate(holdObjectPrefab, target.transform.position, Quaternion.identity);
             var corpse = obj.GetComponent<PsychicHoldController>();
@@ -460,7 +460,7 @@ namespace SilverTheHedgehog.Modules
             if (!holdVehiclePrefab || PsychicHoldController.CountHeld(holder) >= MaxHeld(holder)
                 || !holder.teamComponent) return false;
             TeamIndex team = holder.teamComponent.teamIndex;
-            float range = 8f * SuperSilver.GrabRange(holder) + holder.radius; //Silver grande segura tudo de mais longe
+            float range = StaticValues.psychicProjectileGrabRadius * SuperSilver.GrabRange(holder) + holder.radius; //Silver grande segura tudo de mais longe
             float bestDistance = range * range;
             RoR2.Projectile.ProjectileController target = null;
             foreach (var projectile in InstanceTracker.GetInstancesList<RoR2.Projectile.ProjectileController>())
@@ -484,10 +484,10 @@ namespace SilverTheHedgehog.Modules
             var logic = holder.GetComponent<BoostLogic>();
             if (logic && logic.boostExists)
             {
-                float cost = 5f * CostMultiplier(holder);
-                if (logic.boostMeter - cost < logic.maxBoostMeter * 0.3f) return false;
+                float cost = (StaticValues.psychicProjectileGrabBoostCost + StaticValues.psychicProjectileThrowBoostReserve) * CostMultiplier(holder);
+                if (logic.boostMeter - cost < logic.maxBoostMeter * StaticValues.psychicGrabBoostFloor) return false;
                 logic.RemoveBoost(cost);
-                boostCost = 2f * CostMultiplier(holder);
+                boostCost = StaticValues.psychicProjectileThrowBoostReserve * CostMultiplier(holder);
             }
             var obj = UnityEngine.Object.Instantiate(holdVehiclePrefab, target.transform.position, Quaternion.identity);
             var corpse = obj.GetComponent<PsychicHoldController>();
@@ -543,7 +543,7 @@ namespace SilverTheHedgehog.Modules
                 // Each cooldown is set only after a successful grab, so a failed try repeats on
                 // the next tick. Projectiles can be taken every 0.05 s, objects every 0.25 s.
                 if (!nextProjectileGrabTime.TryGetValue(holder, out float projectileCooldown) || Time.fixedTime >= projectileCooldown)
-                { if (TryGrabNearestProjectile(holder)) nextProjectileGrabTime[holder] = Time.fixedTime + 0.05f; }
+                { if (TryGrabNearestProjectile(holder)) nextProjectileGrabTime[holder] = Time.fixedTime + StaticValues.psychicProjectileGrabInterval; }
                 if (!nextInteractableGrabTime.TryGetValue(holder, out float interactableCooldown) || Time.fixedTime >= interactableCooldown)
                 { if (TryGrabNearestInteractable(holder)) nextInteractableGrabTime[holder] = Time.fixedTime + 0.25f; }
                 // This continue skips only the vulnerable-body grab; the projectile and object
@@ -556,13 +556,13 @@ namespace SilverTheHedgehog.Modules
                     if (!corpse || corpse.IsHeld || !corpse.Passenger) continue;
                     // Reach is 5 × GrabRange plus both radii, so larger targets can be taken from
                     // farther away.
-                    float reach = 5f * SuperSilver.GrabRange(holder) + holder.radius + corpse.Passenger.bestFitRadius;
+                    float reach = StaticValues.psychicGrabRadius * SuperSilver.GrabRange(holder) + holder.radius + corpse.Passenger.bestFitRadius;
                     float distance = (corpse.transform.position - holder.corePosition).sqrMagnitude;
                     if (distance > reach * reach || distance >= bestDistance) continue;
                     bestDistance = distance;
                     candidate = corpse;
                 }
-                if (candidate && TryGrab(candidate, holder)) nextGrabTime[holder] = Time.fixedTime + 0.25f;
+                if (candidate && TryGrab(candidate, holder)) nextGrabTime[holder] = Time.fixedTime + StaticValues.psychicGrabInterval;
             }
         }
     }
