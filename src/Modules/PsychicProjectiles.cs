@@ -120,8 +120,8 @@ namespace SilverTheHedgehog.Modules {
             // The suffix keeps every prefab name from the super build distinct from the normal
             // one.
             string sfx = super ? "Super" : "";
-            float colorMul = super ? 1.5f : 1f;
-            float effectMul = super ? 1.6f : 1f;
+            float radiusMul = super ? StaticValues.superBlastRadiusMultiplier : 1f;
+            float effectMul = super ? StaticValues.superSlapRangeMultiplier : 1f;
             GameObject original = LegacyResourcesAPI.Load<GameObject>("Prefabs/Projectiles/LemurianBigFireball");
             // On this early return no statics change, so the super snapshot taken next repeats the
             // normal values with only isSuper set.
@@ -156,7 +156,7 @@ namespace SilverTheHedgehog.Modules {
                 slapEffect = CreateSlapEffect("SilverPsychicSlap" + sfx, ghostMat, ringMat, effectMul);
                 // 28/12 ≈ 2.33, so the charged slap is about 2.33× the tap slap (about 3.73× in
                 // the super form). Any size above 1 also adds the third wave ring.
-                slapEffectCharged = CreateSlapEffect("SilverPsychicSlapCharged" + sfx, ghostMat, ringMat, effectMul * 28f / 12f);
+                slapEffectCharged = CreateSlapEffect("SilverPsychicSlapCharged" + sfx, ghostMat, ringMat, effectMul * StaticValues.psychicSlapChargedRange / StaticValues.psychicSlapRange);
                 slapHandGlow = CreateHandGlow("SilverPsychicSlapHand" + sfx, ghostMat);
                 muzzleTap = CreateMuzzleEffect("SilverPsychicMuzzleTap" + sfx, ghostMat, ringMat, super ? 1.6f : 1f);
                 muzzleCharged = CreateMuzzleEffect("SilverPsychicMuzzleCharged" + sfx, ghostMat, ringMat, 1.6f);
@@ -180,16 +180,16 @@ namespace SilverTheHedgehog.Modules {
             }
 
             if (!super) {
-                tapDamage = 1.4f;
+                tapDamage = StaticValues.psychicBlastDamage;
                 orbDamage = StaticValues.psychicOrbDamage;
                 orbChargeTime = StaticValues.psychicOrbChargeTime;
 
-                blastPrefab = CreateBlast(original, "SilverPsychicBlast", 0.3f, 3f, 100f, 1.2f, false, 0f, Impact(0), 0.7f);
+                blastPrefab = CreateBlast(original, "SilverPsychicBlast", StaticValues.psychicBlastScale, StaticValues.psychicBlastRadius, StaticValues.psychicBlastSpeed, StaticValues.psychicBlastLifetime, false, 0f, Impact(0), StaticValues.psychicBlastProcCoefficient);
                 orbPrefabs = new GameObject[StaticValues.psychicOrbDamage.Length];
                 for (int level = 0; level < orbPrefabs.Length; level++) {
                     // Homing starts at the fourth charge level (index 3).
-                    bool homing = level + 1 >= 4;
-                    orbPrefabs[level] = CreateBlast(original, "SilverPsychicOrbL" + (level + 1), StaticValues.psychicOrbScale[level], StaticValues.psychicOrbRadius[level], StaticValues.psychicOrbSpeed[level], 5f, homing, 0f, Impact(level + 1), StaticValues.psychicOrbProcCoefficient[level]);
+                    bool homing = level + 1 >= StaticValues.psychicOrbHomingFromLevel;
+                    orbPrefabs[level] = CreateBlast(original, "SilverPsychicOrbL" + (level + 1), StaticValues.psychicOrbScale[level], StaticValues.psychicOrbRadius[level], StaticValues.psychicOrbSpeed[level], StaticValues.psychicOrbLifetime, homing, 0f, Impact(level + 1), StaticValues.psychicOrbProcCoefficient[level]);
                 }
             } else {
                 // The super tap borrows the top normal orb's damage, scale and proc coefficient,
@@ -198,12 +198,12 @@ namespace SilverTheHedgehog.Modules {
                 tapDamage = StaticValues.psychicOrbDamage[max];
                 orbDamage = StaticValues.superOrbDamage;
                 orbChargeTime = StaticValues.superOrbChargeTime;
-                blastPrefab = CreateBlast(original, "SilverPsychicBlastSuper", StaticValues.psychicOrbScale[max], StaticValues.psychicOrbRadius[max] * colorMul, StaticValues.psychicOrbSpeed[2], 5f, true, 0f, Impact(0), StaticValues.psychicOrbProcCoefficient[max]);
+                blastPrefab = CreateBlast(original, "SilverPsychicBlastSuper", StaticValues.psychicOrbScale[max], StaticValues.psychicOrbRadius[max] * radiusMul, StaticValues.psychicOrbSpeed[2], StaticValues.psychicOrbLifetime, true, 0f, Impact(0), StaticValues.psychicOrbProcCoefficient[max]);
                 orbPrefabs = new GameObject[StaticValues.superOrbDamage.Length];
                 for (int level = 0; level < orbPrefabs.Length; level++) {
                     // Super levels are named from L6 upward plus the suffix, following on from the
                     // normal L1–L5 names.
-                    orbPrefabs[level] = CreateBlast(original, "SilverPsychicOrbL" + (level + 6) + sfx, StaticValues.superOrbScale[level], StaticValues.superOrbRadius[level], StaticValues.superOrbSpeed[level], 8f, true, 0f, Impact(level + 1), StaticValues.superOrbProcCoefficient[level]);
+                    orbPrefabs[level] = CreateBlast(original, "SilverPsychicOrbL" + (level + 6) + sfx, StaticValues.superOrbScale[level], StaticValues.superOrbRadius[level], StaticValues.superOrbSpeed[level], StaticValues.superOrbLifetime, true, 0f, Impact(level + 1), StaticValues.superOrbProcCoefficient[level]);
                 }
             }
 
@@ -215,7 +215,7 @@ namespace SilverTheHedgehog.Modules {
             // Ball: scale 1, radius 6, speed 45, 4 s life, 0.4 s world grace, proc coefficient 1,
             // homing only in the super form. Without ballImpact it uses the last impact slot, or
             // slot 0 if there are none.
-            ballPrefab = CreateBlast(original, "SilverPsychicBall" + sfx, 1f, 6f, 45f, 4f, super, 0.4f, ballImpact ?? Impact(impactEffects != null ? impactEffects.Length - 1 : 0));
+            ballPrefab = CreateBlast(original, "SilverPsychicBall" + sfx, 1f, StaticValues.psychicBallRadiusBase, StaticValues.psychicBallSpeed, StaticValues.psychicBallLifetime, super, StaticValues.psychicBallWorldGrace, ballImpact ?? Impact(impactEffects != null ? impactEffects.Length - 1 : 0));
             // These run after CreateBlast and override it: no client prediction, and the damage
             // source becomes Secondary instead of Primary.
             ballPrefab.GetComponent<ProjectileController>().allowPrediction = false;
@@ -278,19 +278,19 @@ namespace SilverTheHedgehog.Modules {
             knifeTrailMaterial = SilverVfx.Tinted(glowMaterial, SilverColors.psychic, ramp, trailTexture);
             GameObject hit = KnifeHitEffect() ?? Impact(0);
             if (!super) {
-                knifeTapDamage = 2.2f;
+                knifeTapDamage = StaticValues.knifeTapDamage;
                 knifeDamage = StaticValues.knifeDamage;
                 knifeChargeTime = StaticValues.knifeChargeTime;
-                knifeTapPrefab = CreateKnife(original, "SilverPsychicKnife", 1.6f, 1.2f, 140f, 60f, 3, 0.5f, bladeMaterial, hit);
+                knifeTapPrefab = CreateKnife(original, "SilverPsychicKnife", StaticValues.knifeTapWidth, StaticValues.knifeTapHeight, StaticValues.knifeTapSpeed, StaticValues.knifeTapRange, StaticValues.knifeTapPierce, StaticValues.knifeTapProcCoefficient, bladeMaterial, hit);
                 knifePrefabs = new GameObject[StaticValues.knifeDamage.Length];
                 for (int level = 0; level < knifePrefabs.Length; level++) {
                     knifePrefabs[level] = CreateKnife(original, "SilverPsychicKnifeL" + (level + 1), StaticValues.knifeWidth[level], StaticValues.knifeHeight[level], StaticValues.knifeSpeed[level], StaticValues.knifeRange[level], StaticValues.knifePierce[level], StaticValues.knifeProcCoefficient[level], bladeMaterial, hit);
                 }
             } else {
-                knifeTapDamage = 4.5f;
+                knifeTapDamage = StaticValues.superKnifeTapDamage;
                 knifeDamage = StaticValues.superKnifeDamage;
                 knifeChargeTime = StaticValues.superKnifeChargeTime;
-                knifeTapPrefab = CreateKnife(original, "SilverPsychicKnife" + sfx, 3.5f, 1.8f, 200f, 90f, 10, StaticValues.knifeProcCoefficient[1], bladeMaterial, hit);
+                knifeTapPrefab = CreateKnife(original, "SilverPsychicKnife" + sfx, StaticValues.superKnifeTapWidth, StaticValues.superKnifeTapHeight, StaticValues.superKnifeTapSpeed, StaticValues.superKnifeTapRange, StaticValues.superKnifeTapPierce, StaticValues.knifeProcCoefficient[1], bladeMaterial, hit);
                 knifePrefabs = new GameObject[StaticValues.superKnifeDamage.Length];
                 for (int level = 0; level < knifePrefabs.Length; level++) {
                     // The index is clamped so super levels beyond the normal table reuse its last
@@ -454,10 +454,10 @@ namespace SilverTheHedgehog.Modules {
             texture.Apply();
             return texture;
         }
-        static float knifeTapDamage = 2.2f;
+        static float knifeTapDamage = StaticValues.knifeTapDamage;
         static float[] knifeDamage = StaticValues.knifeDamage;
         static float[] knifeChargeTime = StaticValues.knifeChargeTime;
-        static float tapDamage = 1.4f;
+        static float tapDamage = StaticValues.psychicBlastDamage;
         static float[] orbDamage = StaticValues.psychicOrbDamage;
         static float[] orbChargeTime = StaticValues.psychicOrbChargeTime;
         internal sealed class Set {
@@ -527,7 +527,7 @@ namespace SilverTheHedgehog.Modules {
                 // Keeps the collider at 0.2 world units whatever the blast scale. Example: scale
                 // 0.3 gives a local radius of about 0.667. The 0.01 floor prevents division by
                 // zero.
-                float worldCollider = name == "SilverPsychicBlast" ? 0.2f : 0.2f;
+                float worldCollider = name == "SilverPsychicBlast" ? StaticValues.psychicTapColliderRadius : StaticValues.psychicProjectileColliderRadius;
                 collider.radius = worldCollider / Mathf.Max(0.01f, scale);
                 collider.center = Vector3.zero;
             }
@@ -578,7 +578,7 @@ namespace SilverTheHedgehog.Modules {
             if (ghost) { controller.ghostPrefab = ghost; ClearGhostReference(controller); }
             if (worldGrace > 0f) blast.AddComponent<ProjectileWorldGrace>().grace = worldGrace;
             if (!name.StartsWith("SilverPsychicBall"))
-                blast.AddComponent<PsychicProximityFuse>().radius = name == "SilverPsychicBlast" ? 1f : 0.5f + 0.6f * scale;
+                blast.AddComponent<PsychicProximityFuse>().radius = name == "SilverPsychicBlast" ? StaticValues.psychicTapFuseRadius : StaticValues.psychicOrbFuseRadiusBase + StaticValues.psychicOrbFuseRadiusPerScale * scale;
             if (homing) {
                 if (simple) simple.updateAfterFiring = true;
                 // The target finder and steering need a ProjectileTargetComponent. An existing one
@@ -596,7 +596,7 @@ namespace SilverTheHedgehog.Modules {
                 finder.ignoreAir = false;
                 finder.flierAltitudeTolerance = float.PositiveInfinity;
                 var steering = blast.AddComponent<ProjectileSteerTowardTarget>();
-                steering.rotationSpeed = 360f;
+                steering.rotationSpeed = StaticValues.psychicOrbTurnSpeed;
                 steering.yAxisOnly = false;
             }
             Content.AddProjectilePrefab(blast);
