@@ -257,7 +257,7 @@ namespace SilverTheHedgehog
             {
                 // Boost coefficient is 0.5 under power boost, otherwise 0.25. The +50 armor
                 // applies either way.
-                BoostLogic.BoostStats(self, stats, PowerBoostLogic.ShouldPowerBoost(self) ? 0.5f : 0.25f);
+                BoostLogic.BoostStats(self, stats, PowerBoostLogic.ShouldPowerBoost(self) ? Modules.StaticValues.silverPowerBoostSpeed : Modules.StaticValues.silverBoostSpeed);
                 stats.armorAdd += 50f;
             }
         }
@@ -361,7 +361,7 @@ namespace SilverTheHedgehog
             }
 
             // PsychicHold vulnerability: a grab kill, a recent Silver hit, or a hold-on-kill damage type.
-            bool fromRecentHit = recentSilverHits.TryGetValue(self, out float hitTime) && UnityEngine.Time.fixedTime - hitTime <= 3f;
+            bool fromRecentHit = recentSilverHits.TryGetValue(self, out float hitTime) && UnityEngine.Time.fixedTime - hitTime <= Modules.StaticValues.psychicRecentHitWindow;
             recentSilverHits.Remove(self);
             if (!PsychicHold.suppressVulnerable)
             {
@@ -424,7 +424,7 @@ namespace SilverTheHedgehog
                 var boostLogic = body.GetComponent<HedgehogUtils.Boost.BoostLogic>();
                 if (boostLogic && boostLogic.boostExists)
                 {
-                    float extraRefill = 1f + 0.5f * specials;
+                    float extraRefill = 1f + Modules.StaticValues.psychicSpecialPrimaryRefillPerStack * specials;
                     boostLogic.AddBoost(boostLogic.maxBoostMeter * 0.01f * UnityEngine.Mathf.Min(1f, report.damageInfo.procCoefficient) * FightBoostScale(body) * extraRefill);
                 }
             }
@@ -433,7 +433,7 @@ namespace SilverTheHedgehog
                 // secondary hits that carry a special stack
                 var boostLogic = body.GetComponent<HedgehogUtils.Boost.BoostLogic>();
                 if (boostLogic && boostLogic.boostExists)
-                    boostLogic.AddBoost(boostLogic.maxBoostMeter * 0.01f * 1f * specials * UnityEngine.Mathf.Min(1f, report.damageInfo.procCoefficient));
+                    boostLogic.AddBoost(boostLogic.maxBoostMeter * 0.01f * Modules.StaticValues.psychicSpecialSecondaryRefillPerStack * specials * UnityEngine.Mathf.Min(1f, report.damageInfo.procCoefficient));
             }
         }
 

@@ -201,7 +201,7 @@ namespace SilverTheHedgehog.Components {
             // Sprint speed either way. For example, moveSpeed 7 not sprinting with multiplier 1.45
             // gives 10.15, so the range is 8 + 20.3 = 28.3 m.
             float speed = characterBody.moveSpeed * (characterBody.isSprinting ? 1f : characterBody.sprintingSpeedMultiplier);
-            return 8f + speed * 2f;
+            return StaticValues.homingBaseRange + speed * StaticValues.homingRangePerSpeed;
         }
 
         // Velocidade pra alcancar o alvo: cinco vezes a velocidade de corrida.

@@ -42,7 +42,7 @@ namespace SilverTheHedgehog.Components
             component.reserved = reservedObject.GetComponent<Image>();
             component.reserved.enabled = false;
             component.floorMarker = CreateFloorMarker(fillImage);
-            component.PlaceFloorMarker(0.3f);
+            component.PlaceFloorMarker(StaticValues.psychicGrabBoostFloor);
         }
 
         /// <summary>
@@ -139,7 +139,7 @@ namespace SilverTheHedgehog.Components
                 float baseAlpha = fill ? fill.color.a : 1f;
                 stone.a = (grabMode ? 1f : 0.45f) * baseAlpha;
                 floorMarker.color = stone;
-                float floorMeter = boostLogic.maxBoostMeter * 0.3f;
+                float floorMeter = boostLogic.maxBoostMeter * StaticValues.psychicGrabBoostFloor;
                 floorMarker.enabled = floorMeter <= 100f;
                 PlaceFloorMarker(floorMeter / 100f);
             }

@@ -115,7 +115,7 @@ namespace SilverTheHedgehog.Components
             int max = SilverTheHedgehog.Modules.PsychicHold.MaxHeld(body);
             // Capacity above the base 8 is shown separately. For example, a max of 11 reads
             // "3/8+3".
-            int bonus = Mathf.Max(0, max - 8);
+            int bonus = Mathf.Max(0, max - StaticValues.psychicHoldMax);
             bool charging = body.HasBuff(SilverTheHedgehog.Modules.Buffs.psychicGrabModeBuff);
             // Never full in super form, where only the count is shown.
             bool full = !super && count >= max;
@@ -144,7 +144,7 @@ namespace SilverTheHedgehog.Components
             if (super) text = count.ToString();
             else
             {
-                text = count + "/" + 8;
+                text = count + "/" + StaticValues.psychicHoldMax;
                 if (bonus > 0) text += "<color=" + bonusColorHex + ">+" + bonus + "</color>";
             }
             // The label text is assigned only when it changes.

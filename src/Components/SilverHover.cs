@@ -45,7 +45,7 @@ namespace SilverTheHedgehog.Components
             if (!boostLogic || !boostLogic.boostExists) return true;
             // Starting needs 6 × the cost factor, the same amount ServerSetHovering deducts on
             // start.
-            return boostLogic.boostAvailable && (NetworkServer.active ? boostLogic.boostMeter : boostLogic.predictedMeter) >= 6f * PsychicScaling.CooldownCostFactor(body);
+            return boostLogic.boostAvailable && (NetworkServer.active ? boostLogic.boostMeter : boostLogic.predictedMeter) >= StaticValues.psychicHoverStartCost * PsychicScaling.CooldownCostFactor(body);
         }
 
         private bool CanHover()
@@ -63,7 +63,7 @@ namespace SilverTheHedgehog.Components
             {
                 // Drains 7 boost per second on the server, and ends the hover when the meter is
                 // empty.
-                boostLogic.RemoveBoost(7f * Time.fixedDeltaTime);
+                boostLogic.RemoveBoost(StaticValues.psychicHoverBoostPerSecond * Time.fixedDeltaTime);
                 if (boostLogic.boostMeter <= 0f) ServerSetHovering(body, false);
             }
         }
@@ -104,7 +104,7 @@ namespace SilverTheHedgehog.Components
                 {
                     target.AddBuff(Buffs.psychicHoverBuff);
                     BoostLogic boost = target.GetComponent<BoostLogic>();
-                    if (boost && boost.boostExists) boost.RemoveBoost(6f * PsychicScaling.CooldownCostFactor(target));
+                    if (boost && boost.boostExists) boost.RemoveBoost(StaticValues.psychicHoverStartCost * PsychicScaling.CooldownCostFactor(target));
                 }
                 return;
             }

@@ -53,7 +53,7 @@ namespace SilverTheHedgehog.Components
             Vector3 toTarget = target.transform.position - transform.position;
             if (toTarget.sqrMagnitude < 0.01f) return;
             // Turns at most 540° per second, which is 10.8° per 0.02 s step. Speed is preserved.
-            Vector3 bent = Vector3.RotateTowards(vec / speed, toTarget.normalized, 540f * Mathf.Deg2Rad * Time.fixedDeltaTime, 0f);
+            Vector3 bent = Vector3.RotateTowards(vec / speed, toTarget.normalized, StaticValues.superThrowHomingTurn * Mathf.Deg2Rad * Time.fixedDeltaTime, 0f);
             launch.movementVector = bent * speed;
         }
 
@@ -69,7 +69,7 @@ namespace SilverTheHedgehog.Components
                 searchOrigin = transform.position,
                 searchDirection = dir,
                 sortMode = BullseyeSearch.SortMode.DistanceAndAngle,
-                maxDistanceFilter = 60f,
+                maxDistanceFilter = StaticValues.superThrowHomingRange,
                 maxAngleFilter = 75f,
             };
             search.RefreshCandidates();

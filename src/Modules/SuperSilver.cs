@@ -22,7 +22,7 @@ namespace SilverTheHedgehog.Modules
             {
                 // The scepter description says "50% farther" as a literal. It is not read from
                 // this number.
-                multiplier *= 1.5f;
+                multiplier *= PsychicScaling.scepterRangeMultiplier;
             }
             return multiplier;
         }

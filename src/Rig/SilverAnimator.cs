@@ -1329,15 +1329,15 @@ namespace SilverTheHedgehog.Rig
                 int n = SilverModelData.FindNode(name);
                 if (n >= 0) { nodes.Add(n); amounts.Add(amount); }
             }
-            add("HighHair1", 0.45f);
-            add("MiddleLeftHair1", 0.45f);
-            add("MiddleRightHair1", 0.45f);
-            add("LowLeftHair1", 0.45f);
-            add("LowRightHair1", 0.45f);
-            add("LowLeftHair01a", 0.45f);
-            add("LowRightHair01a", 0.45f);
-            add("BuckLeftHair1", 0.45f);
-            add("BuckRightHair1", 0.45f);
+            add("HighHair1", Modules.StaticValues.superQuillsHigh);
+            add("MiddleLeftHair1", Modules.StaticValues.superQuillsMiddle);
+            add("MiddleRightHair1", Modules.StaticValues.superQuillsMiddle);
+            add("LowLeftHair1", Modules.StaticValues.superQuillsLow);
+            add("LowRightHair1", Modules.StaticValues.superQuillsLow);
+            add("LowLeftHair01a", Modules.StaticValues.superQuillsLow);
+            add("LowRightHair01a", Modules.StaticValues.superQuillsLow);
+            add("BuckLeftHair1", Modules.StaticValues.superQuillsBack);
+            add("BuckRightHair1", Modules.StaticValues.superQuillsBack);
             superQuillNodes = nodes.ToArray();
             superQuillAmounts = amounts.ToArray();
 
@@ -1348,15 +1348,15 @@ namespace SilverTheHedgehog.Rig
                 int n = SilverModelData.FindNode(name);
                 if (n >= 0) { hooks.Add(n); hookAmounts.Add(amount); }
             }
-            addHook("HighHair2", 0.35f);
-            addHook("MiddleLeftHair2", 0.35f);
-            addHook("MiddleRightHair2", 0.35f);
-            addHook("BuckLeftHair2", 0.4f);
-            addHook("BuckRightHair2", 0.4f);
-            addHook("LowLeftHair2", 0.3f);
-            addHook("LowRightHair2", 0.3f);
-            addHook("LowLeftHair3", 0.3f);
-            addHook("LowRightHair3", 0.3f);
+            addHook("HighHair2", Modules.StaticValues.superQuillsCurve);
+            addHook("MiddleLeftHair2", Modules.StaticValues.superQuillsCurve);
+            addHook("MiddleRightHair2", Modules.StaticValues.superQuillsCurve);
+            addHook("BuckLeftHair2", Modules.StaticValues.superQuillsCurveBack);
+            addHook("BuckRightHair2", Modules.StaticValues.superQuillsCurveBack);
+            addHook("LowLeftHair2", Modules.StaticValues.superQuillsCurveLow);
+            addHook("LowRightHair2", Modules.StaticValues.superQuillsCurveLow);
+            addHook("LowLeftHair3", Modules.StaticValues.superQuillsCurveLow);
+            addHook("LowRightHair3", Modules.StaticValues.superQuillsCurveLow);
             superHookNodes = hooks.ToArray();
             superHookAmounts = hookAmounts.ToArray();
             superHeadNode = SilverModelData.FindNode("Head");
