@@ -103,12 +103,12 @@ namespace SilverTheHedgehog.Modules
         internal static bool gold;
 
         /// <summary>
-        /// Each getter builds a new Color on every call, so flipping gold takes effect on the next
+        /// Each getter picks its colour on every call, so flipping gold takes effect on the next
         /// read.
         /// </summary>
-        public static Color psychic { get { return gold ? goldPsychic : new Color(0.20f, 1.00f, 0.90f, 1f); } }
-        public static Color psychicDark { get { return gold ? new Color(0.55f, 0.30f, 0.00f, 1f) : new Color(0.00f, 0.45f, 0.50f, 1f); } }
-        public static Color psychicCore { get { return gold ? new Color(1.00f, 0.97f, 0.75f, 1f) : new Color(0.85f, 1.00f, 1.00f, 1f); } }
+        public static Color psychic { get { return gold ? goldPsychic : boost; } }
+        public static Color psychicDark { get { return gold ? new Color(0.55f, 0.30f, 0.00f, 1f) : boostDark; } }
+        public static Color psychicCore { get { return gold ? new Color(1.00f, 0.97f, 0.75f, 1f) : boostCore; } }
         public static Color psychicPale { get { return gold ? new Color(0.92f, 0.84f, 0.58f, 1f) : new Color(0.62f, 0.86f, 0.88f, 1f); } }
         public static Color psychicPaleDark { get { return gold ? new Color(0.36f, 0.28f, 0.12f, 1f) : new Color(0.20f, 0.32f, 0.35f, 1f); } }
         public static Color psychicNext { get { return gold ? new Color(1.00f, 0.55f, 0.12f, 1f) : new Color(0.35f, 0.65f, 1f, 1f); } }
@@ -117,7 +117,7 @@ namespace SilverTheHedgehog.Modules
         // The energy colour for a given body: gold for a Super body, cyan for normal.
         public static Color Psychic(CharacterBody body)
         {
-            return SuperSilver.IsSuper(body) ? goldPsychic : new Color(0.20f, 1.00f, 0.90f, 1f);
+            return SuperSilver.IsSuper(body) ? goldPsychic : boost;
         }
 
         // The next-tier colour for a given body.
