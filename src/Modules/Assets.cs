@@ -309,9 +309,9 @@ namespace SilverTheHedgehog.Modules
             {
                 if (stream != null)
                 {
-                    var m_audioBankData = new byte[stream.Length];
-                    stream.Read(m_audioBankData, 0, m_audioBankData.Length);
-                    SoundAPI.SoundBanks.Add(m_audioBankData);
+                    var audioBankData = new byte[stream.Length];
+                    stream.Read(audioBankData, 0, audioBankData.Length);
+                    SoundAPI.SoundBanks.Add(audioBankData);
                 }
             }
         }
@@ -550,7 +550,7 @@ namespace SilverTheHedgehog.Modules
                 var overLifetime = particle.colorOverLifetime;
                 if (overLifetime.enabled)
                 {
-                    overLifetime.color = RedGradientKeepingAlpha(overLifetime.color);
+                    overLifetime.color = WhiteGradientKeepingAlpha(overLifetime.color);
                 }
             }
             foreach (var renderer in effect.GetComponentsInChildren<Renderer>(true))
@@ -573,7 +573,7 @@ namespace SilverTheHedgehog.Modules
         /// <summary>
         /// White gradient with the original alpha fade, so the start color shows through.
         /// </summary>
-        private static ParticleSystem.MinMaxGradient RedGradientKeepingAlpha(ParticleSystem.MinMaxGradient source)
+        private static ParticleSystem.MinMaxGradient WhiteGradientKeepingAlpha(ParticleSystem.MinMaxGradient source)
         {
             GradientAlphaKey[] alphaKeys;
             switch (source.mode)

@@ -3,7 +3,7 @@ using UnityEngine;
 
 namespace SilverTheHedgehog.Rig
 {
-    // Drives the rig bones with the animations from the bbmdl. Body clips
+    // Drives the rig bones with the animations from silver_p06.bin. Body clips
     // crossfade like the original controller; quills play as an override layer
     // and are lifted on the upper body when quills are down.
     public class SilverAnimator : MonoBehaviour

@@ -115,9 +115,9 @@ namespace SilverTheHedgehog.Rig {
             var uv = new Vector2[perSheet * 2];
             for (int rr = 0; rr < RenderRows; rr++)
                 for (int rc = 0; rc < RenderColumns; rc++) {
-                    var Vector = new Vector2((float) rc / (RenderColumns - 1), (float) rr / (RenderRows - 1));
-                    uv[RenderIndex(rc, rr)] = Vector;
-                    uv[RenderIndex(rc, rr) + perSheet] = Vector;
+                    var texCoord = new Vector2((float) rc / (RenderColumns - 1), (float) rr / (RenderRows - 1));
+                    uv[RenderIndex(rc, rr)] = texCoord;
+                    uv[RenderIndex(rc, rr) + perSheet] = texCoord;
                 }
             // Cells where the cloth is torn are left out.
             var cells = new System.Collections.Generic.List<int>();

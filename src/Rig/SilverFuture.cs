@@ -22,23 +22,23 @@ namespace SilverTheHedgehog.Rig {
         /// <summary>The cape's material: the hotpoo toon, cutout with a ragged silhouette and a flat look.</summary>
         public static void Build() {
             // A copy, so these settings leave the shared hotpoo material unchanged.
-            Material stuff = new Material(Modules.Materials.hotpoo);
-            stuff.name = "matSilverFutureCape";
-            stuff.SetColor("_Color", capeColor);
+            Material material = new Material(Modules.Materials.hotpoo);
+            material.name = "matSilverFutureCape";
+            material.SetColor("_Color", capeColor);
             // The ragged hems come from the texture's alpha.
-            stuff.SetTexture("_MainTex", RaggedTexture(256));
+            material.SetTexture("_MainTex", RaggedTexture(256));
             // Faint, broad specular.
-            stuff.EnableKeyword("DITHER");
-            stuff.SetFloat("_SpecularStrength", 0.12f);
-            stuff.SetFloat("_SpecularExponent", 5f);
+            material.EnableKeyword("DITHER");
+            material.SetFloat("_SpecularStrength", 0.12f);
+            material.SetFloat("_SpecularExponent", 5f);
             // Alpha cutout at 0.5 carves the silhouette.
-            stuff.EnableKeyword("CUTOUT");
-            stuff.SetFloat("_EnableCutout", 1f);
-            stuff.SetFloat("_Cutoff", 0.5f);
+            material.EnableKeyword("CUTOUT");
+            material.SetFloat("_EnableCutout", 1f);
+            material.SetFloat("_Cutoff", 0.5f);
             // Back faces are culled; the reversed second sheet in the mesh shows the other side.
-            stuff.SetInt("_Cull", (int) UnityEngine.Rendering.CullMode.Back);
-            Modules.Materials.Register(stuff);
-            capeMaterial = stuff;
+            material.SetInt("_Cull", (int) UnityEngine.Rendering.CullMode.Back);
+            Modules.Materials.Register(material);
+            capeMaterial = material;
         }
 
         /// <summary>Sine hash and value noise, so the tears are a pure function of the UV on every client.</summary>
@@ -145,9 +145,9 @@ namespace SilverTheHedgehog.Rig {
             anchor.transform.localRotation = Quaternion.identity;
             anchor.transform.localScale = Vector3.one;
             anchor.AddComponent<MeshFilter>();
-            Renderer paint = anchor.AddComponent<MeshRenderer>();
-            paint.sharedMaterial = capeMaterial;
-            paint.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.On;
+            Renderer renderer = anchor.AddComponent<MeshRenderer>();
+            renderer.sharedMaterial = capeMaterial;
+            renderer.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.On;
 
             SilverCape cloth = anchor.AddComponent<SilverCape>();
             cloth.rig = rig;

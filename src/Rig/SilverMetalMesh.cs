@@ -817,12 +817,12 @@ namespace SilverTheHedgehog.Rig {
             var handMajor = Axis(points, out handCenter, true);
             var handThin = ThinnestAxis(points, out handShort);
             // This is Gram-Schmidt: inwardUnit is perpendicular to the major and thin axes, and
-            // handNorthSouth lies close to the thin axis. handShort receives the same centroid as
+            // thinUnit lies close to the thin axis. handShort receives the same centroid as
             // handCenter.
             inward = Vector3.Cross(handThin, handMajor);
             var inwardUnit = inward.normalized;
             inward = Vector3.Cross(handMajor, inwardUnit);
-            var handNorthSouth = inward.normalized;
+            var thinUnit = inward.normalized;
             // Two plates along the major axis with a small gap between.
             float left = float.MaxValue, right = float.MinValue;
             foreach (var q in points) {
@@ -833,10 +833,10 @@ namespace SilverTheHedgehog.Rig {
             // The gap is 8% of the glove's length, so for an extent of -.05 to .05 the plates span
             // -.05..-.004 and .004...05.
             float half = (right - left) * .04f;
-            var palmExpr = new[] { new[] { left, mid - half },
-                                   new[] { mid + half, right } };
+            var plateRanges = new[] { new[] { left, mid - half },
+                                      new[] { mid + half, right } };
             for (int slot = 0; slot < 2; slot++) {
-              float lo = palmExpr[slot][0], hi = palmExpr[slot][1];
+              float lo = plateRanges[slot][0], hi = plateRanges[slot][1];
               float across = 0f, height = 0f;
               foreach (var q in points) {
                 float p = Vector3.Dot(q - handCenter, handMajor);
@@ -844,15 +844,15 @@ namespace SilverTheHedgehog.Rig {
                 across = Mathf.Max(across,
                     Mathf.Abs(Vector3.Dot(q - handCenter, inwardUnit)));
                 height = Mathf.Max(height,
-                    Mathf.Abs(Vector3.Dot(q - handCenter, handNorthSouth)));
+                    Mathf.Abs(Vector3.Dot(q - handCenter, thinUnit)));
               }
               if (across <= 0f) continue;
               var point = handCenter + handMajor * ((lo + hi) * .5f);
               AddPart("palm" + slot + "_" + side, side + "Hand",
                       Box(point, handMajor, inwardUnit,
-                          handNorthSouth, new Vector3((hi - lo) * .5f * .95f,
-                                                  across * .85f,
-                                                  height * .6f)), 3);
+                          thinUnit, new Vector3((hi - lo) * .5f * .95f,
+                                            across * .85f,
+                                            height * .6f)), 3);
             }
           }
           // Fingers are built only when the glove group exists, and a missing distal bone skips
@@ -878,16 +878,16 @@ namespace SilverTheHedgehog.Rig {
               if (!found || reach > tip) tip = reach;
               found = true;
             }
-            string finge = side + finger;
-            AddPart("finger1_" + finge, proxName,
+            string sideFinger = side + finger;
+            AddPart("finger1_" + sideFinger, proxName,
                     Cylinder(prox, axis, .011f, boneLength, 8), 1);
-            AddPart("finger2_" + finge, distName,
+            AddPart("finger2_" + sideFinger, distName,
                     Cylinder(distal, axis, .0105f, tip * .8f, 8), 1);
-            AddPart("knuckle1_" + finge, proxName, Sphere(prox, .015f, 8), 2);
-            AddPart("knuckle2_" + finge, distName, Sphere(distal, .014f, 8), 2);
+            AddPart("knuckle1_" + sideFinger, proxName, Sphere(prox, .015f, 8), 2);
+            AddPart("knuckle2_" + sideFinger, distName, Sphere(distal, .014f, 8), 2);
             float claw = finger == "Thumb" ? .04f : .05f;
             // The claw base sits at 75% of tip, inside the distal segment, which is 80% long.
-            AddPart("claw_" + finge, distName,
+            AddPart("claw_" + sideFinger, distName,
                     Cone(distal + axis * (tip * .75f), axis, .0115f,
                          claw, 6), 1);
           }
@@ -951,19 +951,19 @@ namespace SilverTheHedgehog.Rig {
       // `toLocal`: model-space position -> bone space.  Normals carry
       // no position, so they go through the rotation part only.
       public Mesh ToMesh(string name, Matrix4x4 toLocal) {
-        var meshbuild = new Mesh();
-        meshbuild.name = name;
+        var mesh = new Mesh();
+        mesh.name = name;
         var local = new List<Vector3>(vertices.Count);
         foreach (var v in vertices) local.Add(toLocal.MultiplyPoint3x4(v));
-        meshbuild.SetVertices(local);
-        meshbuild.SetTriangles(triangles, 0);
+        mesh.SetVertices(local);
+        mesh.SetTriangles(triangles, 0);
         var ln = new List<Vector3>(normals.Count);
         // MultiplyVector applies only the 3x3 part, and the result is renormalized.
         foreach (var n in normals)
           ln.Add(toLocal.MultiplyVector(n).normalized);
-        meshbuild.SetNormals(ln);
-        meshbuild.RecalculateBounds();
-        return meshbuild;
+        mesh.SetNormals(ln);
+        mesh.RecalculateBounds();
+        return mesh;
       }
     }
 
