@@ -626,12 +626,9 @@ namespace SilverTheHedgehog.Components
             if (!prefab)
             {
                 // Without a thrown-object prefab the object is set down on the ground below.
-                Vector3 searchFrom = from + Vector3.up;
-                Vector3 searchDown = Vector3.down;
-                float searchDistance = 200f;
                 // Searches 200 units down from 1 above. If nothing is found, the object stays
                 // where it was placed.
-                if (Physics.Raycast(searchFrom, searchDown, out RaycastHit grounded, searchDistance, LayerIndex.world.mask, QueryTriggerInteraction.Ignore))
+                if (Physics.Raycast(from + Vector3.up, Vector3.down, out RaycastHit grounded, 200f, LayerIndex.world.mask, QueryTriggerInteraction.Ignore))
                 {
                     target.transform.position = grounded.point;
                 }
@@ -750,10 +747,7 @@ namespace SilverTheHedgehog.Components
 
         static void PlaceOnSurface(GameObject target, Vector3 point)
         {
-            Vector3 up = point + Vector3.up * 1.5f;
-            Vector3 down = Vector3.down;
-            float reach = 200f;
-            RaycastHit[] hits = Physics.RaycastAll(up, down, reach, Physics.DefaultRaycastLayers, QueryTriggerInteraction.Ignore);
+            RaycastHit[] hits = Physics.RaycastAll(point + Vector3.up * 1.5f, Vector3.down, 200f, Physics.DefaultRaycastLayers, QueryTriggerInteraction.Ignore);
             // RaycastAll returns hits in no set order, so they are sorted nearest first. The first
             // hit that is neither part of the object nor a character counts as the surface.
             System.Array.Sort(hits, (a, b) => a.distance.CompareTo(b.distance));
@@ -773,24 +767,20 @@ namespace SilverTheHedgehog.Components
         static void RescueIfUnderground(GameObject target, Vector3 start)
         {
             Vector3 position = target.transform.position;
-            Vector3 up = position + Vector3.up * 1f;
-            Vector3 down = Vector3.down;
-            float challengeReach = 1000f;
             // No world geometry within 1000 below means the object fell through. It is then put on
             // the ground under where it started, or else on the first ground found from 1000 above
             // its current position.
-            bool air = !Physics.Raycast(up, down, challengeReach, LayerIndex.world.mask, QueryTriggerInteraction.Ignore);
+            bool air = !Physics.Raycast(position + Vector3.up * 1f, Vector3.down, 1000f, LayerIndex.world.mask, QueryTriggerInteraction.Ignore);
             if (!air) return;
 
             Vector3 probe = start + Vector3.up * 1f;
-            if (Physics.Raycast(probe, down, out RaycastHit underStart, 1000f, LayerIndex.world.mask, QueryTriggerInteraction.Ignore))
+            if (Physics.Raycast(probe, Vector3.down, out RaycastHit underStart, 1000f, LayerIndex.world.mask, QueryTriggerInteraction.Ignore))
             {
                 target.transform.position = underStart.point;
                 return;
             }
 
-            Vector3 challengeProbe = new Vector3(position.x, position.y + 1000f, position.z);
-            if (Physics.Raycast(challengeProbe, down, out RaycastHit downwards, 2000f, LayerIndex.world.mask, QueryTriggerInteraction.Ignore))
+            if (Physics.Raycast(new Vector3(position.x, position.y + 1000f, position.z), Vector3.down, out RaycastHit downwards, 2000f, LayerIndex.world.mask, QueryTriggerInteraction.Ignore))
             {
                 target.transform.position = downwards.point;
             }
@@ -1396,10 +1386,7 @@ namespace SilverTheHedgehog.Components
                 // is used, but at least 0.3.
                 if (footDrop < 0.1f) footDrop = Mathf.Max(0.3f, body.radius * 0.5f);
                 groundTarget = transform.position;
-                Vector3 from = transform.position + Vector3.up * 0.5f;
-                Vector3 down = Vector3.down;
-                float reach = 200f;
-                if (Physics.Raycast(from, down, out RaycastHit hit, reach, LayerIndex.world.mask, QueryTriggerInteraction.Ignore))
+                if (Physics.Raycast(transform.position + Vector3.up * 0.5f, Vector3.down, out RaycastHit hit, 200f, LayerIndex.world.mask, QueryTriggerInteraction.Ignore))
                 {
                     groundTarget = hit.point + Vector3.up * footDrop;
                 }
