@@ -57,7 +57,7 @@ namespace SilverTheHedgehog.Components
             root.anchorMin = new Vector2(0.5f, 0.5f);
             root.anchorMax = new Vector2(0.5f, 0.5f);
             root.pivot = new Vector2(0.5f, 0.5f);
-            root.sizeDelta = new Vector2(width, SilverChargeBarHUD.tickHeight);
+            root.sizeDelta = new Vector2(width, tickHeight);
             root.anchoredPosition = new Vector2(0f, offsetY);
             root.localScale = Vector3.one;
 
@@ -82,7 +82,7 @@ namespace SilverTheHedgehog.Components
             // The pivot is on the left and the x size is 0, so the width is exactly the span
             // between the two x anchors.
             rect.pivot = new Vector2(0f, 0.5f);
-            rect.sizeDelta = new Vector2(0f, SilverChargeBarHUD.barHeight);
+            rect.sizeDelta = new Vector2(0f, barHeight);
             rect.anchoredPosition = Vector2.zero;
         }
 
@@ -109,7 +109,7 @@ namespace SilverTheHedgehog.Components
                 tr.anchorMax = new Vector2(x, 0.5f);
                 tr.pivot = new Vector2(0.5f, 0.5f);
                 // The last tick is drawn slightly taller (16.1 against 14) to mark the top level.
-                tr.sizeDelta = new Vector2(SilverChargeBarHUD.tickWidth, i == tickCount - 1 ? 16.1f : SilverChargeBarHUD.tickHeight);
+                tr.sizeDelta = new Vector2(tickWidth, i == tickCount - 1 ? 16.1f : tickHeight);
                 tr.anchoredPosition = Vector2.zero;
             }
         }
@@ -172,12 +172,12 @@ namespace SilverTheHedgehog.Components
                     if (level >= i)
                     {
                         c = psychic;
-                        if (tickFlash[i] < SilverChargeBarHUD.tickFlashTime)
+                        if (tickFlash[i] < tickFlashTime)
                         {
                             // Unscaled time keeps the flash running at the same speed under pause
                             // or slow motion.
                             tickFlash[i] += Time.unscaledDeltaTime;
-                            float p = Mathf.Clamp01(tickFlash[i] / SilverChargeBarHUD.tickFlashTime);
+                            float p = Mathf.Clamp01(tickFlash[i] / tickFlashTime);
                             // The colour eases from white with p², so it stays bright early. The
                             // scale shrinks linearly from 1.6 to 1 over 0.3 s.
                             c = Color.Lerp(Color.white, psychic, p * p);

@@ -685,10 +685,10 @@ namespace SilverTheHedgehog.Modules
             {
                 // Active renderers only. Reading .material gives each renderer its own instance,
                 // and that instance is what gets converted.
-                foreach (Renderer i in objectToConvert.GetComponentsInChildren<Renderer>())
+                foreach (Renderer renderer in objectToConvert.GetComponentsInChildren<Renderer>())
                 {
-                    if (i == null) continue;
-                    Material mat = i.material;
+                    if (renderer == null) continue;
+                    Material mat = renderer.material;
                     if (mat == null) continue;
                     {
                         Materials.SetHopooMaterial(mat);
